@@ -1,0 +1,40 @@
+/*
+ * Turns a discipline violation detail into a readable sentence by matching its runtime type and
+ * filling the matching resource format string with that detail's numbers. Types without a case
+ * fall back to their type name, and plan violations are built from the individual missing parts.
+ */
+using TradingJournal.Core.Discipline;
+
+namespace TradingJournal.App.ViewModels;
+
+internal static class ViolationDetailFormatter
+{
+    /// <summary>
+    /// A null detail falls through to the discard arm, where the call to GetType throws.
+    /// </summary>
+    public static string Format(ViolationDetail detail) => detail switch
+    {
+        MaxPositionSizeDetail d => Resources.Strings.Format(Resources.Strings.ViolationMaxPositionSize, d.Actual, d.Allowed),
+        SizeAboveMedianDetail d => Resources.Strings.Format(Resources.Strings.DetailSizeAboveMedian, d.Actual, d.Factor, d.Median),
+        RevengeTradeDetail d => Resources.Strings.Format(Resources.Strings.DetailRevengeMinutes, d.ActualMinutes, d.AllowedMinutes),
+        MaxTradesPerDayDetail d => Resources.Strings.Format(Resources.Strings.ViolationMaxTradesPerDay, d.Actual, d.TradingDay, d.Allowed),
+        TradingHoursDetail d => Resources.Strings.Format(Resources.Strings.DetailOutsideHours, d.ActualLocalTime, d.AllowedFrom, d.AllowedTo, d.TimeZoneId),
+        EntryWithoutPlanDetail d => FormatEntryWithoutPlan(d),
+        SizeUpAfterLossesDetail d => Resources.Strings.Format(Resources.Strings.DetailSizeUpAfterLosses, d.Actual, d.PreviousQuantity, d.ConsecutiveLossesObserved),
+        _ => detail.GetType().Name
+    };
+
+    /// <summary>
+    /// Each required but missing part adds its own sentence. With both pattern and checklist
+    /// required, no pattern and a checklist marked false, two sentences are joined with a comma. If
+    /// no part applies, the general sentence is used.
+    /// </summary>
+    private static string FormatEntryWithoutPlan(EntryWithoutPlanDetail d)
+    {
+        var parts = new List<string>();
+        if (d.RequirePattern && !d.HasPattern) parts.Add(Resources.Strings.ViolationEntryNoPattern);
+        // The comparison with false treats only an explicit false as an incomplete checklist.
+        if (d.RequireChecklist && d.ChecklistComplete == false) parts.Add(Resources.Strings.ViolationEntryChecklistIncomplete);
+        return parts.Count > 0 ? string.Join(", ", parts) : Resources.Strings.ViolationEntryWithoutPlan;
+    }
+}

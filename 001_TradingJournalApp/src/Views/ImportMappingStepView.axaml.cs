@@ -1,0 +1,18 @@
+/*
+ * Loads the XAML layout, whose compiled bindings read ImportMappingStepViewModel; the view adds no
+ * logic of its own.
+ */
+using Avalonia.Controls;
+using Avalonia.Threading;
+using TradingJournal.App.ViewModels;
+
+namespace TradingJournal.App.Views;
+
+public partial class ImportMappingStepView : UserControl
+{
+    public ImportMappingStepView()
+    {
+        InitializeComponent();
+    }
+
+}

@@ -1,0 +1,5 @@
+namespace TradingJournal.Core.Analytics;
+
+/// <summary>One day's point in the trades-per-day chart -- the trade count and the net P&amp;L for that
+/// trading day.</summary>
+public sealed record TradesPerDayPoint(string TradingDay, int TradeCount, long NetPnlMinor);
