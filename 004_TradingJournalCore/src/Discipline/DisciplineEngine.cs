@@ -176,7 +176,7 @@ public static class DisciplineEngine
         return new MaxTradesPerDayDetail(
             Count: sameDayCount + 1,
             Threshold: p.MaxCount,
-            TradingDay: candidate.TradingDay);
+            TradingDay: DateOnly.ParseExact(candidate.TradingDay, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
     }
 
     private static ViolationDetail? CheckTradingHours(Trade candidate, TradingHoursParams p)

@@ -67,6 +67,39 @@ public sealed record RuleViolationResult
 }
 
 /// <summary>
+/// Per-rule persisted violation. Mirrors <c>rule_violations</c> from
+/// docs/modules/ROOT/pages/reference/schema.adoc.
+///
+/// <para>Identity: (TradeId, RuleId) per schema. The service upserts on that
+/// pair so re-running evaluation refreshes the entry rather than inserting a
+/// duplicate.</para>
+///
+/// <para>Dismissal: setting <see cref="DismissedAt"/> hides the violation from
+/// default queries, but does not change the underlying <see cref="Detail"/>;
+/// disciplined users can still examine what happened.</para>
+/// </summary>
+public sealed record RuleViolation
+{
+    public int Id { get; init; }
+    public int TradeId { get; init; }
+    public int RuleId { get; init; }
+    /// <summary>
+    /// The null-forgiving default only silences nullable warnings, so every initializer must set
+    /// this, and Severity and Detail below, or they stay null at runtime.
+    /// </summary>
+    public string RuleName { get; init; } = null!;     // denormalized snapshot
+    public string Severity { get; init; } = null!;
+    public DateTimeOffset DetectedAt { get; init; }
+    public ViolationDetail Detail { get; init; } = null!;
+    public DateTimeOffset? DismissedAt { get; init; }
+    /// <summary>
+    /// Computed on every read, so it can never disagree with DismissedAt; setting DismissedAt back
+    /// to null through a with-expression makes the violation active again.
+    /// </summary>
+    public bool IsActive => DismissedAt is null;
+}
+
+/// <summary>
 /// All violation detail types. Each carries the context needed
 /// to render a meaningful message without opening the rule definition.
 /// </summary>

@@ -48,4 +48,9 @@ public sealed record Trade
     public string Source { get; init; } = "manual";
     public int? ImportBatchId { get; init; }
     public bool? ChecklistComplete { get; init; }
+
+    public bool IsClosed => Status == TradeStatus.Closed;
+
+    /// <summary>Net P&amp;L of a closed trade; null while the trade is open.</summary>
+    public long? RealizedPnl => IsClosed ? NetPnlMinor : null;
 }

@@ -299,7 +299,7 @@ public static class InsightsEngine
         var metrics = TradeMetrics.Calculate(closed);
         var longest = isWinStreak ? metrics.LongestWinStreak : metrics.LongestLossStreak;
         var detail = new CurrentStreakDetail(
-            isWinStreak, streakLength, longest, AtLongestInPeriod: streakLength >= longest);
+            isWinStreak, streakLength, longest, IsCurrentLongest: streakLength >= longest);
         // The cast to double avoids integer division. Example: a run of 6 with MinStreakLength 4
         // scores 1.5.
         return new InsightCard { Score = streakLength / (double)p.MinStreakLength, Detail = detail };

@@ -14,6 +14,58 @@ namespace TradingJournal.Core.Trading;
 /// </summary>
 public static class TradeFactory
 {
+    /// <summary>
+    /// Builds the trade to store: its trading day from the rules and, once it has both a close
+    /// time and an exit price, its P&amp;L, R-multiple and duration from the instrument's ticks.
+    /// </summary>
+    /// <exception cref="ArgumentException">The input fails the checks in Validate.</exception>
+    public static Trade Create(TradeInput input, Instrument instrument, TradingDayRules rules)
+    {
+        ArgumentNullException.ThrowIfNull(input);
+        ArgumentNullException.ThrowIfNull(instrument);
+        Validate(input);
+
+        var day = TradingDayCalculator.Calculate(input.OpenedAt, rules);
+        var trade = new Trade
+        {
+            AccountId = input.AccountId,
+            InstrumentId = instrument.Id,
+            StrategyId = input.StrategyId,
+            Direction = input.Direction,
+            Status = TradeStatus.Open,
+            OpenedAt = input.OpenedAt,
+            ClosedAt = input.ClosedAt,
+            TradingDay = day.TradingDay,
+            EntryHour = day.EntryHour,
+            Weekday = day.Weekday,
+            Quantity = input.Quantity,
+            AvgEntryPrice = input.EntryPrice,
+            AvgExitPrice = input.ExitPrice,
+            StopLossPrice = input.StopLossPrice,
+            TakeProfitPrice = input.TakeProfitPrice,
+            CommissionMinor = input.CommissionMinor,
+            SwapMinor = input.SwapMinor,
+            Notes = input.Notes,
+        };
+
+        if (input.ClosedAt is not { } closedAt || input.ExitPrice is not { } exitPrice)
+            return trade;
+
+        var gross = PnlCalculator.CalculateGrossPnlMinor(
+            instrument, input.Direction, input.Quantity, input.EntryPrice, exitPrice);
+        var net = PnlCalculator.CalculateNetPnlMinor(gross, input.CommissionMinor, input.SwapMinor);
+        var risk = PnlCalculator.CalculateRiskMinor(instrument, input.Quantity, input.EntryPrice, input.StopLossPrice);
+
+        return trade with
+        {
+            Status = TradeStatus.Closed,
+            GrossPnlMinor = gross,
+            NetPnlMinor = net,
+            RMultiple = PnlCalculator.CalculateRMultiple(net, risk),
+            DurationSeconds = (int)(closedAt - input.OpenedAt).TotalSeconds,
+        };
+    }
+
     private static void Validate(TradeInput input)
     {
         if (input.Quantity <= 0)
