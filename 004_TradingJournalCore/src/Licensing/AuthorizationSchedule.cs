@@ -87,7 +87,7 @@ public static class AuthorizationSchedule
 
     /// <summary>Whether the record is in a state that makes no authorization calls.</summary>
     private static bool HasNoCalls(RuntimeRecord record) =>
-        record.Authorization.Mode is AuthorizationMode.Unrecorded or AuthorizationMode.AnchorChanged or AuthorizationMode.Deauthorized
+        record.Authorization.Mode is AuthorizationMode.Inactive or AuthorizationMode.EmailGate or AuthorizationMode.ActivationAbsent
         || record.Authorization.Mode == AuthorizationMode.Revoked && record.Receipt is null
         || record.Marker is { Unconfirmed: true, RotationId: null };
 }

@@ -59,7 +59,7 @@ public enum LicenseRuntimeState
     /// <summary>
     /// The grace window has ended and editing is closed.
     /// </summary>
-    GraceEnded,
+    GraceExhausted,
 
     /// <summary>
     /// The build's confirmation protocol no longer matches the service's.
@@ -68,6 +68,24 @@ public enum LicenseRuntimeState
 
     /// <summary>No account or recovery route is available from this installation.</summary>
     NeedsSupport,
+
+    /// <summary>A verified receipt for this installation and grace that still allows editing.</summary>
+    Licensed,
+
+    /// <summary>A licence record without a verified receipt for this installation.</summary>
+    NoVerifiedReceipt,
+
+    /// <summary>An activation was started and is not yet confirmed.</summary>
+    ActivationPending,
+
+    /// <summary>The service revoked the licence.</summary>
+    Revoked,
+
+    /// <summary>The service no longer knows this installation's activation.</summary>
+    ActivationAbsent,
+
+    /// <summary>The licence waits behind an email confirmation.</summary>
+    EmailGate,
 }
 
 /// <summary>

@@ -20,4 +20,16 @@ public enum SupportReason
 
     /// <summary>The grant is too old to be honoured.</summary>
     GrantExpired,
+
+    /// <summary>The runtime store reports an incomplete installation.</summary>
+    InstallationIncomplete,
+
+    /// <summary>The runtime store's copies conflict, and at least one of them holds a licence this build trusts.</summary>
+    StoreConflicted,
+
+    /// <summary>The runtime store's copies conflict, and none holds a licence this build trusts.</summary>
+    StoreCorrupted,
+
+    /// <summary>The record claims a revocation that could not be verified.</summary>
+    UnverifiedRevocationAssertion,
 }

@@ -90,7 +90,7 @@ public static class AttemptFinalizer
             // Every kind other than CountedFailure goes to the recovery path, which throws
             // InvalidOperationException unless the kind is Recovery. That exception, like the one
             // for a failure already applied, is not caught below and reaches the caller.
-            return record.Authorization.Attempt.Kind == AttemptKind.CountedFailure
+            return record.Authorization.Attempt.Kind == AttemptKind.Counted
                 ? ApplyFinalFailure(record, time)
                 : ApplyRecoveryWithoutSuccess(record, time);
         }
@@ -128,7 +128,7 @@ public static class AttemptFinalizer
         var authorization = record.Authorization;
         // The pattern both checks the attempt and binds it. A second call on a record already
         // carrying FailureApplied therefore throws rather than counting the same attempt twice.
-        if (authorization.Attempt is not { IsOpen: true, Kind: AttemptKind.CountedFailure, FailureApplied: false } attempt)
+        if (authorization.Attempt is not { IsOpen: true, Kind: AttemptKind.Counted, FailureApplied: false } attempt)
         {
             throw new InvalidOperationException("Only an open counted attempt ends in a failure, and only once.");
         }
@@ -354,6 +354,9 @@ public sealed class LicenseClock
         _baseMs = Ms(highWater);
         _monotonicAtBase = monotonicMs;
     }
+
+    /// <summary>Whether a system clock reading lies within <see cref="Bounds"/>; an absent reading does not.</summary>
+    public bool IsSystemClockValid(DateTimeOffset? systemClock) => Bounds.AcceptReading(systemClock) is not null;
 
     /// <summary>Raise the build-date anchor to a signed server time without
     /// touching anything else — the cap applies to effective time wherever

@@ -394,7 +394,7 @@ public static class RuntimeRecordSet
         // With no such ending, a measurement whose failure is already in the merged ledger is
         // closed as a failure at that failure's time. FailureApplied is set because the ledger
         // already holds that failure.
-        if (ending is null && open.Kind is AttemptKind.Measurement)
+        if (ending is null && open.Kind is AttemptKind.Counted)
         {
             var failure = merged.Authorization.FailureEvents.FirstOrDefault(
                 joined => string.Equals(joined.AttemptId, open.AttemptId, StringComparison.Ordinal));
@@ -448,7 +448,7 @@ public static class RuntimeRecordSet
         var authorization = merged.Authorization;
         // Only measurement attempts are ended this way, and a revoked authorization is left
         // untouched.
-        if (attempt.Kind is not AttemptKind.Measurement || authorization.Mode is AuthorizationMode.Revoked)
+        if (attempt.Kind is not AttemptKind.Counted || authorization.Mode is AuthorizationMode.Revoked)
         {
             return merged;
         }
@@ -756,15 +756,15 @@ public static class RuntimeRecordSet
         // included.
         if (reference is null)
         {
-            if (file.State is not RuntimeCopyState.Missing)
+            if (file.State is not RuntimeCopyState.Absent)
             {
                 repairs.Add(RuntimeRepairStep.Delete(kind, RuntimePlace.File));
             }
-            if (next.State is not RuntimeCopyState.Missing)
+            if (next.State is not RuntimeCopyState.Absent)
             {
                 repairs.Add(RuntimeRepairStep.Delete(kind, RuntimePlace.Next));
             }
-            if (registry.State is not RuntimeCopyState.Missing)
+            if (registry.State is not RuntimeCopyState.Absent)
             {
                 repairs.Add(RuntimeRepairStep.Delete(kind, RuntimePlace.Registry));
             }
@@ -783,7 +783,7 @@ public static class RuntimeRecordSet
         {
             // Both extensions remembering the reference means an interrupted re-home that had
             // published; the duplicate is removed once the standing copy is mirrored.
-            if (next.State is not RuntimeCopyState.Missing)
+            if (next.State is not RuntimeCopyState.Absent)
             {
                 repairs.Add(RuntimeRepairStep.Delete(kind, RuntimePlace.Next));
             }
@@ -811,7 +811,7 @@ public static class RuntimeRecordSet
         if (Holds(registry))
         {
             repairs.Add(RuntimeRepairStep.Write(kind, RuntimePlace.File, registry.Ciphertext));
-            if (next.State is not RuntimeCopyState.Missing)
+            if (next.State is not RuntimeCopyState.Absent)
             {
                 repairs.Add(RuntimeRepairStep.Delete(kind, RuntimePlace.Next));
             }
@@ -820,7 +820,7 @@ public static class RuntimeRecordSet
 
         // Nothing holds the reference, so the result is Missing. Only a stray next copy is
         // deleted, and the file and registry copies are left in place.
-        if (next.State is not RuntimeCopyState.Missing)
+        if (next.State is not RuntimeCopyState.Absent)
         {
             repairs.Add(RuntimeRepairStep.Delete(kind, RuntimePlace.Next));
         }

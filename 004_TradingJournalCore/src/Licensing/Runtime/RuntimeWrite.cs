@@ -3,8 +3,6 @@
  * authorization, time and optional email gate, plus an optional email procedure block.
  * RuntimeSplit pairs a marker with the receipt and state that an adoption produced.
  */
-using TradingJournal.Core.Licensing.Internal;
-using TradingJournal.Core.Licensing.Time;
 
 namespace TradingJournal.Core.Licensing.Runtime;
 

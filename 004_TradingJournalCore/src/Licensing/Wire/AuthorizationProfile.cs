@@ -86,7 +86,7 @@ public static class AuthorizationProfile
 
         return WireRequestWriter.Build(
             Profile, HandshakeRoute, requestId, nonce, sessionId: null,
-            sendBootstrapKey: true, MaxRequestBytes,
+            isHandshake: true, MaxRequestBytes,
             writer =>
             {
                 writer.WriteString("license_id", licenseId);
@@ -114,7 +114,7 @@ public static class AuthorizationProfile
 
         return WireRequestWriter.Build(
             Profile, StartRoute, requestId, nonce, sessionId,
-            sendBootstrapKey: false, MaxRequestBytes,
+            isHandshake: false, MaxRequestBytes,
             writer =>
             {
                 writer.WriteString("license_id", licenseId);
@@ -150,7 +150,7 @@ public static class AuthorizationProfile
 
         return WireRequestWriter.Build(
             Profile, RotationAckRoute, requestId, nonce, sessionId,
-            sendBootstrapKey: false, MaxRequestBytes,
+            isHandshake: false, MaxRequestBytes,
             writer =>
             {
                 writer.WriteString("license_id", licenseId);

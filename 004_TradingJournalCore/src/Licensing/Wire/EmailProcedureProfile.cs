@@ -682,12 +682,12 @@ public static class EmailProcedureProfile
     }
 
     /// <summary>
-    /// Every request of this profile is built with no session and authorized set to true. This
+    /// Every request of this profile is built with no session, the way a handshake is. This
     /// matches Interpret, which rejects any reply bound to a session.
     /// </summary>
     static WireRequest Build(
         string route, string requestId, string nonce, int maxBytes, Action<Utf8JsonWriter> content) =>
-        WireRequestWriter.Build(Profile, route, requestId, nonce, session: null, authorized: true, maxBytes, content);
+        WireRequestWriter.Build(Profile, route, requestId, nonce, sessionId: null, isHandshake: true, maxBytes, content);
 
     /// <summary>
     /// This is the shared body for routes that prove control only with the status secret. Both

@@ -4,7 +4,6 @@
  * verified as a signed envelope and bound to the pending request. Each step returns on its first
  * failure, so a later step only sees input that passed every earlier one.
  */
-using TradingJournal.Core.Licensing.Logic;
 
 namespace TradingJournal.Core.Licensing.Wire;
 
