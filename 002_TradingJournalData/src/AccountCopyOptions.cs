@@ -50,3 +50,28 @@ public sealed record CopyItem(int Id, string Name);
 public sealed record CopyTagItem(int Id, string Name, string GroupCode, TagRuleType? AutoTagRuleType);
 
 public sealed record CopyRuleItem(int Id, string Name, TagRuleType RuleType);
+
+public sealed record CopyInstrumentItem(int Id, string Symbol, int Trades);
+
+/// <summary>What an account holds that a copy could take; Trades counts all of its trades.</summary>
+public sealed record AccountCopyInventory(
+    int Trades,
+    IReadOnlyList<CopyItem> Strategies,
+    IReadOnlyList<CopyTagItem> Tags,
+    IReadOnlyList<CopyItem> DisciplineRules,
+    IReadOnlyList<CopyRuleItem> AutoTagRules,
+    IReadOnlyList<CopyInstrumentItem> Instruments)
+{
+    public static readonly AccountCopyInventory Empty = new(0, [], [], [], [], []);
+}
+
+/// <summary>Copied and skipped counts per category of one copy.</summary>
+public sealed record AccountCopyResult(
+    CopyCount Trades,
+    CopyCount Strategies,
+    CopyCount Tags,
+    CopyCount DisciplineRules,
+    CopyCount AutoTagRules)
+{
+    public static readonly AccountCopyResult Nothing = new(CopyCount.None, CopyCount.None, CopyCount.None, CopyCount.None, CopyCount.None);
+}

@@ -4,6 +4,7 @@
  * its own connection to fold the WAL into the main file, then clears every connection pool.
  */
 using Microsoft.Data.Sqlite;
+using TradingJournal.Data.Repositories;
 
 namespace TradingJournal.Data;
 

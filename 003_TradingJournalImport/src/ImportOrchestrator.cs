@@ -4,9 +4,10 @@
  * first-in-first-out into positions. Validate, ProposeSourceTimeZone and DistinctStatusValues only
  * read the file and build previews or hints, while Commit repeats the same parsing and writes the
  * result. Each public method builds options from the profile, reads every row with CsvReader, and
- * resolves column indexes from the profile's column map. Commit runs the currency check before any
- * write, drops positions whose broker external ids are already stored, and then inserts the batch,
- * trades and executions through one shared connection and transaction.
+ * resolves column indexes from the profile's column map. Commit refuses a file already imported
+ * into the account, runs the currency check before any write, drops positions whose broker
+ * external ids are already stored, and then inserts the batch, trades and executions through one
+ * shared connection and transaction.
  */
 using System.IO;
 using System.Security.Cryptography;
@@ -287,6 +288,11 @@ public sealed class ImportOrchestrator
         };
         var csvResult = CsvReader.ReadAll(filePath, csvFileOptions);
         var fileHash = ComputeFileHash(filePath);
+        // A file whose batch is on record for the account (and not rolled back) is refused before
+        // anything is written.
+        if (_batches.FileHashExists(accountId, fileHash))
+            throw new InvalidOperationException(
+                $"The file '{Path.GetFileName(filePath)}' has already been imported into this account.");
         var columnMap = ColumnMapper.ParseColumnMap(profile.ColumnMap, csvResult.Headers);
 
         // A blocked currency check throws before any row is parsed or written, so a mismatched
@@ -583,13 +589,13 @@ public sealed class ImportOrchestrator
         foreach (var (leg, i) in pos.EntryLegs.Select((l, i) => (l, i)))
         {
             // The first entry opens the position and each later entry adds to it.
-            var role = i == 0 ? ExecutionRole.Open : ExecutionRole.Add;
+            var role = i == 0 ? ExecutionRole.Entry : ExecutionRole.ScaleIn;
             yield return new Execution
             {
                 TradeId = tradeId,
                 AccountId = accountId,
                 InstrumentId = instrumentId,
-                Side = pos.Direction == TradeDirection.Buy ? "buy" : "sell",
+                Side = pos.Direction == TradeDirection.Long ? "buy" : "sell",
                 Role = role,
                 Quantity = leg.Quantity,
                 Price = leg.Price,
@@ -604,15 +610,15 @@ public sealed class ImportOrchestrator
         foreach (var (leg, i) in pos.ExitLegs.Select((l, i) => (l, i)))
         {
             bool isLastLeg = i == totalExitLegs - 1;
-            // Only a single exit is marked Close. With three exits, all three are Reduce, the last
+            // Only a single exit is marked Exit. With three exits, all three are ScaleOut, the last
             // one included, because multiExit is true.
-            var role = isLastLeg && !multiExit ? ExecutionRole.Close : ExecutionRole.Reduce;
+            var role = isLastLeg && !multiExit ? ExecutionRole.Exit : ExecutionRole.ScaleOut;
             yield return new Execution
             {
                 TradeId = tradeId,
                 AccountId = accountId,
                 InstrumentId = instrumentId,
-                Side = pos.Direction == TradeDirection.Buy ? "sell" : "buy",
+                Side = pos.Direction == TradeDirection.Long ? "sell" : "buy",
                 Role = role,
                 Quantity = leg.Quantity,
                 Price = leg.Price,

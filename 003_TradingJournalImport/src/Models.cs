@@ -14,6 +14,13 @@ namespace TradingJournal.Import;
 /// </summary>
 public sealed class CurrencyMismatchException : System.InvalidOperationException
 {
+    public CurrencyMismatchException(CurrencyCheck currency)
+        : base($"The file is in {currency.Found} but the account is in {currency.Expected} " +
+               $"({currency.MismatchedRows} row(s), first at row {currency.FirstMismatchedRow}).")
+    {
+        Currency = currency;
+    }
+
     public CurrencyCheck Currency { get; }
 }
 
@@ -91,4 +98,35 @@ public sealed record ParseError
     public ParseErrorKind? Kind { get; init; }
     public string? Value { get; init; }
     public string? Extra { get; init; }
+}
+
+/// <summary>
+/// Why a row was skipped. Commit writes these into import_batches.log as numbers, so a member's
+/// value must never change.
+/// </summary>
+public enum ParseErrorReason
+{
+    MissingField = 1,
+    BadValue = 2,
+    UnknownSymbol = 3,
+    WrongAccount = 4,
+    NotExecuted = 5,
+    AlreadyImported = 6,
+    Duplicate = 7,
+    InvalidTimestamp = 8,
+}
+
+/// <summary>The structured kind of a row error, from which the text shown to the user is built.</summary>
+public enum ParseErrorKind
+{
+    MissingField,
+    BadDateWithFormat,
+    BadDateText,
+    NonexistentLocalTime,
+    BadNumber,
+    BadDirection,
+    BadSide,
+    UnknownSymbol,
+    WrongAccount,
+    NotExecuted,
 }

@@ -78,7 +78,7 @@ public static class RowParser
             if (!DateTime.TryParse(raw, CultureInfo.InvariantCulture, DateTimeStyles.None, out local) &&
                 !DateTime.TryParseExact(raw, manualDateFormats, CultureInfo.InvariantCulture,
                     DateTimeStyles.None, out local))
-                throw new RowParseException($"Cannot parse date '{raw}'.", ParseErrorKind.BadDate, raw);
+                throw new RowParseException($"Cannot parse date '{raw}'.", ParseErrorKind.BadDateText, raw);
         }
 
         if (string.IsNullOrWhiteSpace(ianaTimezone)) return new DateTimeOffset(local, TimeSpan.Zero);

@@ -11,7 +11,7 @@ namespace TradingJournal.Data.Repositories;
 /// </summary>
 internal static class ChronologicalHistory
 {
-    public static IEnumerable<(Trade Trade, IReadOnlyList<Trade> Preceding)> Walk(
+    public static IEnumerable<(Trade Current, IReadOnlyList<Trade> History)> Walk(
         IReadOnlyList<Trade> chronological,
         Func<Trade, bool> isCandidate)
     {
