@@ -10,7 +10,6 @@
 using System.Linq;
 using TradingJournal.Core.Domain;
 using TradingJournal.Core.Import;
-using TradingJournal.Core.Rules;
 
 namespace TradingJournal.Import;
 /// <summary>
