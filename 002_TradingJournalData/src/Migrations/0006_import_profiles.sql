@@ -33,6 +33,6 @@ INSERT INTO import_profiles
     (name, algorithm, delimiter, encoding, has_header, skip_rows, date_format, decimal_separator,
      source_timezone, column_map, is_builtin, created_at)
 VALUES (
-    'TradingView (Order History)', 'fifo', ',', 'utf-8', 1, 0, NULL, '.', NULL,
+    'TradingView (Order History)', 'fifo', ',', 'utf-8', 1, 0, 'yyyy-MM-dd HH:mm:ss', '.', NULL,
     '{"symbol":"Symbol","side":"Side","quantity":"Qty","price":"Fill Price","datetime":"Closing Time","commission":"Commission","external_id":"Order ID","status":"Status","_status_keep":"Filled","_tv_symbol":true}',
     1, strftime('%Y-%m-%dT%H:%M:%SZ', 'now'));
