@@ -162,7 +162,7 @@ internal sealed class EmailProcedureHost : IEmailProcedureHost
         if (!transaction!.FileCommitted) return outcome;
 
         _revoked(transaction.Record.TransactionId);
-        return EmailProcedureOutcome.Committed;
+        return EmailProcedureOutcome.Written;
     }
 
     /// <summary>
@@ -220,7 +220,7 @@ internal sealed class EmailProcedureHost : IEmailProcedureHost
         if (!transaction!.FileCommitted) return outcome;
 
         _committed();
-        return EmailProcedureOutcome.Committed;
+        return EmailProcedureOutcome.Written;
     }
 
     /// <summary>Write a procedure block over an unchanged record.</summary>
@@ -260,7 +260,7 @@ internal sealed class EmailProcedureHost : IEmailProcedureHost
 
         if (!transaction!.FileCommitted) return outcome;
 
-        return EmailProcedureOutcome.Committed;
+        return EmailProcedureOutcome.Written;
     }
 
     /// <summary>

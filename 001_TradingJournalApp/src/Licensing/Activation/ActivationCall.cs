@@ -39,7 +39,7 @@ internal sealed class ActivationCall(
     public DateTimeOffset? ServerTime { get; private set; }
 
     /// <summary>The tally of transport failures across this call's requests.</summary>
-    public DispatchSummary? Dispatches { get; private set; }
+    public DispatchSummary Dispatches { get; private set; }
 
     /// <summary>A HandshakeReady answer opens the session every later call names.</summary>
     public async Task<ActivationWireResult?> HandshakeAsync(CancellationToken token)

@@ -298,9 +298,9 @@ internal sealed class ActivationCoordinator : ILicenseActivation, IDeviceConfirm
             return new RuntimeWrite(RuntimeWriteKind.Next, finalized);
         }).Status;
 
-        // When the store reports Conflict or WriteUncertain, TemporarilyUnavailable replaces
+        // When the store rejects the write or fails to write its file, TemporarilyUnavailable replaces
         // whatever outcome the callback chose.
-        if (status is RuntimeWriteStatus.Conflict or RuntimeWriteStatus.WriteUncertain)
+        if (status is RuntimeWriteStatus.Rejected or RuntimeWriteStatus.FileFailed)
             outcome = ActivationOutcome.TemporarilyUnavailable;
 
         // A null outcome tells the caller to proceed to the network.

@@ -259,10 +259,10 @@ internal sealed class AuthorizationCoordinator
         });
 
         // Begun is returned only when the file committed, so the server is never called for an
-        // attempt that was not recorded. An Unavailable or Unreadable store is reported apart from
+        // attempt that was not recorded. A write the store could not make is reported apart from
         // a plain refusal.
         return (ended.FileCommitted ? begun : null, changed,
-            ended.Status is RuntimeWriteStatus.Unavailable or RuntimeWriteStatus.Unreadable);
+            ended.Status is RuntimeWriteStatus.FileFailed or RuntimeWriteStatus.ProtectFailed);
     }
 
     /// <summary>

@@ -439,7 +439,7 @@ internal sealed class AuthorizationScheduler : IDisposable
                     // made instead.
                     var finished = FinishInterrupted(record.Authorization.Attempt!.AttemptId);
                     // Only a receipt NoteWrite lets through continues; FileFailed,
-                    // FileCommitUncertain or unavailable time end the pass and mark or keep
+                    // ProtectFailed or unavailable time end the pass and mark or keep
                     // trouble.
                     if (finished is { } status && NoteWrite(status))
                     {
@@ -467,11 +467,11 @@ internal sealed class AuthorizationScheduler : IDisposable
 
                 // One re-evaluation per Yes value: the questioned call left its answer, and
                 // the Trial decision keeps the hour gate — no answer demands another question.
-                if (reevaluating && outcome is not (AuthorizationOutcome.Failure or AuthorizationOutcome.NoFailure))
+                if (reevaluating && outcome is not (AuthorizationOutcome.Unverifiable or AuthorizationOutcome.NoFailure))
                 {
                     lock (_sync)
                     {
-                        // Success, Terminal, NotWritten and Unrecorded clear the request; Failure
+                        // Success, Terminal, NotWritten and Unrecorded clear the request; Unverifiable
                         // and NoFailure leave it due.
                         _reevaluationDue = false;
                     }
@@ -499,11 +499,11 @@ internal sealed class AuthorizationScheduler : IDisposable
     private bool NoteWrite(RuntimeWriteStatus status)
     {
         // The result means the pass may continue after a finish; FileFailed and
-        // FileCommitUncertain say no.
+        // ProtectFailed say no.
         switch (status)
         {
             case RuntimeWriteStatus.FileFailed:
-            case RuntimeWriteStatus.FileCommitUncertain:
+            case RuntimeWriteStatus.ProtectFailed:
                 _refusing = true;
                 // Keeps the earliest moment, so repeated failures do not restart the one-minute
                 // window.
@@ -532,7 +532,7 @@ internal sealed class AuthorizationScheduler : IDisposable
             case AuthorizationOutcome.NotWritten or AuthorizationOutcome.Unrecorded:
                 NoteWrite(RuntimeWriteStatus.FileFailed);
                 break;
-            case AuthorizationOutcome.Success or AuthorizationOutcome.Terminal or AuthorizationOutcome.Failure or AuthorizationOutcome.NoFailure:
+            case AuthorizationOutcome.Success or AuthorizationOutcome.Terminal or AuthorizationOutcome.Unverifiable or AuthorizationOutcome.NoFailure:
                 NoteWrite(RuntimeWriteStatus.Committed);
                 break;
         }

@@ -118,7 +118,7 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
     {
         ArgumentNullException.ThrowIfNull(gate);
         // Only the owner flow reacts here; gates from other origins are ignored.
-        if (origin == EmailProcedureOrigin.OwnerFlow)
+        if (origin == EmailProcedureOrigin.Authorization)
             Enqueue(() => GateAtStartAsync(gate));
     }
 
