@@ -455,7 +455,8 @@ void WireUpdates(IReadOnlyList<string> args, SqliteConnectionFactory factory, Ma
 	// this runs, both of those return at once.
 	var updateSettings = UpdateSettingsFor(_settings);
 	_updateSettings = updateSettings;
-	string feedUrl = "https://updates.example/proof/1/";
+	// TRADINGJOURNAL_UPDATE_FEED points the check at another feed folder, such as the local stand-in.
+	string feedUrl = Environment.GetEnvironmentVariable("TRADINGJOURNAL_UPDATE_FEED") ?? "https://updates.example/proof/1/";
 	_updateService = new UpdateService(new HttpUpdateFeedSource(), feedUrl, AppInfo.VersionNumber,
 		UpdateFeedTrustStore.Current);
 
