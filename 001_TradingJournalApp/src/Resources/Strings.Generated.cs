@@ -922,6 +922,7 @@ public static class Strings
     public static string HintLastAccountKept => Get();
     public static string DialogTitleDeleteAccount => Get();
     public static string ConfirmDeleteAccount => Get();
+    public static string ConfirmDeleteAccountWithData => Get();
     public static string DialogTitleRecutTradingDay => Get();
     public static string ConfirmRecutTradingDay => Get();
     public static string ActionRecutTradingDay => Get();
