@@ -12,7 +12,7 @@ using TradingJournal.Core.Licensing;
 namespace TradingJournal.App.Licensing;
 
 /// <summary>Whether a journal write may start, and the permits edit forms take.</summary>
-internal sealed class JournalWriteGate
+public sealed class JournalWriteGate
 {
     private readonly object _sync = new();
     private readonly Action<Action> _post;

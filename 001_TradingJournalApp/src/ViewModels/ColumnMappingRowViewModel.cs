@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using TradingJournal.Import.Csv;
 
 namespace TradingJournal.App.ViewModels;
 

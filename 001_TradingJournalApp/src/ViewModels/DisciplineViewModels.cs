@@ -8,7 +8,6 @@
 using System;
 using System.Globalization;
 using SkiaSharp;
-using TradingJournal.App.Presentation;
 using TradingJournal.App.Resources;
 using TradingJournal.Core.Discipline;
 

@@ -14,7 +14,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TradingJournal.App.Licensing.Email;
 using TradingJournal.App.Resources;
-using TradingJournal.App.Views.ExternalLink;
+using static TradingJournal.App.Views.ExternalLink;
 using TradingJournal.Core.Licensing;
 using TradingJournal.Core.Licensing.Wire;
 

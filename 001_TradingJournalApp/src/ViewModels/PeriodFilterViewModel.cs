@@ -556,6 +556,29 @@ public sealed partial class PeriodFilterViewModel : ObservableObject
         _changed();
     }
 
+    /// <summary>
+    /// Refills the anchor buttons for the open kind (none for all time and a custom range); a day
+    /// names its anchors today and yesterday.
+    /// </summary>
+    private void RebuildAnchors()
+    {
+        AnchorOptions.Clear();
+        if (!HasAnchorLevel)
+        {
+            Relight();
+            return;
+        }
+
+        var day = Kind == PeriodKind.TradingDay;
+        AnchorOptions.Add(new PeriodAnchorViewModel(PeriodAnchor.Current,
+            day ? Strings.PeriodAnchorToday : Strings.PeriodAnchorCurrent, SelectAnchor));
+        AnchorOptions.Add(new PeriodAnchorViewModel(PeriodAnchor.Previous,
+            day ? Strings.PeriodAnchorYesterday : Strings.PeriodAnchorPrevious, SelectAnchor));
+        AnchorOptions.Add(new PeriodAnchorViewModel(PeriodAnchor.LastAvailable,
+            Strings.PeriodAnchorLastAvailable, SelectAnchor) { IsEnabled = _lastTradeDay is not null });
+        Relight();
+    }
+
     /// <summary>The week caption.</summary>
     internal static string FormatWeekRange(DateOnly from, DateOnly to)
     {

@@ -56,6 +56,9 @@ public sealed partial class TradeEntryViewModel : ObservableObject
     [ObservableProperty, NotifyPropertyChangedFor(nameof(IsEditing), nameof(FormTitle), nameof(SaveButtonLabel))]
     private int? _editingTradeId;
 
+    /// <summary>Whether the form edits a stored trade rather than entering a new one.</summary>
+    public bool IsEditing => EditingTradeId is not null;
+
     /// <summary>Nadpis formuláře podle režimu (nový obchod / editace).</summary>
     public string FormTitle => IsEditing ? Strings.SectionEditTrade : Strings.SectionNewTrade;
 

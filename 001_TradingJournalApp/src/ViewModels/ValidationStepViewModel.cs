@@ -10,6 +10,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using TradingJournal.Import;
 using TradingJournal.Core.Domain;
 using TradingJournal.App.Resources;
+using TradingJournal.App.Models;
 namespace TradingJournal.App.ViewModels;
 
 public sealed partial class ValidationStepViewModel : ObservableObject

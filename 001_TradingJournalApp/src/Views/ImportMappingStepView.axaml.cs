@@ -1,5 +1,5 @@
 /*
- * Loads the XAML layout, whose compiled bindings read ImportMappingStepViewModel; the view adds no
+ * Loads the XAML layout, whose compiled bindings read MappingStepViewModel; the view adds no
  * logic of its own.
  */
 using Avalonia.Controls;
