@@ -69,7 +69,7 @@ internal sealed class EmailProcedureHost : IEmailProcedureHost
         var snapshot = _store.Read();
         // Any store state other than Record, or a Record state with no record, reads as null
         // rather than as an empty record.
-        if (snapshot.State != RuntimeStoreState.Record || snapshot.Record is not { } record) return null;
+        if (snapshot.State != RuntimeStoreState.Ready || snapshot.Record is not { } record) return null;
 
         // A receipt authorises the subject only when it names the subject the record does.
         var matchesSubject = record.Receipt?.Check(_trust) is { } receipt
@@ -113,7 +113,7 @@ internal sealed class EmailProcedureHost : IEmailProcedureHost
         var outcome = EmailProcedureOutcome.NotWritten;
         if (!TryExecute(snapshot =>
         {
-            if (snapshot.State != RuntimeStoreState.Record) return null;
+            if (snapshot.State != RuntimeStoreState.Ready) return null;
             var record = snapshot.Record;
 
             // No receipt, or one for another license, means nothing to remove.
@@ -190,7 +190,7 @@ internal sealed class EmailProcedureHost : IEmailProcedureHost
         var outcome = EmailProcedureOutcome.NotWritten;
         if (!TryExecute(snapshot =>
         {
-            if (snapshot.State != RuntimeStoreState.Record) return null;
+            if (snapshot.State != RuntimeStoreState.Ready) return null;
             var record = snapshot.Record;
 
             // Every outcome that must never write carries a reason, so the refusal
@@ -233,7 +233,7 @@ internal sealed class EmailProcedureHost : IEmailProcedureHost
         var outcome = EmailProcedureOutcome.NotWritten;
         if (!TryExecute(snapshot =>
         {
-            if (snapshot.State != RuntimeStoreState.Record) return null;
+            if (snapshot.State != RuntimeStoreState.Ready) return null;
             var record = snapshot.Record;
 
             // See CommitResult: the refusal is named, never silent.

@@ -3,7 +3,7 @@
  * any service address that is not a bare https origin, and reject a trust that does not cover both
  * answers and receipts. The accepted trust is put online against a monotonic clock, which is the
  * process tick count unless another clock is injected. Production is built lazily, once, from
- * fixed values.
+ * fixed values, and is absent when the build's licensing manifest cannot be loaded.
  */
 using TradingJournal.Core.Licensing.Runtime;
 using TradingJournal.Core.Licensing.Wire;
@@ -16,16 +16,26 @@ namespace TradingJournal.App.Licensing;
 /// </remarks>
 internal sealed class LicensingConfiguration
 {
-    /// <summary>The production service, created on first use.</summary>
-    public static LicensingConfiguration Production => ProductionValue.Value;
+    /// <summary>The production service, created on first use; null when the build's licensing
+    /// manifest cannot be loaded, which leaves the program on its no-configuration path.</summary>
+    public static LicensingConfiguration? Production => ProductionValue.Value;
 
     /// <summary>
     /// Lazy runs this factory on the first read of Production and hands every caller the same
-    /// instance afterwards.
+    /// instance afterwards. A missing or damaged manifest must not stop the program from
+    /// launching, so its failure is the absence of a configuration.
     /// </summary>
-    private static readonly Lazy<LicensingConfiguration> ProductionValue = new(() => new LicensingConfiguration(
-        new Uri("https://selbeno.com"),
-        LicensingTrust.Production));
+    private static readonly Lazy<LicensingConfiguration?> ProductionValue = new(() =>
+    {
+        try
+        {
+            return new LicensingConfiguration(new Uri("https://selbeno.com"), LicensingTrust.Production);
+        }
+        catch (InvalidOperationException)
+        {
+            return null;
+        }
+    });
 
     /// <summary>Creates a configuration, anchored to this process's monotonic clock.</summary>
     /// <param name="baseAddress">The production service origin.</param>

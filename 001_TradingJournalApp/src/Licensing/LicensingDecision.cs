@@ -55,10 +55,10 @@ internal static class LicensingDecision
 
         // Only the four convenience-trial states may establish a trial on first launch. Every
         // other state only reads a trial that has already started.
-        return status.State is LicenseRuntimeState.ConvenienceTrial or
-            LicenseRuntimeState.ConvenienceTrialCompleted or
-            LicenseRuntimeState.ConvenienceTrialSignInRequired or
-            LicenseRuntimeState.ConvenienceTrialRuntimeStateMissing
+        return status.State is LicenseRuntimeState.NoVerifiedReceipt or
+            LicenseRuntimeState.InstallationIncomplete or
+            LicenseRuntimeState.ActivationPending or
+            LicenseRuntimeState.Unavailable
             ? openTrial()!
             : readStartedTrial()!;
     }
@@ -89,11 +89,11 @@ internal static class LicensingDecision
         // A start later than the latest seen time is clamped to it.
         var firstStart = started.Min() > latest ? latest : started.Min();
         // For example, starts on day 5 and day 3 with a latest time of day 4 evaluate from day 3,
-        // while a single start on day 10 is clamped to day 4. A revoked flag in any one store
-        // revokes the trial.
+        // while a single start on day 10 is clamped to day 4. A warning recorded in any one store
+        // counts as already shown.
         return TrialPeriod.Evaluate(
             firstStart,
             latest,
-            states.Any(static state => state.Revoked));
+            states.Any(static state => state.WarnedAt.HasValue));
     }
 }

@@ -304,7 +304,7 @@ internal sealed class LicensingRuntime : IDisposable
         // network answer, so reading it does not wait on the scheduler's first look — the
         // platform that holds the license's email already knows this machine is gated, and
         // the procedure's question must not be one the platform still owes an answer to.
-        if (Status.State == LicenseRuntimeState.NeedsLicenseEmail
+        if (Status.State == LicenseRuntimeState.EmailGate
             && _record?.EmailGate is { } gate)
         {
             // Runs on every Start, not only the first, whenever the derived status and the last
@@ -388,8 +388,8 @@ internal sealed class LicensingRuntime : IDisposable
         // copy's inactivity — no attempt, the intent strictly ahead of the record — separates a
         // cancelled activation from a delivered license. Clean copy first; a purged ancestry a
         // corrupt one still holds lets the corrupt copy confirm, and both must agree.
-        RuntimeCopies? copies = snapshot.State == RuntimeStoreState.Conflicted ? snapshot.Copies : null;
-        // Any state that has no record and is not Conflicted gives no receipt.
+        RuntimeCopies? copies = snapshot.State == RuntimeStoreState.Conflict ? snapshot.Copies : null;
+        // Any state that has no record and is not Conflict gives no receipt.
         if (copies is null)
         {
             return (null, null, null);
@@ -397,7 +397,7 @@ internal sealed class LicensingRuntime : IDisposable
 
         var proven = new List<VerifiedReceipt>();
         // Order matters: when both copies prove a receipt, the clean copy's is the one returned.
-        foreach (RuntimePlace place in new[] { RuntimePlace.CleanBackup, RuntimePlace.CorruptBackup })
+        foreach (RuntimePlace place in new[] { RuntimePlace.File, RuntimePlace.Registry })
         {
             RuntimeRecord? candidate = RuntimeRecordSet.ReadAs(copies, place)?.Record;
             // A copy counts only if its receipt verifies and names the same license and activation
@@ -492,7 +492,7 @@ internal sealed class LicensingRuntime : IDisposable
         {
             // Only an active store contributes a record; any other state falls back to the last
             // high water seen.
-            RuntimeRecord? record = snapshot.State == RuntimeStoreState.Active ? snapshot.Record : null;
+            RuntimeRecord? record = snapshot.State == RuntimeStoreState.Ready ? snapshot.Record : null;
             lock (_sync)
             {
                 _clock.AcceptServerTime(
@@ -586,7 +586,7 @@ internal sealed class LicensingRuntime : IDisposable
         // proven answer is read while it is on — the same record restates the gate, and the
         // backstop silence must keep its quiet (§6.5). The recorded origin survives until the
         // unlock removes the gate, so a revocation discovered behind it keeps its authorization case.
-        if (refreshed.State == LicenseRuntimeState.NeedsLicenseEmail
+        if (refreshed.State == LicenseRuntimeState.EmailGate
             && (changed || answered)
             && snapshot.Record is { EmailGate: { } needle } arrived
             && OriginOf(arrived) == EmailProcedureOrigin.Authorization
@@ -688,7 +688,7 @@ internal sealed class LicensingRuntime : IDisposable
     /// <summary>The terminal attempt a record carries, whose bare id is what a later read of
     /// the same attempt must be told apart by.</summary>
     private static string? TerminalAttemptOf(RuntimeRecord? record) =>
-        record?.Authorization.Attempt is { Outcome: AttemptOutcome.Rejected } attempt
+        record?.Authorization.Attempt is { Outcome: AttemptOutcome.Terminal } attempt
             ? attempt.AttemptId
             : null;
 
@@ -697,7 +697,7 @@ internal sealed class LicensingRuntime : IDisposable
     /// every other gate is activation's.
     /// </summary>
     private static EmailProcedureOrigin OriginOf(RuntimeRecord record) =>
-        record.Authorization.Mode == PureAuthorizationMode.MarkerMismatch
+        record.Authorization.Mode == PureAuthorizationMode.EmailGate
             ? EmailProcedureOrigin.Authorization
             : EmailProcedureOrigin.Activation;
 
@@ -711,7 +711,7 @@ internal sealed class LicensingRuntime : IDisposable
                 // Skips the write unless the store is active, still in the mode the window was
                 // opened for, and no attempt is open, so a state that changed since the window
                 // opened is left alone.
-                if (snapshot.State != RuntimeStoreState.Active
+                if (snapshot.State != RuntimeStoreState.Ready
                     || snapshot.Record is not { } record
                     || record.Authorization.Mode != from
                     || record.Authorization.Attempt is { IsOpen: true })
@@ -836,14 +836,14 @@ internal sealed class LicensingRuntime : IDisposable
             ? LicenseRuntimeStatus.NeedsSupport(SupportReason.StoreUnreadable)
             : snapshot.State switch
             {
-                RuntimeStoreState.InstallationIncomplete
+                RuntimeStoreState.Unavailable
                     => LicenseRuntimeStatus.NeedsSupport(SupportReason.InstallationIncomplete),
-                RuntimeStoreState.Conflicted => LicenseRuntimeStatus.NeedsSupport(
+                RuntimeStoreState.Conflict => LicenseRuntimeStatus.NeedsSupport(
                     RuntimeRecordSet.ConflictCandidates(snapshot.Copies!, trust).Count > 0
                         ? SupportReason.StoreConflicted
                         : SupportReason.StoreCorrupted),
-                RuntimeStoreState.CleanlyRetired => LicenseRuntimeStatus.InstallationIncomplete,
-                RuntimeStoreState.AbsentNoPrior => new() { State = LicenseRuntimeState.BasicUsable },
+                RuntimeStoreState.Lost => LicenseRuntimeStatus.InstallationIncomplete,
+                RuntimeStoreState.Empty => new() { State = LicenseRuntimeState.NoVerifiedReceipt },
                 _ => StatusOf(snapshot.Record!, trust, now),
             };
 
@@ -860,8 +860,8 @@ internal sealed class LicensingRuntime : IDisposable
                 return new LicenseRuntimeStatus { State = LicenseRuntimeState.Revoked };
             case PureAuthorizationMode.ActivationAbsent:
                 return new LicenseRuntimeStatus { State = LicenseRuntimeState.ActivationAbsent };
-            case PureAuthorizationMode.MarkerMismatch:
-                return new LicenseRuntimeStatus { State = LicenseRuntimeState.NeedsLicenseEmail };
+            case PureAuthorizationMode.EmailGate:
+                return new LicenseRuntimeStatus { State = LicenseRuntimeState.EmailGate };
         }
 
         // A gated record's mode names the transport's last answer, not its verdict: each trip
@@ -869,12 +869,12 @@ internal sealed class LicensingRuntime : IDisposable
         // leaves RevocationUnknown behind a gate the license's surface still shows (§6.5.6).
         if (record.EmailGate is not null)
         {
-            return new LicenseRuntimeStatus { State = LicenseRuntimeState.NeedsLicenseEmail };
+            return new LicenseRuntimeStatus { State = LicenseRuntimeState.EmailGate };
         }
 
         // Activated needs a verifying receipt whose ids match the subject; a mismatch falls
         // through to the states below.
-        if (record.Authorization.Mode is PureAuthorizationMode.Current or PureAuthorizationMode.OfflineRetry
+        if (record.Authorization.Mode is PureAuthorizationMode.Scheduled or PureAuthorizationMode.Recovery
             && record.Receipt?.Check(trust) is { } receipt
             && string.Equals(record.Subject.LicenseId, receipt.LicenseId, StringComparison.Ordinal)
             && string.Equals(record.Subject.ActivationId, receipt.ActivationId, StringComparison.Ordinal))
@@ -890,20 +890,20 @@ internal sealed class LicensingRuntime : IDisposable
                 now);
             return new LicenseRuntimeStatus
             {
-                State = grace.AllowsEditing ? LicenseRuntimeState.Activated : LicenseRuntimeState.GraceExpired,
+                State = grace.AllowsEditing ? LicenseRuntimeState.Licensed : LicenseRuntimeState.GraceExhausted,
                 Grace = grace,
             };
         }
 
         // An open intent or an unconfirmed marker without a rotation asks for a license;
         // everything else is basic use.
-        if (record.Intent.State == IntentState.Open
+        if (record.Intent.State == IntentState.Pending
             || record.Marker is { Unconfirmed: true, RotationId: null })
         {
-            return new LicenseRuntimeStatus { State = LicenseRuntimeState.LicenseRequired };
+            return new LicenseRuntimeStatus { State = LicenseRuntimeState.ActivationPending };
         }
 
-        return new LicenseRuntimeStatus { State = LicenseRuntimeState.BasicUsable };
+        return new LicenseRuntimeStatus { State = LicenseRuntimeState.NoVerifiedReceipt };
     }
 
     /// <summary>Status derivation must be total: a wrong or absent system clock may not surface
@@ -927,7 +927,7 @@ internal sealed class LicensingRuntime : IDisposable
         {
             // The snapshot is about to be replaced by the scheduler's re-read; the last
             // honest reading is the loudest true one between now and that moment (§4.2).
-            return Status ?? new LicenseRuntimeStatus { State = LicenseRuntimeState.Unknown };
+            return Status ?? new LicenseRuntimeStatus { State = LicenseRuntimeState.Unavailable };
         }
     }
 }

@@ -38,7 +38,7 @@ internal sealed class ServerTimeCall
         var call = new ServerTimeCall(transport, trust, budget, pause, anchor.Sample);
         // The anchor's own Sample is the monotonic source, so the sent and received stamps sit on
         // the anchor's timeline.
-        if (await call.AskAsync(token) is { } verified) { anchor.Accept(verified.ServerTime, verified.SentAtMonotonicMs, verified.ReceivedAtMonotonicMs); }
+        if (await call.AskAsync(token) is { } verified) { anchor.Accept(verified.ServerTime, verified.SentAtMonotonicMs, verified.ReceivedAtMonotonicMs, true); }
         return call.Dispatches;
     }
 

@@ -14,7 +14,6 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Threading;
-using TradingJournal.App.Licensing.Module;
 using TradingJournal.App.Licensing.Runtime;
 using TradingJournal.App.Licensing.Transport;
 using TradingJournal.Core.Licensing;
@@ -181,9 +180,9 @@ internal sealed class ActivationCoordinator : ILicenseActivation, IDeviceConfirm
         // A resend needs a valid store, a current marker and a pending-confirmation intent with an
         // id; anything else returns NotSent without touching the network.
         RuntimeSnapshot snapshot = _store.Read();
-        if (snapshot.State != RuntimeStoreState.Valid
+        if (snapshot.State != RuntimeStoreState.Ready
             || snapshot.Record.Marker.Current is not { } marker
-            || snapshot.Record.Intent is not { State: IntentState.PendingConfirmation,
+            || snapshot.Record.Intent is not { State: IntentState.Pending,
                 IntentId: { } intentId })
             return notSent;
 
@@ -251,11 +250,11 @@ internal sealed class ActivationCoordinator : ILicenseActivation, IDeviceConfirm
             switch (snapshot.State)
             {
                 // A store that cannot be read gets no write and no network call.
-                case RuntimeStoreState.UnreadableOrWrongSchema:
+                case RuntimeStoreState.Unavailable:
                     outcome = ActivationOutcome.TemporarilyUnavailable;
                     return null;
 
-                case RuntimeStoreState.WriteUncertain:
+                case RuntimeStoreState.Lost:
                     outcome = ActivationOutcome.InstallationIncomplete;
                     return null;
 
@@ -268,7 +267,7 @@ internal sealed class ActivationCoordinator : ILicenseActivation, IDeviceConfirm
 
                 // A first run creates a new chain with a fresh secret, leaves outcome null and so
                 // lets the activation go on.
-                case RuntimeStoreState.Absent:
+                case RuntimeStoreState.Empty:
                     return new RuntimeWrite(RuntimeWriteKind.NewChain,
                         RuntimeRecord.NewInstallation(WirePrimitives.NewSecret()));
             }
@@ -310,7 +309,7 @@ internal sealed class ActivationCoordinator : ILicenseActivation, IDeviceConfirm
     {
         // A fresh read after Prepare and the handshake; anything but Valid now ends as Incomplete.
         RuntimeSnapshot snapshot = _store.Read();
-        if (snapshot.State != RuntimeStoreState.Valid) return new ActivationResult(ActivationOutcome.Incomplete);
+        if (snapshot.State != RuntimeStoreState.Ready) return new ActivationResult(ActivationOutcome.Incomplete);
 
         RuntimeRecord read = snapshot.Record;
         // Taken from the record before the intent is committed; non-null makes this a reissue,
@@ -409,7 +408,7 @@ internal sealed class ActivationCoordinator : ILicenseActivation, IDeviceConfirm
         {
             // The record is re-checked here because other writers may have changed it during the
             // network calls.
-            if (snapshot.State != RuntimeStoreState.Valid) return null;
+            if (snapshot.State != RuntimeStoreState.Ready) return null;
 
             RuntimeRecord current = snapshot.Record;
 
@@ -451,8 +450,8 @@ internal sealed class ActivationCoordinator : ILicenseActivation, IDeviceConfirm
 
     private VerifiedReceipt? ReissueOnly(RuntimeRecord record)
     {
-        // In device confirmation mode the stored receipt is not used as a reissue base.
-        if (record.Authorization.Mode == AuthorizationMode.DeviceConfirmationRequired) return null;
+        // Behind a device confirmation gate the stored receipt is not used as a reissue base.
+        if (record.EmailGate?.Reason == EmailGateReason.NewDeviceConfirmationRequired) return null;
 
         // Otherwise whatever the stored receipt's trust check yields decides the reissue; a
         // missing receipt gives null.
@@ -476,19 +475,19 @@ internal sealed class ActivationCoordinator : ILicenseActivation, IDeviceConfirm
         // A pending intent moved to another machine is an adoption, and gets a
         // new id, only under a new-device-confirmation gate whose marker is
         // confirmed.
-        bool adoption = read.Intent.State == IntentState.PendingConfirmation
+        bool adoption = read.Intent.State == IntentState.Pending
             && !string.Equals(read.Intent.Environment?.ComputerName, computerName, StringComparison.Ordinal)
             && read.EmailGate?.Reason == EmailGateReason.NewDeviceConfirmationRequired
             && !read.Marker.Unconfirmed;
         // Example: a pending intent P recorded on another machine with no confirmed device gate
         // keeps id P but gets the new environment written.
-        bool reuse = read.Intent.State == IntentState.PendingConfirmation && !adoption;
+        bool reuse = read.Intent.State == IntentState.Pending && !adoption;
         // Example: a Current intent A gives a new id B, prior intent A and a write of pending B;
         // an adoption also gets a new id but no prior intent.
         string intentId = reuse ? read.Intent.IntentId! : WirePrimitives.NewId();
         // Only a Current intent is offered as prior, so FinishAsync can accept a receipt that
         // still names it.
-        string? priorIntent = read.Intent.State == IntentState.Current ? read.Intent.IntentId : null;
+        string? priorIntent = read.Intent.State == IntentState.Committed ? read.Intent.IntentId : null;
 
         // The same environment is already recorded: nothing to write.
         if (reuse && string.Equals(read.Intent.Environment?.ComputerName, computerName, StringComparison.Ordinal))
@@ -498,7 +497,7 @@ internal sealed class ActivationCoordinator : ILicenseActivation, IDeviceConfirm
         // equal what was read before.
         if (!_store.Execute(snapshot =>
         {
-            if (snapshot.State != RuntimeStoreState.Valid) return null;
+            if (snapshot.State != RuntimeStoreState.Ready) return null;
             RuntimeRecord current = snapshot.Record;
 
             // A marker or intent that moved on belongs to another writer.
@@ -514,7 +513,7 @@ internal sealed class ActivationCoordinator : ILicenseActivation, IDeviceConfirm
                 {
                     IntentId = intentId,
                     Environment = new FrozenEnvironment(computerName),
-                    State = IntentState.PendingConfirmation
+                    State = IntentState.Pending
                 } });
             return new RuntimeWrite(RuntimeWriteKind.Next, next);
         }).FileCommitted)
@@ -536,9 +535,9 @@ internal sealed class ActivationCoordinator : ILicenseActivation, IDeviceConfirm
         {
             // The rotation is stored only while this call's pending intent and presented marker
             // are still the committed ones.
-            if (snapshot.State != RuntimeStoreState.Valid) return null;
+            if (snapshot.State != RuntimeStoreState.Ready) return null;
             RuntimeRecord current = snapshot.Record;
-            if (current.Intent.State != IntentState.PendingConfirmation
+            if (current.Intent.State != IntentState.Pending
                 || !string.Equals(current.Intent.IntentId, intentId, StringComparison.Ordinal)
                 || !string.Equals(current.Marker.Current, presented, StringComparison.Ordinal))
                 return null;
@@ -633,7 +632,7 @@ internal sealed class ActivationCoordinator : ILicenseActivation, IDeviceConfirm
     /// </summary>
     private bool RecordGate(RuntimeEmailGate gate) => _store.Execute(snapshot =>
     {
-        if (snapshot.State != RuntimeStoreState.Valid) return null;
+        if (snapshot.State != RuntimeStoreState.Ready) return null;
         RuntimeRecord next = Touch(snapshot.Record with { EmailGate = gate });
         return new RuntimeWrite(RuntimeWriteKind.Next, next);
     }).FileCommitted;
@@ -659,7 +658,7 @@ internal sealed class ActivationCoordinator : ILicenseActivation, IDeviceConfirm
             Subject = new RuntimeSubject { LicenseId = receipt.LicenseId, ActivationId = receipt.ActivationId },
             Receipt = RuntimeReceipt.From(receipt),
             Marker = ConfirmedBy(record.Marker, currentMarker),
-            Intent = record.Intent with { IntentId = committedIntent, State = IntentState.Current },
+            Intent = record.Intent with { IntentId = committedIntent, State = IntentState.Committed },
             Authorization = AuthorizationAfterReceipt(record, receipt, eventTime),
             Time = WithServerTime(record.Time, serverTime, now, eventTime),
             EmailGate = null
@@ -675,19 +674,19 @@ internal sealed class ActivationCoordinator : ILicenseActivation, IDeviceConfirm
     internal static RuntimeAuthorization AuthorizationAfterReceipt(
         RuntimeRecord record, VerifiedReceipt receipt, DateTimeOffset completedAt)
     {
-        // Example: same licence and activation, mode EmailRequired and FailureCount 2 gives
-        // FailureLinked; with FailureCount 0 it gives Normal.
+        // Example: same licence and activation, mode EmailGate and FailureCount 2 gives
+        // Recovery; with FailureCount 0 it gives Scheduled.
         RuntimeAuthorization authorization = record.Authorization;
         if (string.Equals(record.Subject.LicenseId, receipt.LicenseId, StringComparison.Ordinal)
             && string.Equals(record.Subject.ActivationId, receipt.ActivationId, StringComparison.Ordinal))
         {
             // Any other mode for the same subject is kept unchanged.
-            if (authorization.Mode is AuthorizationMode.RecoveryInProgress
-                or AuthorizationMode.EmailRequired or AuthorizationMode.DeviceConfirmationRequired)
+            if (authorization.Mode is AuthorizationMode.Recovery
+                or AuthorizationMode.EmailGate)
                 authorization = authorization with
                 {
                     Mode = authorization.FailureCount > 0
-                        ? AuthorizationMode.FailureLinked : AuthorizationMode.Normal
+                        ? AuthorizationMode.Recovery : AuthorizationMode.Scheduled
                 };
             return authorization;
         }
@@ -696,7 +695,7 @@ internal sealed class ActivationCoordinator : ILicenseActivation, IDeviceConfirm
         // and the recovery step, and counts this completion as the last start.
         return authorization with
         {
-            Mode = AuthorizationMode.Normal,
+            Mode = AuthorizationMode.Scheduled,
             FailureEvents = Array.Empty<FailureEvent>(),
             LastSuccessAt = null,
             LastSuccessAttemptId = null,

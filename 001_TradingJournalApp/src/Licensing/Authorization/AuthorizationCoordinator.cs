@@ -197,7 +197,7 @@ internal sealed class AuthorizationCoordinator
         bool changed = false;
         RuntimeTransaction ended = _store.Execute(snapshot =>
         {
-            if (snapshot.State != RuntimeStoreState.Current)
+            if (snapshot.State != RuntimeStoreState.Ready)
             {
                 return null;
             }
@@ -250,7 +250,7 @@ internal sealed class AuthorizationCoordinator
             RuntimeAuthorization authorization = record.Authorization with { Attempt = fresh };
             // Only verifications move LastCountedStart; an e-mail recheck opens an attempt without
             // counting it.
-            if (kind == AttemptKind.Verification)
+            if (kind == AttemptKind.Counted)
             {
                 authorization = authorization with { LastCountedStart = fresh.StartedAt };
             }
@@ -266,14 +266,14 @@ internal sealed class AuthorizationCoordinator
     }
 
     /// <summary>
-    /// Authorized and GracePeriod allow any kind; Unverifiable allows only Verification;
-    /// EmailRequired allows only EmailRecheck. For example, EmailRequired with Verification returns
+    /// Scheduled and Recovery allow any kind; Revoked allows only Counted; EmailGate allows only
+    /// Recovery. For example, EmailGate with Counted returns
     /// false, so Begin writes nothing.
     /// </summary>
     private static bool MayCall(AuthorizationMode mode, AttemptKind kind) =>
-        mode is AuthorizationMode.Authorized or AuthorizationMode.GracePeriod
-        || (mode == AuthorizationMode.Unverifiable && kind == AttemptKind.Verification)
-        || (mode == AuthorizationMode.EmailRequired && kind == AttemptKind.EmailRecheck);
+        mode is AuthorizationMode.Scheduled or AuthorizationMode.Recovery
+        || (mode == AuthorizationMode.Revoked && kind == AttemptKind.Counted)
+        || (mode == AuthorizationMode.EmailGate && kind == AttemptKind.Recovery);
 
     private async Task<AuthorizationOutcome> StartAsync(
         Attempt attempt,
@@ -410,7 +410,7 @@ internal sealed class AuthorizationCoordinator
                 Marker = new RuntimeMarker { Current = current },
                 Authorization = authorization with
                 {
-                    Mode = AuthorizationMode.Authorized,
+                    Mode = AuthorizationMode.Scheduled,
                     FailureEvents = [],
                     LastSuccessAt = ended,
                     LastSuccessAttemptId = attempt.Id,
@@ -449,28 +449,28 @@ internal sealed class AuthorizationCoordinator
                     FailureApplied = false
                 }
             };
-            // EmailRequired stores that mode and a new gate built from the answer; Revoked becomes
-            // Unverifiable; every other terminal answer becomes NotAuthorized.
+            // EmailRequired stores the EmailGate mode and a new gate built from the answer; Revoked
+            // stores Revoked; every other terminal answer becomes ActivationAbsent.
             return record with
             {
                 Authorization = result switch
                 {
                     AuthorizationWireResult.EmailRequired => authorization with
                     {
-                        Mode = AuthorizationMode.EmailRequired
+                        Mode = AuthorizationMode.EmailGate
                     },
                     AuthorizationWireResult.Revoked => authorization with
                     {
-                        Mode = AuthorizationMode.Unverifiable
+                        Mode = AuthorizationMode.Revoked
                     },
-                    _ => authorization with { Mode = AuthorizationMode.NotAuthorized }
+                    _ => authorization with { Mode = AuthorizationMode.ActivationAbsent }
                 },
                 Time = time,
                 EmailGate = result switch
                 {
                     AuthorizationWireResult.EmailRequired required => new RuntimeEmailGate(
                         ActivationCoordinator.GateReason(required.Reason),
-                        EmailGateSubject.ActivationAttempt,
+                        EmailGateSubject.Activation,
                         required.ActivationId)
                     {
                         Capability = ActivationCoordinator.GateCapability(required.Capability)
@@ -486,7 +486,7 @@ internal sealed class AuthorizationCoordinator
     /// keeps it.
     /// </summary>
     private static RuntimeEmailGate? WithoutAuthorizationGate(RuntimeRecord record) =>
-        record.Authorization.Mode == AuthorizationMode.EmailRequired ? null : record.EmailGate;
+        record.Authorization.Mode == AuthorizationMode.EmailGate ? null : record.EmailGate;
 
     /// <summary>
     /// Ends the attempt through AttemptClassifier.EndWithoutSuccess and reports Unverifiable only
@@ -581,7 +581,7 @@ internal sealed class AuthorizationCoordinator
         Written result = Written.Refused;
         RuntimeTransaction committed = _store.Execute(snapshot =>
         {
-            if (snapshot.State != RuntimeStoreState.Current)
+            if (snapshot.State != RuntimeStoreState.Ready)
             {
                 return null;
             }

@@ -391,7 +391,7 @@ internal sealed class AuthorizationScheduler : IDisposable
             _conflictCheckNotBefore = null;
             // A record is needed to decide anything; an unreadable store has already been counted
             // as trouble by ObserveTrouble.
-            if (snapshot.State != RuntimeStoreState.Clean || snapshot.Record is null)
+            if (snapshot.State != RuntimeStoreState.Ready || snapshot.Record is null)
             {
                 return LicenseClock.MaxTimerDelay;
             }
@@ -418,7 +418,7 @@ internal sealed class AuthorizationScheduler : IDisposable
                     AuthorizationSchedule.Decide(record, now, OwnerOf(record)));
                 decision = Reevaluation(record, now, decision);
                 // Wait, Undecided and None all lead to sleep; only these three lead to an action.
-                if (decision is not (ScheduleDecision.DueFinish or ScheduleDecision.DueStart or ScheduleDecision.DueCall))
+                if (decision is not (ScheduleDecision.FinishInterrupted or ScheduleDecision.Counted or ScheduleDecision.Recovery))
                 {
                     // Nothing is due: sleep until the next due moment.
                     var reevaluationDelay = ReevaluationPause(record, now);
@@ -432,7 +432,7 @@ internal sealed class AuthorizationScheduler : IDisposable
                     return LicenseClock.MaxTimerDelay; // the next wake-up goes on
                 }
 
-                if (decision == ScheduleDecision.DueFinish)
+                if (decision == ScheduleDecision.FinishInterrupted)
                 {
                     // This instance's own interrupted attempt: end it without success in
                     // the file. Without a written result the pass sleeps; a call is never
@@ -449,14 +449,14 @@ internal sealed class AuthorizationScheduler : IDisposable
                     return LicenseClock.MaxTimerDelay;
                 }
 
-                // DueStart opens a Start attempt; DueCall and DueStart's counterpart, a Check,
+                // Counted opens a counted attempt; Recovery and Counted's counterpart, a recovery check,
                 // come from every other due decision.
-                var kind = decision == ScheduleDecision.DueStart
-                    ? AttemptKind.Start
-                    : AttemptKind.Check;
+                var kind = decision == ScheduleDecision.Counted
+                    ? AttemptKind.Counted
+                    : AttemptKind.Recovery;
                 // Read before the call because the call rewrites the record and may change the
                 // mode.
-                var reevaluating = record.Authorization.Mode == AuthorizationMode.PendingYesEval;
+                var reevaluating = record.Authorization.Mode == AuthorizationMode.EmailGate;
                 // Cleared before the call, so a conflict resolved without a Yes yields one call
                 // even if that call fails.
                 _ordinaryCallDue = false;
@@ -565,25 +565,25 @@ internal sealed class AuthorizationScheduler : IDisposable
         }
 
         var mode = record.Authorization.Mode;
-        // Outside TrialAuthorized and Yes the marker is dropped rather than carried forward.
-        if (mode is not (AuthorizationMode.TrialAuthorized or AuthorizationMode.Yes))
+        // Outside Scheduled and Recovery the marker is dropped rather than carried forward.
+        if (mode is not (AuthorizationMode.Recovery or AuthorizationMode.Scheduled))
         {
             _ordinaryCallDue = false;
             return decision;
         }
 
         // No floor means the hour is free. With a floor at 10:30 and now at 10:15, the decision
-        // stays None and the marker waits; a pass at 10:30 or later gets DueCall.
+        // stays Nothing and the marker waits; a pass at 10:30 or later gets Recovery.
         var hourFree = record.Authorization.NextAllowedAt is not { } floor || now >= floor;
-        return decision == ScheduleDecision.None
+        return decision == ScheduleDecision.Nothing
                && hourFree
                && record.Authorization.Attempt?.IsOpen != true
-            ? ScheduleDecision.DueCall
+            ? ScheduleDecision.Recovery
             : decision;
     }
 
     /// <summary>
-    /// A pending Yes re-evaluation: while the mode is still PendingYesEval, an open attempt
+    /// A pending Yes re-evaluation: while the mode is still EmailGate, an open attempt
     /// is handled first as the finalizer decides, otherwise a call is due once the global
     /// hour allows it. In any other mode the request is dropped.
     /// </summary>
@@ -597,7 +597,7 @@ internal sealed class AuthorizationScheduler : IDisposable
                 return decision;
             }
 
-            if (record.Authorization.Mode != AuthorizationMode.PendingYesEval)
+            if (record.Authorization.Mode != AuthorizationMode.EmailGate)
             {
                 _reevaluationDue = false;
                 return decision;
@@ -607,24 +607,24 @@ internal sealed class AuthorizationScheduler : IDisposable
         // Resulted means this instance's interrupted attempt must be finished first; External
         // means someone else's attempt is still open, so the pass waits.
         var finish = AttemptFinalizer.Decide(record, OwnerOf(record));
-        if (finish == FinalizerDecision.Resulted)
+        if (finish == FinalizerDecision.Finalize)
         {
-            return ScheduleDecision.DueFinish;
+            return ScheduleDecision.FinishInterrupted;
         }
 
-        if (finish == FinalizerDecision.External)
+        if (finish == FinalizerDecision.CallInProgress)
         {
-            return ScheduleDecision.Wait;
+            return ScheduleDecision.CallInProgress;
         }
 
-        if (finish == FinalizerDecision.Undecided)
+        if (finish == FinalizerDecision.WaitAndRecheck)
         {
-            return ScheduleDecision.Undecided;
+            return ScheduleDecision.WaitAndRecheck;
         }
 
         // With no open attempt to handle, the call waits only for the global hour floor.
         return record.Authorization.NextAllowedAt is not { } floor || now >= floor
-            ? ScheduleDecision.DueCall
+            ? ScheduleDecision.Recovery
             : decision;
     }
 
@@ -644,9 +644,9 @@ internal sealed class AuthorizationScheduler : IDisposable
         }
 
         var authorization = record.Authorization;
-        // Only a PendingYesEval whose floor still lies ahead gets a pause; an already-passed floor
+        // Only an EmailGate whose floor still lies ahead gets a pause; an already-passed floor
         // would have made a call due.
-        if (authorization is not { Mode: AuthorizationMode.PendingYesEval }
+        if (authorization is not { Mode: AuthorizationMode.EmailGate }
             || authorization.NextAllowedAt is not { } floor
             || now >= floor)
         {
@@ -759,7 +759,7 @@ internal sealed class AuthorizationScheduler : IDisposable
         // pass used.
         var result = _store.Execute(snapshot =>
         {
-            if (snapshot.State != RuntimeStoreState.Clean || snapshot.Record is not { } record)
+            if (snapshot.State != RuntimeStoreState.Ready || snapshot.Record is not { } record)
             {
                 return null;
             }
@@ -789,14 +789,14 @@ internal sealed class AuthorizationScheduler : IDisposable
     }
 
     /// <summary>
-    /// For the modes Start, FuturePass and a pending Yes re-evaluation the finished record
-    /// keeps the mode it had; otherwise the finished record stands as it is.
+    /// For a pending re-evaluation behind an email gate the finished record keeps the mode it
+    /// had; otherwise the finished record stands as it is.
     /// </summary>
     private static RuntimeRecord InModeOf(RuntimeRecord record, RuntimeRecord finished)
     {
         var mode = record.Authorization.Mode;
         // Other modes keep whatever mode EndWithoutSuccess produced.
-        if (mode is not (AuthorizationMode.Start or AuthorizationMode.FuturePass or AuthorizationMode.PendingYesEval))
+        if (mode is not AuthorizationMode.EmailGate)
         {
             return finished;
         }
@@ -886,7 +886,7 @@ internal sealed class AuthorizationScheduler : IDisposable
     {
         // All three must hold to end trouble: a readable store, no refused write and no registry
         // refusal.
-        if (snapshot.State != RuntimeStoreState.Unreadable && !_refusing && !snapshot.RegistryRefused)
+        if (snapshot.State != RuntimeStoreState.Unavailable && !_refusing && !snapshot.RegistryRefused)
         {
             _troubleSince = null;
             TellTrouble(false);

@@ -47,7 +47,7 @@ internal sealed class StoreConflictCheck(
     /// carried over.
     /// </summary>
     private readonly Func<AttemptOwner, OwnerLiveness> _liveness =
-        liveness ?? (static _ => OwnerLiveness.Active);
+        liveness ?? (static _ => OwnerLiveness.Alive);
 
     public async Task<ConflictCheckOutcome> CheckAsync(RuntimeSnapshot snapshot, CancellationToken token)
     {
@@ -135,7 +135,7 @@ internal sealed class StoreConflictCheck(
             // changed since the question was asked, holds a different
             // ownership than the one asked about; the next settlement asks
             // again.
-            if (snapshot.State != RuntimeStoreState.Conflicted
+            if (snapshot.State != RuntimeStoreState.Conflict
                 || !SameMarkerCopies(snapshot.Copies, decidedOn.Copies))
             {
                 changed = true;
@@ -146,7 +146,7 @@ internal sealed class StoreConflictCheck(
             // whose copy cannot be read as a record are dropped by OfType.
             IReadOnlyList<RuntimeRecord> others = new[]
             {
-                RuntimePlace.Markers, RuntimePlace.Second,
+                RuntimePlace.File, RuntimePlace.Registry,
             }
                 .Where(place => place != winner.Place)
                 .Select(place => RuntimeRecordSet.ReadAs(snapshot.Copies, place)?.Record)

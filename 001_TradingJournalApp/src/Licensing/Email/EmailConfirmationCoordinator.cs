@@ -140,7 +140,7 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
 
     /// <summary>
     /// Runs on the caller's thread, outside the lane, and uses the current block to decide whether
-    /// a typed key can be used; true means a step was queued. Example: a block in AwaitingKey takes
+    /// a typed key can be used; true means a step was queued. Example: a block in CompletedAwaitingKey takes
     /// the result with this key, while any other live block only reopens its window.
     /// </summary>
     public bool TryHandleKey(string key)
@@ -150,7 +150,7 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
         if (host is null || _readBlock() is not EmailBlockReading.Ready reading)
             return false;
         var block = reading.Block;
-        if (block is { Phase: EmailBlockPhase.AwaitingKey })
+        if (block is { Phase: EmailBlockPhase.CompletedAwaitingKey })
         {
             lock (_sync) _key = key;
             Enqueue(() => TakeResultAsync(withKey: true));
@@ -165,11 +165,11 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
         // start a recovery procedure.
         var recorded = host.Read();
         // Recovery needs three things: a verified receipt with its license and activation ids, a
-        // record from the same transaction as the block reading, and a gate reason of
-        // KeyNotAccepted or IncompleteEvidence.
+        // record from the same transaction as the block reading, and a gate that asks for
+        // recovery.
         if (recorded is { HasVerifiedReceipt: true, ReceiptEnvelope: not null, LicenseId: not null, ActivationId: not null }
             && string.Equals(recorded.TransactionId, reading.TransactionId, StringComparison.Ordinal)
-            && recorded.Gate?.Reason is EmailGateReason.KeyNotAccepted or EmailGateReason.IncompleteEvidence)
+            && recorded.Gate?.Reason is EmailGateReason.RecoveryRequired)
         {
             lock (_sync) _key = key;
             Enqueue(() => StartKeyRecoveryAsync(recorded));
@@ -212,20 +212,20 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
         var block = held.Block;
         if (block is null)
             return;
-        // Three phases are settled locally. LocalExpired only shows the gate, AwaitingKey asks for
-        // the key (opening the window only for the owner flow), and SuccessorPending repeats the
+        // Three phases are settled locally. CancelledByUser only shows the gate, CompletedAwaitingKey asks for
+        // the key (opening the window only for the owner flow), and Prepared repeats the
         // ready call. Every other phase asks the server for the procedure status.
         switch (block.Phase)
         {
-            case EmailBlockPhase.LocalExpired:
+            case EmailBlockPhase.CancelledByUser:
                 Publish(_ => FromBlock(block) with { GateWithoutProcedure = true });
                 return;
-            case EmailBlockPhase.AwaitingKey:
+            case EmailBlockPhase.CompletedAwaitingKey:
                 Publish(_ => FromBlock(block) with { Outcome = EmailOutcome.KeyNeeded });
-                if (block.Origin == EmailBlockOrigin.OwnerFlow)
+                if (block.Origin == EmailBlockOrigin.Authorization)
                     RequestWindow();
                 return;
-            case EmailBlockPhase.SuccessorPending:
+            case EmailBlockPhase.Prepared:
                 await ReadyAsync(tx, block, atRestart: true);
                 return;
         }
@@ -260,7 +260,7 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
         // is one. EmailUnavailable is true only for the Unavailable capability.
         Publish(_ => (read.Block is { } b ? FromBlock(b) : EmailConfirmationStatus.Empty) with
         {
-            Origin = EmailBlockOrigin.OwnerFlow,
+            Origin = EmailBlockOrigin.Authorization,
             GateWithoutProcedure = true,
             EmailUnavailable = gate.Capability == EmailCapability.Unavailable
         });
@@ -289,7 +289,7 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
         {
             Publish(_ => EmailConfirmationStatus.Empty with
             {
-                Origin = EmailBlockOrigin.OwnerFlow,
+                Origin = EmailBlockOrigin.Authorization,
                 Mode = EmailProcedureBlock.ModeFor(emailCase.Reason),
                 GateWithoutProcedure = true,
                 EmailUnavailable = true,
@@ -303,10 +303,10 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
 
     private async Task ActivationGateAsync(ActivationEmailCase emailCase)
     {
-        // ModeFor can give null. Null and every mode other than NewLicense both take the
-        // unavailable branch, so only NewLicense goes on to start a procedure.
+        // ModeFor can give null. Null and every mode other than NewDevice both take the
+        // unavailable branch, so only NewDevice goes on to start a procedure.
         var mode = EmailProcedureBlock.ModeFor(emailCase.Reason);
-        if (mode is not EmailProcedureMode.NewLicense)
+        if (mode is not EmailProcedureMode.NewDevice)
         {
             Publish(_ => EmailConfirmationStatus.Empty with
             {
@@ -343,7 +343,7 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
         // The computer name is read once, so the start request and the stored block hold the same
         // value. A repeated start reuses the block's copy.
         var environment = new FrozenEnvironment(_computerName());
-        await StartAsync(EmailBlockOrigin.KeyRecovery, EmailProcedureMode.AccountKeyRecovery, environment,
+        await StartAsync(EmailBlockOrigin.KeyRecovery, EmailProcedureMode.ReceiptRecovery, environment,
             (requestId, nonce, secrets) => EmailProcedureProfile.StartWithReceipt(requestId, nonce,
                 secrets, key, receipt, environment.ComputerName),
             licenseId: record.LicenseId, activationId: record.ActivationId);
@@ -358,20 +358,20 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
         var mode = EmailProcedureBlock.ModeFor(gate.Reason);
         // Only the three owner-flow modes start a procedure here; any other mode returns without a
         // status change.
-        if (mode is not (EmailProcedureMode.RestoreAccess or EmailProcedureMode.LimitedRecovery or EmailProcedureMode.Reauthorize))
+        if (mode is not (EmailProcedureMode.KnownBurned or EmailProcedureMode.KnownThreshold or EmailProcedureMode.KnownMismatch))
             return;
         // Any capability other than Available publishes an unavailable gate, and a null capability
         // also asks the host to re-evaluate.
         if (gate.Capability is not EmailCapability.Available)
         {
-            Publish(s => s with { Origin = EmailBlockOrigin.OwnerFlow, GateWithoutProcedure = true,
+            Publish(s => s with { Origin = EmailBlockOrigin.Authorization, GateWithoutProcedure = true,
                 EmailUnavailable = true, Outcome = EmailOutcome.Unavailable });
             if (gate.Capability is null)
                 _host.ReevaluateAuthorization();
             return;
         }
         var environment = new FrozenEnvironment(_computerName());
-        await StartAsync(EmailBlockOrigin.OwnerFlow, mode.Value, environment,
+        await StartAsync(EmailBlockOrigin.Authorization, mode.Value, environment,
             (requestId, nonce, secrets) => EmailProcedureProfile.StartForActivation(requestId, nonce,
                 mode.Value, secrets, licenseId, activationId, marker, environment.ComputerName),
             licenseId: licenseId, activationId: activationId, showWindow: showWindow);
@@ -479,13 +479,13 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
         // for a resend, or open a new owner-flow procedure. Other phases do nothing.
         switch (block?.Phase)
         {
-            case EmailBlockPhase.SuccessorPending:
+            case EmailBlockPhase.Prepared:
                 await ReadyAsync(held.TransactionId, block!, atRestart: false);
                 return;
             // The delivery secret exists only if this process started the procedure. Without it,
             // or without the inputs RepeatStartOf needs, the step falls back to the full startup
             // check.
-            case EmailBlockPhase.Preparing:
+            case EmailBlockPhase.BeforeStart:
                 // The start may or may not have reached the server; repeat it with the
                 // same identity and the same delivery secret.
                 if (DeliverySecretOf(block!) is { } delivery && RepeatStartOf(block!, delivery) is { } repeat)
@@ -511,10 +511,10 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
                 return;
             }
             case null:
-            case EmailBlockPhase.LocalExpired:
+            case EmailBlockPhase.CancelledByUser:
                 // Uses the published origin because no live block remains to say whose gate this
                 // is.
-                if (Status.Origin == EmailBlockOrigin.OwnerFlow)
+                if (Status.Origin == EmailBlockOrigin.Authorization)
                     await NewAuthorizationProcedureAsync(showWindow: false);
                 return;
         }
@@ -528,8 +528,8 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
             Publish(s => s with { Outcome = EmailOutcome.NoAnswer });
             return;
         }
-        // AwaitingKey needs the key, not a status call.
-        if (block.Phase == EmailBlockPhase.AwaitingKey)
+        // CompletedAwaitingKey needs the key, not a status call.
+        if (block.Phase == EmailBlockPhase.CompletedAwaitingKey)
         {
             Publish(s => FromBlock(block) with { Outcome = EmailOutcome.KeyNeeded });
             return;
@@ -585,7 +585,7 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
         EmailProof? proof = null;
         // The delivery proof is preferred when this process holds the secret; otherwise the stored
         // key is used. Example: after an app restart the map is empty, so with no key typed the
-        // block moves to AwaitingKey.
+        // block moves to CompletedAwaitingKey.
         if (!withKey && DeliverySecretOf(block) is { } delivery)
             proof = new EmailProof.Delivery(delivery, marker);
         else
@@ -726,11 +726,11 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
             case EmailWireResult.InvalidProcedure:
                 // The start route is excluded here, so an invalid answer to a start ends the block
                 // as no longer valid instead of starting again.
-                if (block.Phase == EmailBlockPhase.Preparing && route != "email/procedure/start")
+                if (block.Phase == EmailBlockPhase.BeforeStart && route != "email/procedure/start")
                 {
                     // There is no procedure to refresh: drop the block and, for the
                     // owner flow, start a new one.
-                    if (Write(tx, null) == EmailProcedureOutcome.Written && block.Origin == EmailBlockOrigin.OwnerFlow)
+                    if (Write(tx, null) == EmailProcedureOutcome.Written && block.Origin == EmailBlockOrigin.Authorization)
                         await NewAuthorizationProcedureAsync(showWindow: false);
                     return;
                 }
@@ -739,9 +739,9 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
             case EmailWireResult.GroundUnavailable:
                 await GoneAsync(tx, block, EmailOutcome.NoLongerValid, reevaluate: true);
                 return;
-            // A marker-binding conflict on a SuccessorPending block repeats ready. Any other
+            // A marker-binding conflict on a Prepared block repeats ready. Any other
             // conflict only reports no answer and keeps the block.
-            case EmailWireResult.Conflict { Reason: "marker_binding" } when block.Phase == EmailBlockPhase.SuccessorPending:
+            case EmailWireResult.Conflict { Reason: "marker_binding" } when block.Phase == EmailBlockPhase.Prepared:
                 await ReadyAsync(tx, block, atRestart);
                 return;
             case EmailWireResult.Conflict:
@@ -763,14 +763,14 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
     {
         // A repeated prepared answer for a block already past preparing is accepted only if its
         // marker matches the stored one. Ready is then sent again.
-        if (block.Phase is EmailBlockPhase.SuccessorPending)
+        if (block.Phase is EmailBlockPhase.Prepared)
         {
             if (!string.Equals(block.SuccessorMarker, prepared.SuccessorMarker, StringComparison.Ordinal))
                 return;
             await ReadyAsync(tx, block, atRestart);
             return;
         }
-        if (block.Phase != EmailBlockPhase.Preparing)
+        if (block.Phase != EmailBlockPhase.BeforeStart)
             return;
         // Prepared records the server's procedure view and successor marker in the block. It is
         // written before ready is sent.
@@ -794,9 +794,9 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
         {
             case EmailServerState.Pending:
                 var shown = block;
-                // The first pending answer after ready moves SuccessorPending to Pending. If that
+                // The first pending answer after ready moves Prepared to Pending. If that
                 // write fails, the old block is shown.
-                if (block.Phase is EmailBlockPhase.SuccessorPending)
+                if (block.Phase is EmailBlockPhase.Prepared)
                 {
                     var pendingNow = block.Pending();
                     if (Write(tx, pendingNow) == EmailProcedureOutcome.Written)
@@ -808,10 +808,10 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
                 if (atRestart || route == "email/procedure/ready")
                     RequestWindow();
                 return;
-            case EmailServerState.Ready:
+            case EmailServerState.Prepared:
                 Publish(_ => WithView(FromBlock(block), view));
                 return;
-            case EmailServerState.ResultReady:
+            case EmailServerState.Completed:
                 Publish(_ => WithView(FromBlock(block), view));
                 // The server reports the result as ready. It is collected with the delivery secret
                 // when this process holds one, or with the key otherwise.
@@ -829,16 +829,16 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
         string tx, EmailProcedureBlock block, EmailServerState state, bool atRestart,
         bool cancelledHere = false)
     {
-        // HandoffClosed is handled like a procedure that is gone, and the host re-evaluates
+        // A completed procedure whose result is not to be had here is handled like one that is gone, and the host re-evaluates
         // authorization.
-        if (state == EmailServerState.HandoffClosed)
+        if (state == EmailServerState.Completed)
         {
             await GoneAsync(tx, block, EmailOutcome.NoLongerValid, reevaluate: true);
             return;
         }
         // Activation and key-recovery blocks are simply dropped. Superseded is reported as such,
         // and every other ending as Cancelled.
-        if (block.Origin != EmailBlockOrigin.OwnerFlow)
+        if (block.Origin != EmailBlockOrigin.Authorization)
         {
             if (Write(tx, null) == EmailProcedureOutcome.Written)
                 Publish(_ => EmailConfirmationStatus.Empty with
@@ -873,7 +873,7 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
         }
         Publish(_ => EmailConfirmationStatus.Empty with
         {
-            Origin = EmailBlockOrigin.OwnerFlow,
+            Origin = EmailBlockOrigin.Authorization,
             Mode = block.Mode,
             GateWithoutProcedure = true,
             Outcome = EmailOutcome.ExpiredAuthorization
@@ -891,11 +891,11 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
         {
             Origin = block.Origin,
             Mode = block.Mode,
-            GateWithoutProcedure = block.Origin == EmailBlockOrigin.OwnerFlow,
+            GateWithoutProcedure = block.Origin == EmailBlockOrigin.Authorization,
             Outcome = outcome
         });
         // Only owner-flow endings ask the host to re-evaluate authorization.
-        if (reevaluate && block.Origin == EmailBlockOrigin.OwnerFlow)
+        if (reevaluate && block.Origin == EmailBlockOrigin.Authorization)
             _host?.ReevaluateAuthorization();
         return Task.CompletedTask;
     }
@@ -925,9 +925,9 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
 
     private Task AwaitKeyAsync(EmailProcedureBlock block)
     {
-        // A block not yet waiting for the key moves to AwaitingKey only if it is still current and
+        // A block not yet waiting for the key moves to CompletedAwaitingKey only if it is still current and
         // the write succeeds; otherwise nothing is shown.
-        if (block.Phase != EmailBlockPhase.AwaitingKey)
+        if (block.Phase != EmailBlockPhase.CompletedAwaitingKey)
         {
             if (Read() is not { } held3 || !Same(held3.Block, block))
                 return Task.CompletedTask;
@@ -937,7 +937,7 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
             block = awaiting;
         }
         Publish(_ => FromBlock(block) with { Outcome = EmailOutcome.KeyNeeded });
-        if (block.Origin == EmailBlockOrigin.OwnerFlow)
+        if (block.Origin == EmailBlockOrigin.Authorization)
             RequestWindow();
         return Task.CompletedTask;
     }
@@ -953,8 +953,8 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
         Publish(s => FromBlock(block) with { MailState = s.MailState, NextSendAt = s.NextSendAt,
             ServerTime = s.ServerTime, ServerTimeAtMs = s.ServerTimeAtMs });
         RequestWindow();
-        // Only Preparing and Pending blocks ask the server; other phases are shown as stored.
-        if (block.Phase is EmailBlockPhase.Preparing or EmailBlockPhase.Pending)
+        // Only BeforeStart and Pending blocks ask the server; other phases are shown as stored.
+        if (block.Phase is EmailBlockPhase.BeforeStart or EmailBlockPhase.Pending)
             await RefreshAsync(block);
     }
 
@@ -1079,7 +1079,7 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
 
     /// <summary>
     /// Rebuilds the start request from the block's ids and computer name plus the host's current
-    /// marker or receipt. It returns null when an input is missing, for example a NewLicense block
+    /// marker or receipt. It returns null when an input is missing, for example a NewDevice block
     /// after a restart with no key entered.
     /// </summary>
     private (Func<string, string, EmailStartSecrets, WireRequest> Build, EmailStartSecrets Secrets)? RepeatStartOf(
@@ -1094,15 +1094,15 @@ internal sealed class EmailConfirmationCoordinator : IEmailProcedurePoint, IEmai
         {
             // Key modes need the stored key, the block's intent id and a marker on the host
             // record.
-            case EmailProcedureMode.NewLicense or EmailProcedureMode.ActivationRollback
+            case EmailProcedureMode.NewDevice or EmailProcedureMode.FullSlots
                 when key is not null && block.IntentId is { } intentId && _host?.Read() is { Marker: { } keyMarker }:
                 return ((requestId, nonce, s) => EmailProcedureProfile.StartWithKey(
                     requestId, nonce, block.Mode.Value, s, key, keyMarker, intentId, computerName), secrets);
-            case EmailProcedureMode.RestoreAccess or EmailProcedureMode.LimitedRecovery or EmailProcedureMode.Reauthorize
+            case EmailProcedureMode.KnownBurned or EmailProcedureMode.KnownThreshold or EmailProcedureMode.KnownMismatch
                 when _host?.Read() is { Marker: { } marker }:
                 return ((requestId, nonce, s) => EmailProcedureProfile.StartForActivation(
                     requestId, nonce, block.Mode.Value, s, block.LicenseId!, block.ActivationId!, marker, computerName), secrets);
-            case EmailProcedureMode.AccountKeyRecovery
+            case EmailProcedureMode.ReceiptRecovery
                 when key is not null && _host?.Read() is { ReceiptEnvelope: { } receipt }:
                 return ((requestId, nonce, s) => EmailProcedureProfile.StartWithReceipt(
                     requestId, nonce, s, key, receipt, computerName), secrets);

@@ -37,7 +37,7 @@ internal sealed record EmailConfirmationStatus
 
     /// <summary>Процедура ещё идёт: фаза задана и относится к трём первым фазам.</summary>
     public bool HasLiveProcedure =>
-        Phase is EmailBlockPhase.Requested or EmailBlockPhase.Sent or EmailBlockPhase.AwaitingCode;
+        Phase is EmailBlockPhase.BeforeStart or EmailBlockPhase.Prepared or EmailBlockPhase.Pending;
 
     /// <summary>Пустое состояние: все поля по умолчанию.</summary>
     public static EmailConfirmationStatus Empty { get; } = new();

@@ -22,7 +22,7 @@ internal static class InstallationInitializer
 
     internal static int Run(RuntimeStore store)
     {
-        var transaction = store.Execute(snapshot => snapshot.State == RuntimeStoreState.Absent
+        var transaction = store.Execute(snapshot => snapshot.State is RuntimeStoreState.Empty or RuntimeStoreState.Lost
             ? new RuntimeWrite(RuntimeWriteKind.NewChain, RuntimeRecord.NewInstallation(WirePrimitives.NewSecret()))
             : null);
         // An existing record is left as it stands; a new chain counts once its files are written.

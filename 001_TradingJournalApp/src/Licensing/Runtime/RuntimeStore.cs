@@ -121,7 +121,7 @@ internal sealed class RuntimeStore
 
         // A registry repair that did not land means the registry refuses this
         // process's writes.
-        if (reading.State == RuntimeStoreState.Active)
+        if (reading.State == RuntimeStoreState.Ready)
             _registryRefused = repairs.Any(step => step.Place == RuntimePlace.Registry);
 
         // The registry lags far behind the files and its marker could not be
@@ -131,7 +131,7 @@ internal sealed class RuntimeStore
 
         // A prepared copy that could not be promoted is not yet published, and a
         // write that would replace it must not go ahead.
-        var damaged = repairs.Where(step => step.Action == RepairAction.Promote)
+        var damaged = repairs.Where(step => step.Action == RepairAction.Publish)
             .Select(step => step.Record).ToHashSet();
 
         // The fourth argument is true only when every repair step landed or none was needed.
@@ -161,9 +161,9 @@ internal sealed class RuntimeStore
     // Each kind of write fits only the state it is meant for.
     private static bool Allows(RuntimeSnapshot snapshot, RuntimeWriteKind kind) => kind switch
     {
-        RuntimeWriteKind.Next => snapshot.State == RuntimeStoreState.Active,
-        RuntimeWriteKind.NewChain => snapshot.State is RuntimeStoreState.Absent or RuntimeStoreState.Recovery,
-        RuntimeWriteKind.Resolve => snapshot.State == RuntimeStoreState.Unknown,
+        RuntimeWriteKind.Next => snapshot.State == RuntimeStoreState.Ready,
+        RuntimeWriteKind.NewChain => snapshot.State is RuntimeStoreState.Empty or RuntimeStoreState.Lost,
+        RuntimeWriteKind.Resolve => snapshot.State == RuntimeStoreState.Conflict,
         _ => false,
     };
 
@@ -360,8 +360,8 @@ internal sealed class RuntimeStore
             // the copy at the step's place.
             bool ok = step.Action switch
             {
-                RepairAction.Promote => places.Next!.MoveTo(places.File.Path),
-                RepairAction.RepairFile => step.Place == RuntimePlace.File
+                RepairAction.Publish => places.Next!.MoveTo(places.File.Path),
+                RepairAction.Write => step.Place == RuntimePlace.File
                     ? places.File.Commit(step.Ciphertext!)
                     : places.Registry.Write(step.Ciphertext!),
                 _ => step.Place switch

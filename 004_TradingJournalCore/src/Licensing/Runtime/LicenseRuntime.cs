@@ -726,12 +726,18 @@ public sealed class RuntimeCopy<TRecord> where TRecord : class
     public static RuntimeCopy<TRecord> DpapiFailed(byte[] ciphertext) =>
         new(RuntimeCopyState.DpapiFailed, ciphertext, null, null);
 
+    /// <summary>A copy of another kind than the store keeps, reported as a protection failure without its bytes.</summary>
+    public static RuntimeCopy<TRecord> DpapiFailed() => new(RuntimeCopyState.DpapiFailed, null, null, null);
+
     /// <summary>
     /// Keeps both byte arrays, so a malformed copy still has its bytes even though it has no
     /// record.
     /// </summary>
     public static RuntimeCopy<TRecord> Malformed(byte[] ciphertext, byte[] plaintext) =>
         new(RuntimeCopyState.Malformed, ciphertext, plaintext, null);
+
+    /// <summary>A copy too large to read: damage, with no bytes kept.</summary>
+    public static RuntimeCopy<TRecord> Malformed() => new(RuntimeCopyState.Malformed, null, null, null);
 
     public static RuntimeCopy<TRecord> Valid(byte[] ciphertext, byte[] plaintext, TRecord record) =>
         new(RuntimeCopyState.Valid, ciphertext, plaintext, record);
