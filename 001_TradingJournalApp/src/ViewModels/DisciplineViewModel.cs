@@ -62,6 +62,11 @@ public sealed partial class DisciplineViewModel : ObservableObject
     /// <summary>True once at least one closed trade exists.</summary>
     public bool HasTrades => _summary.TradeCount > 0;
 
+    /// <summary>Whether the summary reached a verdict, clean share and checklist share.</summary>
+    public bool HasVerdict => _summary.VerdictPercent is not null;
+    public bool IsCleanMeasured => _summary.CleanPercent is not null;
+    public bool IsChecklistMeasured => _summary.ChecklistPercent is not null;
+
     // --- Verdict heading. ---
 
     public string HeadingPrefix => Strings.DisciplineVerdictHeadingPrefix + " ";

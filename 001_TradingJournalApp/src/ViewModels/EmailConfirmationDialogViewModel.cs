@@ -90,9 +90,9 @@ public sealed partial class EmailConfirmationDialogViewModel : ObservableObject,
     // ends; the OUTCOME line then carries the finished state on its own.
     //
     public string? ReasonText =>
-        _status is { Origin: EmailBlockOrigin.Device, Mode: EmailProcedureMode.Replacement }
+        _status is { Origin: EmailBlockOrigin.Activation, Mode: EmailProcedureMode.FullSlots }
             ? Strings.EmailReasonReplacement
-            : _status is { Origin: EmailBlockOrigin.Device }
+            : _status is { Origin: EmailBlockOrigin.Activation }
                 ? Strings.EmailReasonNewDevice
                 : Strings.EmailReasonAuthorization;
 
@@ -125,18 +125,18 @@ public sealed partial class EmailConfirmationDialogViewModel : ObservableObject,
         {
             if (Unavailable || Finished || !_status.HasLiveProcedure) return null;
 
-            // Example: MailState Sent with DisplayAddress null fills the sentence with the generic
+            // Example: MailState Accepted with DisplayAddress null fills the sentence with the generic
             // owner-address wording instead of an address.
             var address = _status.DisplayAddress ?? Strings.EmailOwnerAddress;
-            // NotSent, Queued and Sending share one sentence; a state not listed here yields null
+            // NotQueued, Queued and Sending share one sentence; a state not listed here yields null
             // and hides the line.
             return _status.MailState switch
             {
-                EmailMailState.NotSent
+                EmailMailState.NotQueued
                     or EmailMailState.Queued
                     or EmailMailState.Sending => Strings.Format(Strings.EmailMailQueued, address),
-                EmailMailState.Sent => Strings.Format(Strings.EmailMailSent, address),
-                EmailMailState.SendFailed => Strings.Format(Strings.EmailMailFailed, address),
+                EmailMailState.Accepted => Strings.Format(Strings.EmailMailSent, address),
+                EmailMailState.Failed => Strings.Format(Strings.EmailMailFailed, address),
                 EmailMailState.Unknown => Strings.Format(Strings.EmailMailUnknown, address),
                 _ => null,
             };
@@ -151,7 +151,7 @@ public sealed partial class EmailConfirmationDialogViewModel : ObservableObject,
     // there is no mail at all — the line must not imply either.
     //
     public bool ShowsSpamHint => HasMailText && _status.MailState is
-        EmailMailState.Queued or EmailMailState.Sending or EmailMailState.Sent;
+        EmailMailState.Queued or EmailMailState.Sending or EmailMailState.Accepted;
 
     public string SpamText => Strings.EmailSpamHint;
 
@@ -271,7 +271,7 @@ public sealed partial class EmailConfirmationDialogViewModel : ObservableObject,
     // The original question per state (§5.7): confirmed, revoked and unavailable end outside
     // the access question — the plan decides (or already has) for them.
     private bool Waited => !Finished && _status.Outcome is not EmailOutcome.Unavailable
-        && (_status.HasLiveProcedure || _status.Phase is EmailBlockPhase.ExpiredActivation
+        && (_status.HasLiveProcedure || _status.Outcome is EmailOutcome.ExpiredActivation
             || _status.Origin is EmailBlockOrigin.Authorization);
 
     public bool HasAccessText => AccessText is not null;

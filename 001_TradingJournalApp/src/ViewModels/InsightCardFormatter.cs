@@ -75,11 +75,11 @@ internal static class InsightCardFormatter
     /// </summary>
     private static string Advice(TagRuleType type) => type switch
     {
-        TagRuleType.RevengeTrade => Strings.InsightAdviceRevengeTrade,
+        TagRuleType.RevengeReentry => Strings.InsightAdviceRevengeTrade,
         TagRuleType.NoStopLoss => Strings.InsightAdviceNoStopLoss,
-        TagRuleType.Oversized => Strings.InsightAdviceOversized,
+        TagRuleType.OversizedVsMedian => Strings.InsightAdviceOversized,
         TagRuleType.SizeUpAfterLosses => Strings.InsightAdviceSizeUpAfterLosses,
-        TagRuleType.OutsideTradingHours => Strings.InsightAdviceOutsideTradingHours,
+        TagRuleType.OutsideTypicalHours => Strings.InsightAdviceOutsideTradingHours,
         _ => throw new ArgumentOutOfRangeException(nameof(type), type, null),
     };
 
@@ -174,12 +174,12 @@ internal static class InsightCardFormatter
         IReadOnlyDictionary<int, string> strategyNamesById) => d.Direction switch
     {
         // Win rate, not P&L: average P&L is dominated by position size.
-        ChecklistGapDirection.Rewarded => Strings.Format(
+        ChecklistGapDirection.WhenIncomplete => Strings.Format(
             Strings.InsightChecklistGapRewarded,
             StrategyName(d.StrategyId, strategyNamesById), Number(d.WinRateDeltaPp),
             Percent(d.CompleteWinRate), Percent(d.IncompleteWinRate)),
 
-        ChecklistGapDirection.Underused => Strings.Format(
+        ChecklistGapDirection.ModifiedWhenIncomplete => Strings.Format(
             Strings.InsightChecklistGapUnderused,
             StrategyName(d.StrategyId, strategyNamesById),
             Percent(d.CompleteWinRate), Percent(d.IncompleteWinRate)),
@@ -234,9 +234,9 @@ internal static class InsightCardFormatter
     {
         // Direction and granularity together select one of nine templates: Cell names a weekday
         // and an hour window, Hour only the window, and any other granularity only the weekday.
-        if (d.Direction == TimeOfDayDirection.BothSides)
+        if (d.Direction == TimeOfDayDirection.BestAboveAverageWorstBelow)
         {
-            if (d.Granularity == TimeOfDayGranularity.Cell)
+            if (d.Granularity == TimeOfDayGranularity.WeekdayAndHour)
             {
                 // Both windows on the same day: the day is named once.
                 var sameDay = d.BestWeekday == d.WorstWeekday;
@@ -267,11 +267,11 @@ internal static class InsightCardFormatter
 
         // One-sided cards also pass the baseline win rate so the single window can be compared
         // with the overall figure.
-        if (d.Direction == TimeOfDayDirection.WorstOnly)
+        if (d.Direction == TimeOfDayDirection.WorstAtSomeTimes)
         {
             return d.Granularity switch
             {
-                TimeOfDayGranularity.Cell => Strings.Format(
+                TimeOfDayGranularity.WeekdayAndHour => Strings.Format(
                     Strings.InsightTimeOfDayWorstOnlyCell,
                     Weekday(d.WorstWeekday), HourStart(d.WorstHour), HourEnd(d.WorstHour),
                     Percent(d.WorstWinRate), d.WorstSampleSize, Percent(d.BaselineWinRate)),
@@ -286,10 +286,10 @@ internal static class InsightCardFormatter
         }
 
         // Any direction other than BothSides, WorstOnly and BestOnly reaches the throw.
-        return d.Direction == TimeOfDayDirection.BestOnly
+        return d.Direction == TimeOfDayDirection.BetterAtSomeTimes
             ? d.Granularity switch
             {
-                TimeOfDayGranularity.Cell => Strings.Format(
+                TimeOfDayGranularity.WeekdayAndHour => Strings.Format(
                     Strings.InsightTimeOfDayBestOnlyCell,
                     Weekday(d.BestWeekday), HourStart(d.BestHour), HourEnd(d.BestHour),
                     Percent(d.BestWinRate), d.BestSampleSize, Percent(d.BaselineWinRate)),

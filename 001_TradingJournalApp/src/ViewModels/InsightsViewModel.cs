@@ -173,8 +173,8 @@ public sealed class InsightsViewModel : ObservableObject
         _closedTradeCount = closed.Count;
         var enabled = _ruleRepo.GetEnabled();
         var tagRules = _tagRuleRepo.GetAll(_accountId);
-        // Takes the tag of the first enabled close-strategy rule, or null when there is none.
-        var closeStrategyTagId = tagRules.FirstOrDefault(r => r.IsEnabled && r.RuleType == TagRuleType.TagCloseStrategy)?.TagId;
+        // Takes the tag of the first enabled outside-typical-hours rule, or null when there is none.
+        var closeStrategyTagId = tagRules.FirstOrDefault(r => r.IsEnabled && r.RuleType == TagRuleType.OutsideTypicalHours)?.TagId;
         // When a tag has several rules, only the first rule's type in GetAll order is kept.
         var tagRuleTypes = tagRules.GroupBy(r => r.TagId).ToDictionary(g => g.Key, g => g.First().RuleType);
 

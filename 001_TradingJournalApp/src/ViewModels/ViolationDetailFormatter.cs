@@ -14,13 +14,13 @@ internal static class ViolationDetailFormatter
     /// </summary>
     public static string Format(ViolationDetail detail) => detail switch
     {
-        MaxPositionSizeDetail d => Resources.Strings.Format(Resources.Strings.ViolationMaxPositionSize, d.Actual, d.Allowed),
-        SizeAboveMedianDetail d => Resources.Strings.Format(Resources.Strings.DetailSizeAboveMedian, d.Actual, d.Factor, d.Median),
-        RevengeTradeDetail d => Resources.Strings.Format(Resources.Strings.DetailRevengeMinutes, d.ActualMinutes, d.AllowedMinutes),
-        MaxTradesPerDayDetail d => Resources.Strings.Format(Resources.Strings.ViolationMaxTradesPerDay, d.Actual, d.TradingDay, d.Allowed),
-        TradingHoursDetail d => Resources.Strings.Format(Resources.Strings.DetailOutsideHours, d.ActualLocalTime, d.AllowedFrom, d.AllowedTo, d.TimeZoneId),
+        MaxPositionSizeDetail d => Resources.Strings.Format(Resources.Strings.ViolationMaxPositionSize, d.ActualQty, d.ThresholdQty),
+        SizeAboveMedianDetail d => Resources.Strings.Format(Resources.Strings.DetailSizeAboveMedian, d.ActualQty, d.Factor, d.Median),
+        RevengeTradeDetail d => Resources.Strings.Format(Resources.Strings.DetailRevengeMinutes, d.MinutesSinceLoss, d.ThresholdMinutes),
+        MaxTradesPerDayDetail d => Resources.Strings.Format(Resources.Strings.ViolationMaxTradesPerDay, d.Count, d.TradingDay.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), d.Threshold),
+        TradingHoursDetail d => Resources.Strings.Format(Resources.Strings.DetailOutsideHours, d.ActualTime, d.From, d.To, d.TimeZoneId),
         EntryWithoutPlanDetail d => FormatEntryWithoutPlan(d),
-        SizeUpAfterLossesDetail d => Resources.Strings.Format(Resources.Strings.DetailSizeUpAfterLosses, d.Actual, d.PreviousQuantity, d.ConsecutiveLossesObserved),
+        SizeUpAfterLossesDetail d => Resources.Strings.Format(Resources.Strings.DetailSizeUpAfterLosses, d.CandidateQty, d.PriorQty, d.ConsecutiveLosses),
         _ => detail.GetType().Name
     };
 
@@ -32,9 +32,9 @@ internal static class ViolationDetailFormatter
     private static string FormatEntryWithoutPlan(EntryWithoutPlanDetail d)
     {
         var parts = new List<string>();
-        if (d.RequirePattern && !d.HasPattern) parts.Add(Resources.Strings.ViolationEntryNoPattern);
+        if (d.ParamsRequirePattern && !d.HasPattern) parts.Add(Resources.Strings.ViolationEntryNoPattern);
         // The comparison with false treats only an explicit false as an incomplete checklist.
-        if (d.RequireChecklist && d.ChecklistComplete == false) parts.Add(Resources.Strings.ViolationEntryChecklistIncomplete);
+        if (d.ParamsRequireChecklist && d.HasChecklist == false) parts.Add(Resources.Strings.ViolationEntryChecklistIncomplete);
         return parts.Count > 0 ? string.Join(", ", parts) : Resources.Strings.ViolationEntryWithoutPlan;
     }
 }
