@@ -87,7 +87,7 @@ public static class AttemptFinalizer
             {
                 return ApplyRevokedCheckWithoutAnswer(record, time);
             }
-            // Every kind other than CountedFailure goes to the recovery path, which throws
+            // Every kind other than Counted goes to the recovery path, which throws
             // InvalidOperationException unless the kind is Recovery. That exception, like the one
             // for a failure already applied, is not caught below and reaches the caller.
             return record.Authorization.Attempt.Kind == AttemptKind.Counted
