@@ -3,6 +3,7 @@
  * (U2) and the update dialog's download link and "don't remind" (U3).
  */
 using System.Text;
+using System.Text.Json;
 using TradingJournal.App.Settings;
 using TradingJournal.App.Updates;
 using TradingJournal.Core.Licensing;
@@ -74,20 +75,16 @@ public sealed class UpdateCheckTests : IDisposable
     }
 
     [Fact]
-    public async Task CheckFailsWhenTheFeedServerIsDown()
+    public async Task CheckFailsWhenTheServerIsDownOrTheFeedIsTampered()
     {
-        var result = await Service(UpdateFeedStandIn.DownUrl, Installed).CheckAsync("en");
+        var down = await Service(UpdateFeedStandIn.DownUrl, Installed).CheckAsync("en");
+        Assert.Equal(UpdateCheckOutcome.Failed, down.Outcome);
+        Assert.Null(down.Feed);
 
-        Assert.Equal(UpdateCheckOutcome.Failed, result.Outcome);
-        Assert.Null(result.Feed);
-    }
-
-    [Fact]
-    public async Task TamperedFeedIsRefused()
-    {
+        // The payload re-encoded with another version after signing.
         var service = Service(_feed.FeedUrl, Installed);
         var signed = (await service.CheckAsync("en")).Feed!;
-        var payload = System.Text.Json.JsonDocument.Parse(signed).RootElement.GetProperty("payload").GetString()!;
+        var payload = JsonDocument.Parse(signed).RootElement.GetProperty("payload").GetString()!;
         var text = Encoding.UTF8.GetString(Convert.FromBase64String(payload)).Replace("1.1.0", "9.9.0");
         var tampered = signed.Replace(payload, Convert.ToBase64String(Encoding.UTF8.GetBytes(text)));
 
