@@ -65,12 +65,17 @@ public sealed class UpdateCheckTests : IDisposable
     }
 
     [Fact]
-    public async Task CheckNowFindsTheInstallUpToDate()
+    public async Task CheckNowFindsTheInstallUpToDateAndIsClosedForARevokedLicence()
     {
-        var result = await ManualUpdateCheck.RunAsync(
-            () => true, () => _settings.RecordAttempt(Now, "en"), () => Service(_feed.FeedUrl, Offered).CheckAsync("en"));
+        Task<UpdateCheckResult?> CheckNow(LicenseRuntimeState state) => ManualUpdateCheck.RunAsync(
+            () => UpdateLicenceGate.IsOpen(state),
+            () => _settings.RecordAttempt(Now, "en"),
+            () => Service(_feed.FeedUrl, Offered).CheckAsync("en"));
 
-        Assert.Equal(UpdateCheckOutcome.UpToDate, result?.Outcome);
+        Assert.Null(await CheckNow(LicenseRuntimeState.Revoked));
+        Assert.True(_settings.IsDue(Now, "en"));
+
+        Assert.Equal(UpdateCheckOutcome.UpToDate, (await CheckNow(LicenseRuntimeState.Unavailable))?.Outcome);
         Assert.False(_settings.IsDue(Now, "en"));
     }
 
