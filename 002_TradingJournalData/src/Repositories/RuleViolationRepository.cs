@@ -19,7 +19,7 @@ public sealed class RuleViolationRepository
     private static readonly JsonSerializerOptions JsonOptions =
         new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase };
 
-    /// <summary>Columns shared by the reads; callers append joins and a WHERE clause.</summary>
+    /// <summary>The violation columns with its rule's name, type and severity; callers append a WHERE clause.</summary>
     private const string SelectColumns = """
         SELECT v.id           AS Id,
                v.trade_id     AS TradeId,
