@@ -101,11 +101,16 @@ public sealed partial class MappingStepViewModel : ObservableObject
 
     private string Algorithm => AlgorithmIndex == 1 ? Direct : Fifo;
 
-    /// <summary>Takes the chosen file's columns and detected delimiter; mapped fields keep a column that still exists.</summary>
+    /// <summary>
+    /// Takes the chosen file's columns and detected delimiter and starts a new pass without a
+    /// profile; mapped fields keep a column that still exists.
+    /// </summary>
     public void SetHeaders(IReadOnlyList<string> headers, char delimiter)
     {
         ArgumentNullException.ThrowIfNull(headers);
         _headers = headers;
+        _baseProfile = new ImportProfile();
+        _profileStatus = null;
         var index = Array.IndexOf(Delimiters, delimiter);
         DelimiterIndex = index < 0 ? 0 : index;
         TimeZoneNotice = null;

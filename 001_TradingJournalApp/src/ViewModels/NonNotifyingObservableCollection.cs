@@ -1,24 +1,15 @@
 /*
- * A collection handed out once and never changed afterwards, so it raises no change events.
+ * A collection filled once, at construction, and handed out as a read-only list: filling it through
+ * the constructor raises no change event, and nothing changes it afterwards.
  */
 using System.Collections.ObjectModel;
-using System.Collections.Specialized;
-using System.ComponentModel;
 
 namespace TradingJournal.App.ViewModels;
 
-/// <summary>An <see cref="ObservableCollection{T}"/> that keeps its change notifications to itself.</summary>
+/// <summary>An <see cref="ObservableCollection{T}"/> that gets its items at construction only.</summary>
 public sealed class NonNotifyingObservableCollection<T> : ObservableCollection<T>
 {
     public NonNotifyingObservableCollection(IEnumerable<T> items) : base(items)
-    {
-    }
-
-    protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
-    {
-    }
-
-    protected override void OnPropertyChanged(PropertyChangedEventArgs e)
     {
     }
 }
