@@ -61,7 +61,10 @@ public static class DemoJournalLauncher
         int evaluation = accounts.Create("Demo evaluation", "USD", 5_000_000);
         int strategy = new StrategyRepository(factory).Create(main, "Opening range breakout",
             "Break of the first 15-minute range in the direction of the day's trend.");
-        var instruments = new InstrumentRepository(factory).GetActive().Take(2).ToList();
+        // Two index futures where the schema holds them, else the first two instruments.
+        var active = new InstrumentRepository(factory).GetActive();
+        var instruments = active.Where(instrument => instrument.Symbol is "ES" or "NQ").ToList();
+        instruments = instruments.Count > 0 ? instruments : active.Take(2).ToList();
 
         if (instruments.Count > 0)
         {

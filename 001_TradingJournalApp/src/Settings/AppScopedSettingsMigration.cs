@@ -1,10 +1,10 @@
 /*
- * Older builds kept the person's interface settings inside the journal, in ui_state and
- * app_settings, so they changed with every journal opened. Run copies them once into the
- * app-scoped settings: a key already set there is left alone, and a done mark stops later runs,
- * whichever journal is open then. The demo journal holds no values of the person's own, so
- * opening it neither copies nor sets the mark. The journal's rows are left in place; nothing reads
- * them any more.
+ * Older builds kept the person's interface settings, and the choice to check for updates on
+ * start-up, inside the journal, in ui_state and app_settings, so they changed with every journal
+ * opened. Run copies them once into the app-scoped settings: a key already set there is left
+ * alone, and a done mark stops later runs, whichever journal is open then. The demo journal holds
+ * no values of the person's own, so opening it neither copies nor sets the mark. The journal's
+ * rows are left in place; nothing reads them any more.
  */
 using TradingJournal.App.Updates;
 using TradingJournal.Data.Repositories;
@@ -47,6 +47,13 @@ public static class AppScopedSettingsMigration
             {
                 settings.Set(key, value);
             }
+        }
+
+        // The start-up update check's choice, which older builds kept with the journal's settings.
+        if (settings.Get(UpdateSettings.CheckOnStartupKey) is null
+            && bool.TryParse(appSettings.Get(UpdateSettings.CheckOnStartupKey), out var checkOnStartup))
+        {
+            updateSettings.WriteCheckOnStartup(checkOnStartup);
         }
 
         settings.Set(DoneKey, "1");
