@@ -143,6 +143,57 @@ public override void Initialize()
 	AvaloniaXamlLoader.Load(this);
 }
 
+/// <summary>
+/// The start-up sequence: the language, the journal in its two migration stages, licensing, the
+/// write gate, the main window with its view model and placement, updates and the licence
+/// runtime. The due notices are read from the trial status here and shown once the window opens.
+/// </summary>
+public override void OnFrameworkInitializationCompleted()
+{
+	if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+	{
+		IReadOnlyList<string> args = desktop.Args ?? [];
+		var settings = _settings = AppScopedSettings.ForCurrentUser();
+		string language = UiLanguage.ResolveAndRemember(settings.Get("ui.language"),
+			CultureInfo.CurrentUICulture, code => settings.Set("ui.language", code));
+		UiLanguage.Apply(UiLanguage.Resolve(language, CultureInfo.CurrentUICulture));
+		UiTheme.ApplyStored(settings.Get("ui.theme"));
+
+		var (factory, schemaVersion, uiState) = OpenDatabase(args, language);
+		var (license, trial) = OpenLicensing(args, factory);
+
+		if (_runtimeStatus.State == LicenseRuntimeState.InstallationIncomplete)
+		{
+			OpenInstallationIncomplete(desktop);
+			base.OnFrameworkInitializationCompleted();
+			return;
+		}
+
+		var gate = BuildWriteGate(trial!);
+		var window = new MainWindow
+		{
+			Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://FendeNex/Assets/app.ico"))),
+		};
+		window.DataContext = BuildMainWindowViewModel(factory, new AvaloniaClipboardImageService(() => window.Clipboard),
+			schemaVersion, uiState, trial!, license, gate);
+		window.LicenseKeyInteraction = ShowLicenseKeyDialog;
+
+		// A revoked licence keeps the journal closed to writes and is announced at start.
+		_licenceNoticeDue = NoticeFor(_runtimeStatus, revocation: !_opensJournal);
+		_readOnlyNoticeDue = trial is { IsExpired: true } && !gate.CanStartWrite;
+		_noticeDaysLeft = trial is { ShouldWarn: true, IsExpired: false } ? trial.DaysLeft : null;
+
+		RestoreWindowPlacement(window, settings);
+		WireUpdates(args, factory, window);
+		window.Opened += OnMainWindowOpened;
+		desktop.MainWindow = window;
+		StartLicensing(window);
+		desktop.Exit += (_, _) => _connectionFactory?.CheckpointAndRelease();
+	}
+
+	base.OnFrameworkInitializationCompleted();
+}
+
 (LicenseState? License, TrialStatus Trial) OpenLicensing(IReadOnlyList<string> args,
 	SqliteConnectionFactory factory)
 {
