@@ -1,4 +1,5 @@
 using Avalonia;
+using SkiaSharp;
 
 namespace TradingJournal.App;
 
@@ -22,4 +23,23 @@ internal static class AttachmentThumbnail
     /// JPEG quality used for thumbnails.
     /// </summary>
     public const int JpegQuality = 80;
+
+    /// <summary>
+    /// The preview of an image: scaled down to fit within <see cref="Size"/> (never up) and
+    /// encoded as JPEG at <see cref="JpegQuality"/>. Throws when the bytes are no image.
+    /// </summary>
+    public static byte[] Create(byte[] imageData)
+    {
+        ArgumentNullException.ThrowIfNull(imageData);
+        using var source = SKBitmap.Decode(imageData)
+            ?? throw new ArgumentException("The data is not an image.", nameof(imageData));
+        var scale = Math.Min(1.0, Math.Min((double)Size.Width / source.Width, (double)Size.Height / source.Height));
+        var info = new SKImageInfo(
+            Math.Max(1, (int)Math.Round(source.Width * scale)),
+            Math.Max(1, (int)Math.Round(source.Height * scale)));
+        using var scaled = source.Resize(info, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
+        using var image = SKImage.FromBitmap(scaled);
+        using var encoded = image.Encode(SKEncodedImageFormat.Jpeg, JpegQuality);
+        return encoded.ToArray();
+    }
 }

@@ -104,7 +104,7 @@ internal sealed partial class DeviceConfirmationDialogViewModel : ObservableObje
             return mail.State switch
             {
                 EmailMailState.Queued or EmailMailState.Sending => Strings.Format(Strings.DeviceMailQueued, Address(mail)),
-                EmailMailState.Sent => Strings.Format(Strings.DeviceMailSent, Address(mail)),
+                EmailMailState.Accepted => Strings.Format(Strings.DeviceMailSent, Address(mail)),
                 EmailMailState.Failed => Strings.Format(Strings.DeviceMailFailed, Address(mail)),
                 EmailMailState.Unknown => Strings.Format(Strings.DeviceMailUnknown, Address(mail)),
                 _ => null,
@@ -126,7 +126,7 @@ internal sealed partial class DeviceConfirmationDialogViewModel : ObservableObje
         {
             // The hint appears only for states where a mail may still arrive; Failed and Unknown
             // never show it.
-            return HasMailText && mail?.State is EmailMailState.Queued or EmailMailState.Sending or EmailMailState.Sent;
+            return HasMailText && mail?.State is EmailMailState.Queued or EmailMailState.Sending or EmailMailState.Accepted;
         }
     }
 

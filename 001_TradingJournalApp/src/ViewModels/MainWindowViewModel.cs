@@ -804,12 +804,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     /// <summary>
     /// Whether a licence currently carries the app. After sunset this is read from the write gate:
-    /// writes allowed with no access reason. Before sunset it holds for an Active licence and also
-    /// for GraceExhausted.
+    /// writes allowed with the licence as the reason. Before sunset it holds for a Licensed licence
+    /// and also for GraceExhausted.
     /// </summary>
     private bool LicenceStands => IsSunset
-        ? WriteGate.Decision is { CanStartWrite: true, Reason: AccessReason.None }
-        : LicenceStatus?.State is LicenseRuntimeState.Active or LicenseRuntimeState.GraceExhausted;
+        ? WriteGate.Decision is { CanStartWrite: true, Reason: AccessReason.Licence }
+        : LicenceStatus?.State is LicenseRuntimeState.Licensed or LicenseRuntimeState.GraceExhausted;
 
     /// <summary>
     /// Stores the runtime status and licence and re-announces all licensing properties; license may
@@ -855,7 +855,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             {
                 case LicenseRuntimeState.GraceExhausted:
                     return IsSunset ? null : Strings.LicenceGraceExhausted;
-                case LicenseRuntimeState.Active:
+                case LicenseRuntimeState.Licensed:
                     if (IsSunset)
                     {
                         return null;
@@ -1047,11 +1047,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
     }
 
     /// <summary>
-    /// A required key counts here only when the requirement does not come from the trial.
+    /// A required key counts here only when it does not come from a new activation, which the key
+    /// dialog started from the trial.
     /// </summary>
     private bool EmailKeyNeeded =>
-        _emailStatus is { Phase: EmailBlockPhase.KeyRequired } status
-        && status.Origin != EmailBlockOrigin.Trial;
+        _emailStatus is { Phase: EmailBlockPhase.CompletedAwaitingKey } status
+        && status.Origin != EmailBlockOrigin.Activation;
+
+    /// <summary>A live procedure whose link is still valid.</summary>
+    private bool EmailWaiting => EmailWaitingLeft() is not null;
 
     public bool HasEmailBlock => HasEmailAboutText || HasEmailAboutNote;
 
@@ -1194,7 +1198,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
 
     /// <summary>
     /// Keeps the entry form's strategy choices current. When required checklist criteria changed,
-    /// every enabled RequiredChecklist rule of the account is recalculated before the reload, so
+    /// every enabled EntryWithoutPlan rule of the account is recalculated before the reload, so
     /// violations reflect the new criteria.
     /// </summary>
     private void OnStrategiesChanged(bool requiredCriteriaChanged)
@@ -1204,7 +1208,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             foreach (var rule in _disciplineRules.GetEnabled(_account.Id))
             {
-                if (rule.RuleType == RuleType.RequiredChecklist)
+                if (rule.RuleType == RuleType.EntryWithoutPlan)
                 {
                     _disciplineService.RecalculateForRule(rule.Id);
                 }
@@ -1527,7 +1531,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// </summary>
     private async Task RemindReadOnlyOnceAsync()
     {
-        if (_trialReminderShown || WriteGate.Decision.Reason != AccessReason.TrialExpired)
+        if (_trialReminderShown || WriteGate.Decision is not { CanStartWrite: false, Reason: AccessReason.Trial })
         {
             return;
         }
@@ -1785,6 +1789,23 @@ public sealed partial class MainWindowViewModel : ObservableObject
             .Select(tagId => tagsById.GetValueOrDefault(tagId))
             .Where(tag => tag is not null && tagGroupCodeById.GetValueOrDefault(tag.TagGroupId) == groupCode)
             .Select(tag => autoOnlyTagIds.Contains(tag!.Id) ? tag.Name + "*" : tag!.Name));
+
+    /// <summary>
+    /// The trade's tags under their groups, in group order; names keep the order of tagIds, unknown
+    /// tag ids are skipped and groups without a tag of the trade are left out.
+    /// </summary>
+    private static IReadOnlyList<TradeDetailsTagGroup> GroupTagNames(
+        IReadOnlyList<int> tagIds,
+        IReadOnlyDictionary<int, Tag> tagsById,
+        IReadOnlyList<TagGroup> groups) =>
+        groups
+            .Select(group => new TradeDetailsTagGroup(group.Name, tagIds
+                .Select(tagId => tagsById.GetValueOrDefault(tagId))
+                .Where(tag => tag is not null && tag.TagGroupId == group.Id)
+                .Select(tag => tag!.Name)
+                .ToList()))
+            .Where(group => group.TagNames.Count > 0)
+            .ToList();
 
     /// <summary>
     /// Write access is checked only after confirming the wizard can be shown. If the import went to

@@ -26,10 +26,10 @@ public static class SeededTypeNames
     public static string For(TagRuleType type, string storedName) => type switch
     {
         TagRuleType.NoStopLoss => Translate(storedName, SeededNoStopLoss, Strings.AutoTagTypeNoStopLoss),
-        TagRuleType.Oversized => Translate(storedName, SeededOversized, Strings.AutoTagTypeOversized),
-        TagRuleType.RevengeTrade => Translate(storedName, SeededRevengeTrade, Strings.AutoTagTypeRevengeTrade),
+        TagRuleType.OversizedVsMedian => Translate(storedName, SeededOversized, Strings.AutoTagTypeOversized),
+        TagRuleType.RevengeReentry => Translate(storedName, SeededRevengeTrade, Strings.AutoTagTypeRevengeTrade),
         TagRuleType.SizeUpAfterLosses => Translate(storedName, SeededSizeUpAfterLosses, Strings.AutoTagTypeSizeUpAfterLosses),
-        TagRuleType.OutsideTradingHours => Translate(storedName, SeededOutsideTradingHours, Strings.AutoTagTypeOutsideTradingHours),
+        TagRuleType.OutsideTypicalHours => Translate(storedName, SeededOutsideTradingHours, Strings.AutoTagTypeOutsideTradingHours),
         _ => storedName
     };
 
