@@ -34,11 +34,11 @@ public sealed class DisciplineGauge : Control
     // (index 0 = left-most = lowest band).
     private static readonly Color[] BandColors =
     [
-        Color.FromRgb(0xD5, 0x35, 0x2A), // Unstable
-        Color.FromRgb(0xE8, 0x8B, 0x2C), // Developing
-        Color.FromRgb(0xEE, 0xC4, 0x2E), // Disciplined
-        Color.FromRgb(0x8D, 0xC6, 0x3F), // Composed
-        Color.FromRgb(0x27, 0xA1, 0x40), // Elite
+        Color.FromRgb(0xD5, 0x35, 0x2A), // Critical
+        Color.FromRgb(0xE8, 0x8B, 0x2C), // Low
+        Color.FromRgb(0xEE, 0xC4, 0x2E), // Moderate
+        Color.FromRgb(0x8D, 0xC6, 0x3F), // Good
+        Color.FromRgb(0x27, 0xA1, 0x40), // Excellent
     ];
 
     // Which band each segment belongs to, in the same left-to-right order as
@@ -46,11 +46,11 @@ public sealed class DisciplineGauge : Control
     // and the highest band at the right (score 100).
     private static readonly DisciplineLevel[] BandLevels =
     [
-        DisciplineLevel.Unstable,
-        DisciplineLevel.Developing,
-        DisciplineLevel.Disciplined,
-        DisciplineLevel.Composed,
-        DisciplineLevel.Elite,
+        DisciplineLevel.Critical,
+        DisciplineLevel.Low,
+        DisciplineLevel.Moderate,
+        DisciplineLevel.Good,
+        DisciplineLevel.Excellent,
     ];
 
     // Lighten/darken applied to each base colour for the ring's radial

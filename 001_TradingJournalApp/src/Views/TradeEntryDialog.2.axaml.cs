@@ -1,11 +1,11 @@
 /*
  * Builds the whole trade-entry window in code: a footer with error, warning and hint lines, a
  * result preview and Save/Cancel, docked under a scrolling three-column form. Each control is
- * bound by path. The form's ScrollViewer narrows its DataContext to Form, so paths inside the form
- * are relative to Form, while footer paths spell out "Form." or point at window-level members such
+ * bound by path. The form's ScrollViewer narrows its DataContext to Entry, so paths inside the form
+ * are relative to Entry, while footer paths spell out "Entry." or point at window-level members such
  * as ErrorMessage and SaveCommand. Named controls are registered in one NameScope that
  * InitializeComponent creates before building and completes afterwards, which is what lets
- * FindControl lookups like the exit-time focus handler resolve them. Styles and the CalendarIcon
+ * FindControl lookups like the named parts below resolve them. Styles and the CalendarIcon
  * resource are added before the form is built, because CreateFields reads the icon with
  * FindResource while building.
  */
@@ -24,8 +24,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using TradingJournal.App.Controls;
-using TradingJournal.App.Services;
 using TradingJournal.App.ViewModels;
 using TradingJournal.App.Resources;
 using TradingJournal.Core.Domain;
@@ -47,7 +45,7 @@ public partial class TradeEntryDialog : Window
         var names = new NameScope();
         NameScope.SetNameScope(this, names);
 
-        this.Bind(TitleProperty, new Binding("Form.Title"));
+        this.Bind(TitleProperty, new Binding("Entry.FormTitle"));
         Width = 1016;
         Height = 653;
         MinWidth = 860;
@@ -57,11 +55,11 @@ public partial class TradeEntryDialog : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
         var pasteBinding = new KeyBinding { Gesture = KeyGesture.Parse("Ctrl+V") };
-        pasteBinding.Bind(KeyBinding.CommandProperty, new Binding("Form.Attachments.PasteCommand"));
+        pasteBinding.Bind(KeyBinding.CommandProperty, new Binding("Entry.Attachments.PasteFromClipboardCommand"));
         KeyBindings.Add(pasteBinding);
 
         AddStyles();
-        Resources.Add("CalendarIcon", BuildCalendarIcon());
+        Resources.Add("CalendarIcon", CreateCalendarIconGeometry());
 
         var root = new DockPanel { Margin = new Thickness(20) };
         root.Children.Add(CreateFooter());
@@ -70,6 +68,12 @@ public partial class TradeEntryDialog : Window
 
         names.Complete();
     }
+
+    // The named parts the code-behind reaches, looked up in the name scope built above.
+    private TextBox EntryTimeBox => this.FindControl<TextBox>("EntryTimeBox")!;
+    private TextBox ExitTimeBox => this.FindControl<TextBox>("ExitTimeBox")!;
+    private Border ChecklistZone => this.FindControl<Border>("ChecklistZone")!;
+    private Border TagZone => this.FindControl<Border>("TagZone")!;
 
     /// <summary>
     /// Adds window-level styles selected by the classes "label", "section", "derived-value" and
@@ -155,7 +159,7 @@ public partial class TradeEntryDialog : Window
             Foreground = new ImmutableSolidColorBrush(0xFFC0392B),
             Margin = new Thickness(0, 0, 0, 8),
         };
-        // ErrorMessage has no "Form." prefix, so it is read from the window's own DataContext, not
+        // ErrorMessage has no "Entry." prefix, so it is read from the window's own DataContext, not
         // from the form.
         errorText.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
         // The error line is hidden whenever ErrorMessage is null or empty, so it takes no space
@@ -170,8 +174,8 @@ public partial class TradeEntryDialog : Window
             TextWrapping = TextWrapping.Wrap,
             Margin = new Thickness(0, 0, 0, 8),
         };
-        warningText.Bind(TextBlock.TextProperty, new Binding("Form.Warning"));
-        warningText.Bind(Visual.IsVisibleProperty, new Binding("Form.Warning") { Converter = StringConverters.IsNotNullOrEmpty });
+        warningText.Bind(TextBlock.TextProperty, new Binding("Entry.PriceGridWarning"));
+        warningText.Bind(Visual.IsVisibleProperty, new Binding("Entry.PriceGridWarning") { Converter = StringConverters.IsNotNullOrEmpty });
         footer.Children.Add(warningText);
 
         var noStopHint = new TextBlock
@@ -184,7 +188,7 @@ public partial class TradeEntryDialog : Window
         BindResource(noStopHint, Visual.OpacityProperty, "AppHintTextOpacity");
         // Unlike the error and warning lines, this hint's visibility comes from a boolean on the
         // form, not from whether its text is empty.
-        noStopHint.Bind(Visual.IsVisibleProperty, new Binding("Form.ShowNoStopHint"));
+        noStopHint.Bind(Visual.IsVisibleProperty, new Binding("Entry.ShowNoStopHint"));
         footer.Children.Add(noStopHint);
 
         // The middle star column takes the spare width, pushing the preview to the left edge and
@@ -210,15 +214,15 @@ public partial class TradeEntryDialog : Window
             RowDefinitions = new RowDefinitions("Auto,3,Auto"),
         };
         preview.Children.Add(CreateMutedText(Strings.PreviewGross, 0, 0));
-        preview.Children.Add(CreateBoundText("Form.PreviewGross", 0, 2));
+        preview.Children.Add(CreateBoundText("Entry.GrossText", 0, 2));
         preview.Children.Add(CreateMutedText(Strings.PreviewNet, 0, 4));
-        var netText = CreateBoundText("Form.PreviewNet", 0, 6);
+        var netText = CreateBoundText("Entry.NetText", 0, 6);
         netText.FontWeight = FontWeight.SemiBold;
         preview.Children.Add(netText);
         preview.Children.Add(CreateMutedText(Strings.PreviewRisk, 2, 0));
-        preview.Children.Add(CreateBoundText("Form.PreviewRisk", 2, 2));
+        preview.Children.Add(CreateBoundText("Entry.RiskText", 2, 2));
         preview.Children.Add(CreateMutedText(Strings.PreviewRMultiple, 2, 4));
-        preview.Children.Add(CreateBoundText("Form.PreviewRMultiple", 2, 6));
+        preview.Children.Add(CreateBoundText("Entry.RMultipleText", 2, 6));
         previewBorder.Child = preview;
         summary.Children.Add(previewBorder);
 
@@ -231,7 +235,7 @@ public partial class TradeEntryDialog : Window
         Grid.SetColumn(actions, 2);
 
         var saveButton = new Button { Padding = new Thickness(14, 5) };
-        saveButton.Bind(ContentControl.ContentProperty, new Binding("Form.SaveLabel"));
+        saveButton.Bind(ContentControl.ContentProperty, new Binding("Entry.SaveButtonLabel"));
         // The button text comes from the form, while the command is taken from the window's
         // DataContext.
         saveButton.Bind(Button.CommandProperty, new Binding("SaveCommand"));
@@ -267,8 +271,8 @@ public partial class TradeEntryDialog : Window
             formScroll.Padding = gutter;
         }
 
-        // From here on, every binding path inside the form is relative to Form.
-        formScroll.Bind(DataContextProperty, new Binding("Form"));
+        // From here on, every binding path inside the form is relative to Entry.
+        formScroll.Bind(DataContextProperty, new Binding("Entry"));
 
         // The star rows share the height left after the ScreenMargin pixel row in the ratio 1.237
         // to 1. For example, 680 px of remaining height gives the top row about 376 px and the
@@ -297,7 +301,7 @@ public partial class TradeEntryDialog : Window
         Grid.SetColumn(attachments, 2);
         Grid.SetColumnSpan(attachments, 3);
         Grid.SetRow(attachments, 2);
-        // Relative to Form, this resolves to Form.Attachments, the same object whose PasteCommand
+        // Relative to Entry, this resolves to Entry.Attachments, the same object whose PasteCommand
         // the window's Ctrl+V binding calls.
         attachments.Bind(DataContextProperty, new Binding("Attachments"));
         layout.Children.Add(attachments);
@@ -317,8 +321,8 @@ public partial class TradeEntryDialog : Window
         Grid.SetRowSpan(fields, 3);
 
         var instrumentCombo = CreateComboBox("Instruments", "SelectedInstrument",
-            new FuncDataTemplate<Instrument>((_, _) => BuildInstrumentItem()));
-        var timeZoneBox = CreateTextBox("EntryTimeZone");
+            new FuncDataTemplate<Instrument>((_, _) => CreateDisplayNameItem()));
+        var timeZoneBox = CreateTextBox("TimeZoneId");
         timeZoneBox.Classes.Add("derived-value");
         // The time zone box is shown but cannot be edited; the tooltip carries the explanation.
         timeZoneBox.IsEnabled = false;
@@ -328,7 +332,7 @@ public partial class TradeEntryDialog : Window
             CreateField(2, Strings.FieldEntryTimeZone, timeZoneBox)));
 
         var directionCombo = CreateComboBox("Directions", "SelectedDirection",
-            new FuncDataTemplate<DirectionOption>((_, _) => BuildDirectionItem()));
+            new FuncDataTemplate<DirectionOption>((_, _) => CreateLabelItem()));
         fields.Children.Add(CreateFieldRow(1, "*,8,*", true,
             CreateField(0, Strings.FieldDirection, directionCombo),
             CreateField(2, Strings.FieldQuantity, CreateTextBox("Quantity"))));
@@ -391,8 +395,8 @@ public partial class TradeEntryDialog : Window
     }
 
     /// <summary>
-    /// Builds the strategy column in the top row. The strategy picker binds under Form.Strategy,
-    /// and the checklist block below it is shown only when the strategy reports a checklist.
+    /// Builds the strategy column in the top row. The strategy picker binds under Entry.StrategyPicker,
+    /// and the checklist block below it is shown only once a strategy is picked.
     /// </summary>
     private Control CreateStrategyPanel(INameScope names)
     {
@@ -404,15 +408,15 @@ public partial class TradeEntryDialog : Window
         DockPanel.SetDock(strategyLabel, Dock.Top);
         strategyPanel.Children.Add(strategyLabel);
 
-        var strategyCombo = CreateComboBox("Strategy.Strategies", "Strategy.SelectedStrategy",
-            new FuncDataTemplate<Strategy>((_, _) => BuildStrategyItem()));
+        var strategyCombo = CreateComboBox("StrategyPicker.AvailableStrategies", "StrategyPicker.SelectedStrategy",
+            new FuncDataTemplate<Strategy>((_, _) => CreateNameItem()));
         strategyCombo.Name = "StrategyCombo";
         names.Register("StrategyCombo", strategyCombo);
         DockPanel.SetDock(strategyCombo, Dock.Top);
         strategyPanel.Children.Add(strategyCombo);
 
         var checklistPanel = new DockPanel { Margin = new Thickness(0, 8, 0, 0) };
-        checklistPanel.Bind(Visual.IsVisibleProperty, new Binding("Strategy.HasChecklist"));
+        checklistPanel.Bind(Visual.IsVisibleProperty, new Binding("StrategyPicker.HasStrategy"));
 
         var checklistLabel = CreateLabel(Strings.LabelChecklist);
         DockPanel.SetDock(checklistLabel, Dock.Top);
@@ -420,10 +424,10 @@ public partial class TradeEntryDialog : Window
 
         var checklistItems = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<ChecklistItemViewModel>((_, _) => BuildChecklistItem()),
+            ItemTemplate = new FuncDataTemplate<ChecklistItemViewModel>((_, _) => CreateCheckItem()),
         };
         checklistItems.Classes.Add("checklist");
-        checklistItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("Strategy.ChecklistItems"));
+        checklistItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("StrategyPicker.ChecklistItems"));
         // The checklist items scroll inside a bordered zone that is at least 100 px tall.
         checklistPanel.Children.Add(CreateZone(names, "ChecklistZone", 100, checklistItems));
 
@@ -463,9 +467,9 @@ public partial class TradeEntryDialog : Window
 
         var tagItems = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<TagPickerViewModel>((_, _) => BuildTagItem()),
+            ItemTemplate = new FuncDataTemplate<TagPickerViewModel>((_, _) => CreateTagRow()),
         };
-        tagItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tags"));
+        tagItems.Bind(ItemsControl.ItemsSourceProperty, new Binding("TagPickers"));
 
         var tagZone = CreateZone(names, "TagZone", 106, tagItems);
         tagZone.Margin = new Thickness(0, 4, 0, 0);
@@ -623,29 +627,5 @@ public partial class TradeEntryDialog : Window
     private static void BindResource(StyledElement target, AvaloniaProperty property, string key)
     {
         target.Bind(property, target.GetResourceObservable(key));
-    }
-
-    /// <summary>
-    /// Selects all of the exit time text on the first focus that finds the box non-empty. An empty
-    /// box returns before the flag is set, so a later focus after text has appeared still gets the
-    /// selection. Once _exitSelectSeeded is set, later focuses leave the caret alone.
-    /// </summary>
-    private void OnExitTimeGotFocus(object? sender, FocusChangedEventArgs e)
-    {
-        var box = this.FindControl<TextBox>("ExitTimeBox");
-        if (box is null || string.IsNullOrWhiteSpace(box.Text))
-        {
-            return;
-        }
-
-        if (_exitSelectSeeded)
-        {
-            return;
-        }
-
-        _exitSelectSeeded = true;
-        // SelectAll is posted at Background priority so it runs after the current focus handling
-        // has finished, rather than during it.
-        Dispatcher.UIThread.Post(box.SelectAll, DispatcherPriority.Background);
     }
 }

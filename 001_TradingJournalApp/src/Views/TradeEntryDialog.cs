@@ -53,7 +53,7 @@ namespace TradingJournal.App.Views
         private static Control CreateCheckItem()
         {
             var checkBox = new CheckBox();
-            checkBox.Bind(CheckBox.IsCheckedProperty, new Binding("IsSelected"));
+            checkBox.Bind(CheckBox.IsCheckedProperty, new Binding("IsChecked"));
 
             // Content is a TextBlock rather than a bare string so that wrapping can be set for
             // long option text.
@@ -75,7 +75,7 @@ namespace TradingJournal.App.Views
             };
             // The whole row, label and chips together, hides when the row's data reports IsVisible
             // false.
-            row.Bind(Visual.IsVisibleProperty, new Binding("IsVisible"));
+            row.Bind(Visual.IsVisibleProperty, new Binding("HasSelection"));
 
             var label = new TextBlock
             {
@@ -85,7 +85,7 @@ namespace TradingJournal.App.Views
             // Docking the label left makes the tag list, added last, fill the remaining width,
             // which is where the WrapPanel breaks its lines.
             DockPanel.SetDock(label, Dock.Left);
-            label.Bind(TextBlock.TextProperty, new Binding("Category.Name"));
+            label.Bind(TextBlock.TextProperty, new Binding("Group.Name"));
             label.Classes.Add("label");
             row.Children.Add(label);
 
@@ -94,7 +94,7 @@ namespace TradingJournal.App.Views
                 ItemsPanel = new FuncTemplate<Panel?>(() => new WrapPanel()),
                 ItemTemplate = new FuncDataTemplate<TagChipViewModel>((_, _) => CreateTagChip())
             };
-            tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tags"));
+            tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("SelectedChips"));
             row.Children.Add(tags);
 
             return row;
