@@ -7,6 +7,7 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
+using Avalonia.VisualTree;
 using TradingJournal.App.ViewModels;
 
 namespace TradingJournal.App.Views;
