@@ -16,12 +16,12 @@ namespace TradingJournal.App.ViewModels;
 
 public sealed partial class CopyItemViewModel : ObservableObject
 {
-    public CopyItemViewModel(int id, string label, bool isSelected = false, string? shortLabel = null)
+    public CopyItemViewModel(int id, string label, bool charted = false, string? alphaKey = null)
     {
         Id = id;
         Label = label;
-        ShortLabel = shortLabel ?? label;
-        _isSelected = isSelected;
+        ShortLabel = alphaKey ?? label;
+        _isSelected = charted;
     }
 
     public int Id { get; }

@@ -397,7 +397,7 @@ public sealed partial class SlicesViewModel : ObservableObject
         // changes nothing.
         return new SliceRowViewModel(
             isIncludedInSummary: !tagId.HasValue || !_disabledTagIds.Contains(tagId.Value),
-            onIncludedChanged: tagId is null ? null : OnRowIncludedChanged)
+            onIncludedInSummaryChanged: tagId is null ? null : OnRowIncludedChanged)
         {
             TagName = tagName,
             TradeCount = metrics.TradeCount,

@@ -52,6 +52,9 @@ public sealed partial class TagListItemViewModel : ObservableObject
 
     public bool IsArchived => Tag.IsArchived;
 
+    /// <summary>The tag was merged into another one.</summary>
+    public bool IsMergedAway => Tag.MergedIntoId is not null;
+
     /// <summary>Hi ha alguna <c>auto_tag_rules</c> que apunta aquí; vegeu <see cref="TagUsage"/>.</summary>
     public bool IsWrittenByARule => Usage.AutoTagRules > 0;
 
