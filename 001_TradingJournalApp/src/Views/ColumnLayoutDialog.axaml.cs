@@ -4,10 +4,10 @@
  * CloseRequested. It also turns drags on a row's handle into MoveRowTo calls, wrapped in
  * BeginQuietChanges and EndQuietChanges.
  */
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
-using Avalonia.VisualTree;
 using TradingJournal.App.ViewModels;
 
 namespace TradingJournal.App.Views;
