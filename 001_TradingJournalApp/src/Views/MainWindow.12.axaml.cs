@@ -13,9 +13,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using CommunityToolkit.Mvvm.Messaging;
-using TradingJournal.App.Messages;
 using TradingJournal.App.ViewModels;
-using TradingJournal.Core.Export;
 using Path = Avalonia.Controls.Shapes.Path;
 using Strings = TradingJournal.App.Resources.Strings;
 
@@ -23,13 +21,6 @@ namespace TradingJournal.App.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        // Loads the window's markup; it has to run before any named element or XAML-defined
-        // content exists.
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Returns a new, unattached row on each call, so every group needs its own call and one
     /// control tree is never shared.

@@ -111,7 +111,7 @@ public partial class MainWindow : Window
 
         var tags = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<TagListItemViewModel>((_, _) => BuildTagListItem())
+            ItemTemplate = new FuncDataTemplate<TagListItemViewModel>((_, _) => EditableRowTemplate.Build())
         };
         tags.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tags"));
         panel.Children.Add(tags);

@@ -14,6 +14,7 @@ using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
@@ -21,9 +22,6 @@ using Avalonia.Styling;
 using ScottPlot;
 using ScottPlot.Avalonia;
 using TradingJournal.App.Resources;
-using TradingJournal.App.Charts;
-using TradingJournal.App.Diagnostics;
-using TradingJournal.App.Importing;
 using TradingJournal.App.Licensing;
 using TradingJournal.App.ViewModels;
 using TradingJournal.Core.Analytics;
@@ -86,6 +84,14 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
+
+        // The tabs carry the filter toggle and bar (MainWindow.6); the Side, Violations,
+        // Screenshots and AutoTags cells are built in code (MainWindow.7 and .8).
+        MainTabs.Template = CreateMainTabsTemplate();
+        ColSide.CellTemplate = new FuncDataTemplate<TradeListItemViewModel>((_, scope) => BuildDirectionBadge(scope));
+        ColViolations.CellTemplate = new FuncDataTemplate<TradeListItemViewModel>((_, _) => BuildViolationBadges());
+        ColScreenshots.CellTemplate = new FuncDataTemplate<TradeListItemViewModel>((_, _) => BuildScreenshotsButton());
+        ColAutoTags.CellTemplate = new FuncDataTemplate<TradeListItemViewModel>((_, _) => BuildAutoTagsButton());
 
         TrialNoticeInteraction = ShowTrialNotice;
         UpdateDetailsInteraction = ShowUpdateDetails;
@@ -401,30 +407,17 @@ public partial class MainWindow : Window
             // the storage URI into a file-system path.
             var path = files[0].Path.LocalPath;
 
-            // Open the wizard to ask how to read the file, and leave it
-            // waiting on detection so a wrong guess can be corrected.
-            var wizard = new ImportWizardViewModel(path, null);
-            var dialog = new ImportWizardDialog { DataContext = wizard };
-            // The dialog is started but not awaited, so the wizard appears at once while detection
-            // runs below; awaiting here would block detection until the dialog closed.
-            var task = dialog.ShowDialog<int?>(this);
+            // The wizard reads the chosen file at once; profile, mapping and account are
+            // confirmed in it before anything is written.
+            var wizard = new ImportWizardViewModel(vm.Orchestrator, vm.ImportProfiles,
+                vm.ImportProfiles.GetAll(), vm.Accounts, vm.AccountId, vm.ImportBatches,
+                vm.DefaultTradingDayRules, vm.DisciplineService, vm.AutoTagService,
+                canWrite: () => vm.WriteGate.CanStartWrite);
+            wizard.FileStep.LoadFile(path);
 
-            var detection = await vm.DetectTradesImportAsync(path);
-            // With no detection result, the wizard is left as created, for the user to fill in.
-            if (detection is not null)
-            {
-                wizard.LoadDetection(detection);
-            }
-
-            // A null result means the wizard was closed without choosing to import; only a value
-            // leads to ImportTradesAsync with that value.
-            var importedTradeId = await task;
-            if (importedTradeId is not null)
-            {
-                await vm.ImportTradesAsync(path, importedTradeId.Value);
-            }
-
-            return importedTradeId;
+            // A null result means the wizard was closed without importing; a value is the
+            // account the trades were written to.
+            return await new ImportWizardWindow { DataContext = wizard }.ShowDialog<int?>(this);
         };
     }
 
@@ -691,75 +684,39 @@ public partial class MainWindow : Window
     {
         // Recutting opens years of closed sessions, so the click is confirmed
         // before it runs; the same question gates the recut after archiving.
-        vm.Settings.ConfirmRecutInteraction = (_, count) => ConfirmRecutAsync(vm.Sessions, count);
+        vm.Settings.ConfirmRecutInteraction = (_, _) => ConfirmRecutAsync(
+            Strings.DialogTitleRecutDefaultTradingDay, Strings.ConfirmRecutDefaultTradingDay);
         vm.AccountsSection.ConfirmDeleteInteraction = async (name, counts) =>
         {
             // With nothing attached (all three counts zero), the shorter message is used;
             // otherwise the counts are formatted into the body.
-            var nothing = counts.Journal == 0 && counts.Imports == 0 && counts.Backtests == 0;
+            var nothing = counts.Trades == 0 && counts.Strategies == 0 && counts.Tags == 0;
             var body = nothing
                 ? string.Format(Strings.ConfirmDeleteAccount, name)
-                : Strings.Format(Strings.ConfirmDeleteAccountWithData, name, counts.Journal,
-                    counts.Imports, counts.Backtests);
+                : Strings.Format(Strings.ConfirmDeleteAccountWithData, name, counts.Trades,
+                    counts.Strategies, counts.Tags);
             var prompt = new ConfirmDialogViewModel(Strings.DialogTitleDeleteAccount, body,
-                Strings.BtnDeleteAccount);
+                Strings.ActionDeleteAccount);
             var dialog = new ConfirmDialog { DataContext = prompt };
             return await dialog.ShowDialog<bool>(this);
         };
-        // Returns null for every abort: dialog cancelled, active account changed, copy not
-        // confirmed, or write refused. An empty plan returns a zero outcome instead, which tells
-        // "nothing to copy" apart from a cancel.
-        vm.AccountsSection.CopyDataInteraction = async target =>
+        // The dialog runs the copy itself behind the write gate and hands back its outcome;
+        // a cancel returns null.
+        vm.AccountsSection.CopyDataInteraction = async source =>
         {
-            // The copy belongs to the account being switched away from.
-            var activeAccount = vm.AccountId;
-            // Both source lists leave out the target account, so data is never offered for copying
-            // onto itself.
-            var picker = vm.AccountsSection.Accounts.Where(a => a.Id != target).Select(a => a.AsCopySource());
-            var sessions = vm.Sessions.Where(s => s.AccountId != target).Select(s => s.AsCopySource());
-            var options = new AccountSwitchOptionsDialogViewModel(picker, sessions);
-            var dialog = new AccountSwitchOptionsDialog { DataContext = options };
-            // The dialog result is nullable; only an explicit true continues, while false and null
-            // both cancel.
-            if (await dialog.ShowDialog<bool?>(this) != true)
-            {
-                return null;
-            }
-            var plan = options.BuildPlan();
-            if (plan.IsEmpty)
-            {
-                return new AccountCopyOutcome(0, 0);
-            }
-            // The plan was read from the account it is approved against: if the active account
-            // changed underneath the open dialog, copying now would pull data into the wrong place.
-            if (vm.AccountId != activeAccount)
-            {
-                return null;
-            }
-            var confirm = new ConfirmDialogViewModel(Strings.DialogTitleAccountCopy, plan.Describe(),
-                Strings.ActionAccountCopy);
-            var confirmDialog = new ConfirmDialog { DataContext = confirm };
-            if (!await confirmDialog.ShowDialog<bool>(this))
-            {
-                return null;
-            }
-            // The switch already sits behind the write gate; this second gate guards the
-            // dialog-confirmed transition itself.
-            if (vm.WriteGate.CheckWrite() is not null)
-            {
-                return null;
-            }
-            // The copy runs against the account captured before the dialogs opened, which the
-            // check above confirmed is still active.
-            return await vm.Database.CopyFromAccountAsync(plan, activeAccount);
+            var options = new AccountCopyDialogViewModel(vm.Accounts, source, vm.AccountCopy,
+                vm.DefaultTradingDayRules, () => vm.WriteGate.CanStartWrite);
+            var dialog = new AccountCopyDialog { DataContext = options };
+            return await dialog.ShowDialog<AccountCopyOutcome?>(this);
         };
-        vm.AccountsSection.ConfirmRecutInteraction = async archivedId =>
-        {
-            // The closed sessions of the archived account are counted first, so the shared recut
-            // prompt shows the real number.
-            var closed = await vm.Sessions.CountClosedSessionsAsync(archivedId);
-            return await ConfirmRecutAsync(vm.Sessions, closed);
-        };
+        vm.AccountsSection.ConfirmRecutInteraction = _ => ConfirmRecutAsync(
+            Strings.DialogTitleRecutTradingDay, Strings.ConfirmRecutTradingDay);
+    }
+
+    private async Task<bool> ConfirmRecutAsync(string title, string message)
+    {
+        var prompt = new ConfirmDialogViewModel(title, message, Strings.ActionRecutTradingDay);
+        return await new ConfirmDialog { DataContext = prompt }.ShowDialog<bool>(this);
     }
 
     private void WireRuleInteractions(MainWindowViewModel vm)

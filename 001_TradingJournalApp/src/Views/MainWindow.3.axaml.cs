@@ -23,7 +23,6 @@ using System.Collections;
 using TradingJournal.App.Resources;
 using TradingJournal.App.ViewModels;
 using TradingJournal.Core.Analytics;
-using TradingJournal.Core.Models;
 using Color = ScottPlot.Color;
 using Point = Avalonia.Point;
 
@@ -142,7 +141,7 @@ public partial class MainWindow : Window
             return [];
         }
 
-        var plot = Prepare(control, Strings.AxisNetPnl, hideValueAxisControls: false);
+        var plot = Prepare(control, Strings.AxisNetPnl, integerXTicks: false);
         var drawn = Array.Empty<PlotSample>();
 
         if (buckets.Count > 0)

@@ -22,10 +22,8 @@ using ScottPlot;
 using ScottPlot.Avalonia;
 using ScottPlot.Plottables;
 using ScottPlot.TickGenerators;
-using TradingJournal.Core.Models;
 using TradingJournal.Data;
 using TradingJournal.Import;
-using TradingJournal.Import.Brokers;
 
 namespace TradingJournal.App.Views;
 
@@ -156,7 +154,7 @@ public partial class MainWindow : Window
         // The path is captured once, so later resizes always ellipsize this same value.
         var full = viewModel.DatabasePath;
 
-        void UpdateLabel() => AutoEllipsisLabel.Middle(DatabasePathLabel, full);
+        void UpdateLabel() => DatabasePathLabel.Text = ShortPath.Fit(full, DatabasePathLabel.Bounds.Width, MeasureOnLabel);
 
         DatabasePathLabel.SizeChanged += (_, _) => UpdateLabel();
         // Called once directly so the label is fitted before any size change fires.

@@ -10,9 +10,7 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using ScottPlot;
-using TradingJournal.App.Services;
 using TradingJournal.App.ViewModels;
-using TradingJournal.Core.Entities;
 using Color = ScottPlot.Color;
 
 namespace TradingJournal.App.Views;
@@ -27,13 +25,13 @@ public partial class MainWindow : Window
 	// Chart surfaces for the dark and light themes: the charts' own backgrounds,
 	// axis labels and grid lines.
 	private static readonly ChartPalette DarkChartPalette = new(
-		Axes: Color.FromHex("#1B1B1B"),
-		AxisText: Color.FromHex("#C8C8C8"),
+		Background: Color.FromHex("#1B1B1B"),
+		Foreground: Color.FromHex("#C8C8C8"),
 		Grid: Color.FromHex("#2E2E2E"));
 
 	private static readonly ChartPalette LightChartPalette = new(
-		Axes: Color.FromHex("#FCFCFC"),
-		AxisText: Color.FromHex("#3A3A3A"),
+		Background: Color.FromHex("#FCFCFC"),
+		Foreground: Color.FromHex("#3A3A3A"),
 		Grid: Color.FromHex("#E2E2E2"));
 
 	// Series colours, the same in either theme. The warning and critical protection

@@ -65,9 +65,9 @@ public partial class MainWindow : Window
             filtersToggle.Classes.Add("icon-action");
             // The "filtering" class is on only while Filters.HasActiveFilters is true, so styles
             // can mark the button when filters apply.
-            filtersToggle.BindClass("filtering", new Binding("Filters.HasActiveFilters"), null);
-            filtersToggle.Bind(Button.CommandProperty, new Binding("Filters.ToggleFiltersCommand"));
-            filtersToggle.Bind(ToolTip.TipProperty, new Binding("Filters.FiltersToolTip"));
+            filtersToggle.BindClass("filtering", new Binding("Filter.IsFiltering"), null);
+            filtersToggle.Bind(Button.CommandProperty, new Binding("Filter.ToggleBarCommand"));
+            filtersToggle.Bind(ToolTip.TipProperty, new Binding("Filter.ToggleTip"));
             DockPanel.SetDock(filtersToggle, Dock.Left);
             header.Children.Add(filtersToggle);
 
@@ -82,8 +82,8 @@ public partial class MainWindow : Window
             // this bar. The visibility binding below therefore walks up to the TabControl and
             // reads its DataContext, because a plain "IsGlobalFilterVisible" path would be looked
             // up on Filters.
-            filterStrip.Bind(StyledElement.DataContextProperty, new Binding("Filters"));
-            filterStrip.Bind(Visual.IsVisibleProperty, new Binding("DataContext.IsGlobalFilterVisible")
+            filterStrip.Bind(StyledElement.DataContextProperty, new Binding("Filter"));
+            filterStrip.Bind(Visual.IsVisibleProperty, new Binding("DataContext.IsFilterBarOnScreen")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(TabControl) }
             });

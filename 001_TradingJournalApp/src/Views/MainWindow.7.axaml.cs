@@ -16,11 +16,7 @@ using Avalonia.Layout;
 using Avalonia.Platform.Storage;
 using TradingJournal.App.Resources;
 using CommunityToolkit.Mvvm.Messaging;
-using TradingJournal.App.Messages;
-using TradingJournal.App.Services;
 using TradingJournal.App.ViewModels;
-using TradingJournal.App.Views.Dialogs;
-using TradingJournal.Core.Models;
 using TradingJournal.Data;
 
 namespace TradingJournal.App.Views
@@ -95,7 +91,7 @@ namespace TradingJournal.App.Views
             };
             wordPanel.Children.Add(directionWord);
             nameScope?.Register("TradeDirectionWord", directionWord);
-            directionWord.Bind(TextBlock.TextProperty, new Binding("DirectionText"));
+            directionWord.Bind(TextBlock.TextProperty, new Binding("Direction"));
             directionWord.FontSize = 11.0;
             directionWord.HorizontalAlignment = HorizontalAlignment.Center;
             directionWord.VerticalAlignment = VerticalAlignment.Center;

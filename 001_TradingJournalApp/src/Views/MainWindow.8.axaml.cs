@@ -15,16 +15,10 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform;
 using Avalonia.Platform.Storage;
-using TradingJournal.App.Controls;
-using TradingJournal.App.Messages;
-using TradingJournal.App.Infra;
-using TradingJournal.App.Analytics;
 using TradingJournal.App.Resources;
-using TradingJournal.App.Services;
 using CommunityToolkit.Mvvm.Input;
 using Avalonia.Styling;
 using TradingJournal.App.ViewModels;
-using TradingJournal.Core.Models;
 
 namespace TradingJournal.App.Views;
 
@@ -73,7 +67,7 @@ public partial class MainWindow : Window
             StrokeLineCap = PenLineCap.Round,
             Data = Geometry.Parse("M5.6 5.6 L10.4 10.4 M10.4 5.6 L5.6 10.4")
         });
-        panel.Children.Add(CreateViolationButton("HasErrorViolation", errorIcon));
+        panel.Children.Add(CreateViolationButton("HasCriticalViolation", errorIcon));
 
         return panel;
     }

@@ -1,7 +1,7 @@
 /*
- * Holds the main window's state: the trade-grid columns with their visibility menu items, default
- * order and dragged widths, flags for pending auto-fit and width saves, the performance plots with
- * their frames, auto-scale modes and drag tracking, and the update dialog.
+ * Holds the main window's state: the view model, the performance plots with their frames,
+ * auto-scale modes and drag tracking, and the update dialog. The trade-grid columns, their menu
+ * items, widths and pending-pass flags are kept with the constructor in MainWindow.2.axaml.cs.
  */
 using System;
 using System.Collections.Generic;
@@ -20,19 +20,7 @@ public partial class MainWindow : Window
 {
     private const MarkerShape WarningMarkerShape = MarkerShape.OpenTriangleUp;
     private const MarkerShape CriticalMarkerShape = MarkerShape.OpenCircle;
-    private MainWindowViewModel _viewModel = null!;
-    private List<TableViewColumn> _allTradesColumns = [];
-    /// <summary>
-    /// Keys compare case-insensitively, so a column key matches whatever letter case a caller uses.
-    /// </summary>
-    private Dictionary<string, TableViewColumn> _toggleableTradesColumns = new(StringComparer.OrdinalIgnoreCase);
-    private List<string> _defaultTradesColumnOrder = [];
-    private Dictionary<string, MenuItem> _toggleableColumnMenuItems = new(StringComparer.OrdinalIgnoreCase);
-    private bool _autoFitScheduled;
-    // The widths the user has dragged onto the trade-grid columns, by column key.
-    private readonly Dictionary<string, double> _tradesColumnWidths = new(StringComparer.OrdinalIgnoreCase);
-    private bool _settingColumnWidth;
-    private bool _widthSaveScheduled;
+    private MainWindowViewModel? _viewModel;
     /// <summary>
     /// Being readonly, these three arrays cannot be replaced after construction, though their
     /// elements can still change.

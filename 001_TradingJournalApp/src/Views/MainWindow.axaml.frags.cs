@@ -50,15 +50,15 @@ public partial class MainWindow
         row.Classes.Add("hoverable-row");
         // Adds the editing class while the item's IsEditing is true, so styles can mark the row
         // being edited.
-        row.BindClass("editing", new Binding("IsEditing"), null);
+        row.BindClass("editing", new Binding("IsBeingEdited"), null);
 
         var grid = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("*,170,120,90,60"),
         };
-        // Disabling the grid disables every control in the row, so without a database the rule
-        // cannot be edited, toggled or deleted, whatever IsReadOnly says.
-        grid[!InputElement.IsEnabledProperty] = new Binding("DataContext.IsDbAvailable")
+        // Disabling the grid disables every control in the row, so without write access the rule
+        // cannot be edited, toggled or deleted, whatever IsBusy says.
+        grid[!InputElement.IsEnabledProperty] = new Binding("DataContext.CanWriteJournal")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -73,7 +73,7 @@ public partial class MainWindow
         Grid.SetColumnSpan(info, 3);
         info.Classes.Add("row-info");
         info[!Button.CommandProperty] = new Binding("EditCommand");
-        info[!InputElement.IsEnabledProperty] = new Binding("!IsReadOnly");
+        info[!InputElement.IsEnabledProperty] = new Binding("!IsBusy");
 
         // Repeats the outer widths *, 170 and 120 so the three texts line up with the columns the
         // button spans.
@@ -90,7 +90,7 @@ public partial class MainWindow
 
         var category = new TextBlock { FontSize = 11, VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(category, 1);
-        category[!TextBlock.TextProperty] = new Binding("Category");
+        category[!TextBlock.TextProperty] = new Binding("TypeLabel");
         // Opacity follows the AppHintTextOpacity resource through an observable, so it updates
         // whenever that resource changes.
         category.Bind(Visual.OpacityProperty, category.GetResourceObservable("AppHintTextOpacity"));
@@ -120,8 +120,8 @@ public partial class MainWindow
         // The -4 top margin lifts the checkbox 4 pixels within the 22 pixels of content height
         // left by the row's 24-pixel height and 1-pixel top and bottom padding.
         Grid.SetColumn(active, 3);
-        active[!CheckBox.IsCheckedProperty] = new Binding("IsActive");
-        active[!InputElement.IsEnabledProperty] = new Binding("!IsReadOnly");
+        active[!CheckBox.IsCheckedProperty] = new Binding("IsEnabled");
+        active[!InputElement.IsEnabledProperty] = new Binding("!IsBusy");
         grid.Children.Add(active);
 
         // Delete button
@@ -133,7 +133,7 @@ public partial class MainWindow
         Grid.SetColumn(delete, 4);
         delete.Classes.Add("icon-action");
         delete[!Button.CommandProperty] = new Binding("DeleteCommand");
-        delete[!InputElement.IsEnabledProperty] = new Binding("!IsReadOnly");
+        delete[!InputElement.IsEnabledProperty] = new Binding("!IsBusy");
         ToolTip.SetTip(delete, Strings.ActionDeleteRule);
 
         var icon = new Path { Data = Geometry.Parse(DeleteGlyph) };
