@@ -154,7 +154,7 @@ public partial class MainWindow : Window
         // The path is captured once, so later resizes always ellipsize this same value.
         var full = viewModel.DatabasePath;
 
-        void UpdateLabel() => DatabasePathLabel.Text = ShortPath.Fit(full, DatabasePathLabel.Bounds.Width, MeasureOnLabel);
+        void UpdateLabel() => AutoEllipsisLabel.Middle(DatabasePathLabel, full);
 
         DatabasePathLabel.SizeChanged += (_, _) => UpdateLabel();
         // Called once directly so the label is fitted before any size change fires.
