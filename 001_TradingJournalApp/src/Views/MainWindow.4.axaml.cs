@@ -22,10 +22,8 @@ using ScottPlot;
 using ScottPlot.Avalonia;
 using ScottPlot.Plottables;
 using ScottPlot.TickGenerators;
-using TradingJournal.Core.Models;
 using TradingJournal.Data;
 using TradingJournal.Import;
-using TradingJournal.Import.Brokers;
 
 namespace TradingJournal.App.Views;
 
