@@ -55,7 +55,8 @@ public partial class TradeEntryDialog : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
         var pasteBinding = new KeyBinding { Gesture = KeyGesture.Parse("Ctrl+V") };
-        pasteBinding.Bind(KeyBinding.CommandProperty, new Binding("Entry.Attachments.PasteFromClipboardCommand"));
+        // A key binding is not in the tree and has no DataContext of its own, so it reads the window's.
+        pasteBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext.Entry.Attachments.PasteFromClipboardCommand") { Source = this });
         KeyBindings.Add(pasteBinding);
 
         AddStyles();
