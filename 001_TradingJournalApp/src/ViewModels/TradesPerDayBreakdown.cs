@@ -16,7 +16,7 @@ internal static class TradesPerDayBreakdown
         return trades
             .GroupBy(trade => trade.TradingDay)
             .OrderBy(day => day.Key, StringComparer.Ordinal)
-            .Select(day => new TradesPerDayPoint(day.Key, day.Count(), day.Sum(trade => trade.NetPnlMinor ?? 0)))
+            .Select((day, index) => new TradesPerDayPoint(day.Key, day.Count(), day.Sum(trade => trade.NetPnlMinor ?? 0)) { X = index + 1 })
             .ToList();
     }
 }

@@ -30,10 +30,10 @@ public partial class MainWindow : Window
     /// Typed on object, so the template accepts any item; the builder ignores the item and relies
     /// on bindings resolving against the DataContext the host assigns.
     /// </summary>
-    internal static readonly IDataTemplate SelectableItemRowTemplate =
+    public static readonly IDataTemplate SelectableItemRowTemplate =
         new FuncDataTemplate<object>((_, _) => BuildSelectableItemRow());
 
-    internal static readonly IDataTemplate ImportBatchHistoryRowTemplate =
+    public static readonly IDataTemplate ImportBatchHistoryRowTemplate =
         new FuncDataTemplate<object>((_, _) => BuildImportBatchHistoryRow());
 
     /// <summary>

@@ -388,7 +388,7 @@ public partial class MainWindow : Window
         {
             var options = new FilePickerOpenOptions
             {
-                Title = Strings.DialogTitleChooseTradesFile,
+                Title = Strings.DialogTitleSelectCsvFile,
                 AllowMultiple = false,
                 FileTypeFilter = new[]
                 {

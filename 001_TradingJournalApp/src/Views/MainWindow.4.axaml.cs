@@ -110,10 +110,10 @@ public partial class MainWindow : Window
         // full column width.
         foreach (var header in TradesTableView.GetVisualDescendants().OfType<TableViewColumnHeader>())
         {
-            header.HorizontalContentAlignment = HorizontalAlignment.Stretch;
+            header.HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Stretch;
             foreach (var button in header.GetVisualDescendants().OfType<Button>())
             {
-                button.HorizontalAlignment = HorizontalAlignment.Stretch;
+                button.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch;
             }
         }
     }

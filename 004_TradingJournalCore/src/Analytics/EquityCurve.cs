@@ -9,7 +9,14 @@ using TradingJournal.Core.Domain;
 namespace TradingJournal.Core.Analytics;
 
 /// <summary>One realized step of an equity curve.</summary>
-public sealed record EquityPoint(int Index, int TradeId, DateTimeOffset ClosedAt, string TradingDay, long NetPnlMinor, long EquityMinor);
+public sealed record EquityPoint(int Index, int TradeId, DateTimeOffset ClosedAt, string TradingDay, long NetPnlMinor, long EquityMinor)
+{
+    /// <summary>Chart position: the curve index.</summary>
+    public double X => Index;
+
+    /// <summary>Chart value: the equity in money units.</summary>
+    public double Y => EquityMinor / 100.0;
+}
 
 /// <summary>Builds account equity from realized trade outcomes.</summary>
 public static class EquityCurve

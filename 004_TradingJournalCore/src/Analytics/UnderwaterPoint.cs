@@ -7,4 +7,11 @@ namespace TradingJournal.Core.Analytics;
 /// The same loss as a fraction of the running peak, or <see langword="null"/> on a zero-based curve where
 /// equity is P&amp;L rather than an account value.
 /// </param>
-public sealed record UnderwaterPoint(int Index, long DrawdownMinor, double? DrawdownPercent);
+public sealed record UnderwaterPoint(int Index, long DrawdownMinor, double? DrawdownPercent)
+{
+    /// <summary>Chart position: the curve index.</summary>
+    public double X => Index;
+
+    /// <summary>Chart value: the drawdown in money units, below zero under the peak.</summary>
+    public double Drawdown => -DrawdownMinor / 100.0;
+}
