@@ -266,7 +266,7 @@ static EmailConfirmationCoordinator OpenEmailConfirmation(LicensingConfiguration
 		() =>
 		{
 			var snapshot = store.Read();
-			return snapshot is { State: RuntimeStoreState.Record, Record: { } record }
+			return snapshot is { State: RuntimeStoreState.Ready, Record: { } record }
 				? new EmailBlockReading.Ready(record.TransactionId, record.EmailProcedure)
 				: new EmailBlockReading.NotRead();
 		},
@@ -287,7 +287,7 @@ async Task ShowLicenseKeyDialog(Window owner)
 
 	var model = LicenseKeyDialogViewModel.ForConfiguration(LicensingConfiguration.Production, configuration =>
 	{
-		var activation = _runtime?.Activation;
+		ILicenseActivation? activation = _runtime?.Activation;
 		return activation ?? ActivationCoordinator.ForCurrentUser(configuration);
 	}, _runtime?.EmailProcedure);
 
@@ -877,7 +877,7 @@ static LicenseState? LicenceOnRecord(LicenseRuntimeStatus status)
 {
 	// Only these two states carry a licensee. The receipt must pass the trust check, and both ids
 	// must match it exactly (ordinal comparison), or the result is null.
-	if (status.State is not (LicenseRuntimeState.Incorporated or LicenseRuntimeState.OfflineLease))
+	if (status.State is not (LicenseRuntimeState.Licensed or LicenseRuntimeState.GraceExhausted))
 	{
 		return null;
 	}
@@ -945,7 +945,7 @@ void OnLicenceStatusChanged(Window window, LicenseRuntimeStatus status)
 	// Announced only on the change into the unreadable state.
 	bool unreadable = IsUnreadable(status);
 
-	// For example, the sequence Unreadable, Unreadable, Incorporated, Unreadable announces on the
+	// For example, the sequence Unreadable, Unreadable, Licensed, Unreadable announces on the
 	// first and the fourth.
 	if (unreadable && !_licenceUnreadable)
 	{
@@ -1053,10 +1053,10 @@ bool LetActivationGo(LicenceNotice notice, bool doNotShowAgain) => _runtime is n
 TrialStatus TrialAfterRelease(MainWindowViewModel viewModel) => OpenTrial(null, _connectionFactory!, _runtime?.ServerAnchor);
 
 /// <summary>
-/// Only RecordUnreadable with one of these two support reasons counts. A null status is false.
+/// Only NeedsSupport with one of these two support reasons counts. A null status is false.
 /// </summary>
 static bool IsUnreadable(LicenseRuntimeStatus? status) =>
-	status is { State: LicenseRuntimeState.RecordUnreadable } and ({ Support: SupportReason.RecordIntegrity }
+	status is { State: LicenseRuntimeState.NeedsSupport } and ({ Support: SupportReason.StoreUnreadable }
 		or { Support: SupportReason.UnverifiedRevocationAssertion });
 
 /// <summary>
@@ -1097,10 +1097,10 @@ async Task ShowLicenceNotice(Window window, LicenceNotice notice)
 	var viewModel = window.DataContext as MainWindowViewModel;
 	var previousDecision = viewModel?.WriteGate.Decision;
 
-	// The licence counts as saved only when the gate allows writes for the Engine reason. The
+	// The licence counts as saved only when the gate allows writes for the Licence reason. The
 	// Unreadable notice does not use this.
 	bool licenceSaved = previousDecision is { CanStartWrite: true }
-		&& previousDecision.Reason == AccessReason.Engine;
+		&& previousDecision.Reason == AccessReason.Licence;
 
 	var model = notice switch
 	{

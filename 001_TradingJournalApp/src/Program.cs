@@ -6,6 +6,7 @@
  * newer build. Any other exception is not caught here.
  */
 using System.Runtime.InteropServices;
+using Avalonia;
 using TradingJournal.App.Licensing.Runtime;
 using TradingJournal.Data.Migrations;
 
