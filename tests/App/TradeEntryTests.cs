@@ -4,6 +4,8 @@
  * strategy checklist, pasted screenshot and the rules run on save; an edit that re-evaluates a later
  * trade; a bulk edit with a new tag and a tag removed; and a refused write on an ended trial.
  */
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
 using TradingJournal.App;
 using TradingJournal.App.Resources;
@@ -45,7 +47,17 @@ public sealed class TradeEntryTests : IDisposable
         return Task.FromResult(creation.Result);
     };
 
-    [Fact]
+    /// <summary>
+    /// Waits for the re-evaluation the save queued and runs the reload it posts to the UI thread,
+    /// while the journal is still there.
+    /// </summary>
+    private static async Task Settle(MainWindowViewModel vm)
+    {
+        await vm.Reevaluation.WhenIdleAsync();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
     public async Task AddTradeSavesTheFormAndRunsTheRules()
     {
         var f = _journal.Factory;
@@ -90,6 +102,7 @@ public sealed class TradeEntryTests : IDisposable
         };
 
         await vm.AddTradeCommand.ExecuteAsync(null);
+        await Settle(vm);
 
         Assert.Equal(Strings.ValidationEntryPrice, refused);
         Assert.Equal(Strings.MessageTradeSaved, vm.StatusMessage);
@@ -102,7 +115,7 @@ public sealed class TradeEntryTests : IDisposable
             .Select(result => (result.ChecklistItemId, result.IsMet)).Single());
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task EditingATradeReevaluatesTheTradesAfterIt()
     {
         var accountId = _journal.DefaultAccountId;
@@ -128,14 +141,14 @@ public sealed class TradeEntryTests : IDisposable
         };
 
         await ((IAsyncRelayCommand)vm.Trades.Single(row => row.TradeId == first).EditCommand).ExecuteAsync(null);
-        await vm.Reevaluation.WhenIdleAsync();
+        await Settle(vm);
 
         Assert.Equal(Monday.AddDays(1), vm.Trades.Single(row => row.TradeId == first).OpenedAt);
         Assert.Empty(violations.GetActiveByTradeId(second));
         Assert.Null(vm.Entry.EditingTradeId);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public async Task BulkEditSetsTheStrategyAddsANewTagAndRemovesOne()
     {
         var f = _journal.Factory;
@@ -167,6 +180,7 @@ public sealed class TradeEntryTests : IDisposable
 
         vm.SetSelectedTrades([first, second]);
         await vm.BulkEditCommand.ExecuteAsync(null);
+        await Settle(vm);
 
         Assert.Equal(Strings.Format(Strings.MessageBulkEditApplied, 2), vm.StatusMessage);
         Assert.All(vm.Trades, row => Assert.Equal(("Breakout", "Opening Drive", ""), (row.Strategy, row.Pattern, row.Emotion)));
