@@ -13,7 +13,7 @@ namespace TradingJournal.Tests.App;
 public sealed class HeadlessSetup : TradingJournal.App.App
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<HeadlessSetup>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<HeadlessSetup>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
 
     public override void OnFrameworkInitializationCompleted()
     {

@@ -51,7 +51,7 @@ public sealed class TradeEntryTests : IDisposable
     /// Waits for the re-evaluation the save queued and runs the reload it posts to the UI thread,
     /// while the journal is still there.
     /// </summary>
-    private static async Task Settle(MainWindowViewModel vm)
+    internal static async Task Settle(MainWindowViewModel vm)
     {
         await vm.Reevaluation.WhenIdleAsync();
         Dispatcher.UIThread.RunJobs();

@@ -1,9 +1,19 @@
 /*
  * Reviews one trade through MainWindowViewModel on a test journal, with the view models the
- * trade's badges open: its violations dismissed and restored from the dismissed list, and its
- * auto-tags dismissed and restored the same way.
+ * trade's badges open: its violations dismissed and restored from the dismissed list, its
+ * auto-tags dismissed and restored the same way, and its screenshots, edited in the trade's form
+ * (a file, a refused file, a paste from the clipboard, a role, a removal) and then shown and
+ * opened full size from the screenshots dialog's view model.
  */
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input.Platform;
+using Avalonia.Media.Imaging;
+using CommunityToolkit.Mvvm.Input;
+using TradingJournal.App;
 using TradingJournal.App.Resources;
+using TradingJournal.App.ViewModels;
+using TradingJournal.Core.Domain;
 using TradingJournal.Core.Discipline;
 using TradingJournal.Core.Tagging;
 using TradingJournal.Data.Repositories;
@@ -83,5 +93,58 @@ public sealed class TradeReviewTests : IDisposable
         row = Assert.Single(vm.Trades);
         Assert.True(row.HasAutoTags);
         Assert.Equal("No stop loss*", row.Mistake);
+    }
+
+    [AvaloniaFact]
+    public async Task ScreenshotsAreEditedInTheFormAndShownInTheirDialog()
+    {
+        var tradeId = _journal.Trade(_journal.DefaultAccountId, Monday);
+        var window = new Window();
+        window.Show();
+        // A 2x1 image on the clipboard, so the paste is no duplicate of the 1x1 file.
+        await window.Clipboard!.SetBitmapAsync(new WriteableBitmap(new Avalonia.PixelSize(2, 1), new Avalonia.Vector(96, 96)));
+        var chart = Path.Combine(_journal.Directory, "chart.png");
+        File.WriteAllBytes(chart, TradeEntryTests.Png);
+        var notes = Path.Combine(_journal.Directory, "notes.png");
+        File.WriteAllText(notes, "not an image");
+        var vm = TestMainWindow.Build(_journal, clipboard: new AvaloniaClipboardImageService(() => window.Clipboard));
+        string? refusal = null;
+        vm.TradeEntryInteraction = async form =>
+        {
+            var shots = form.Entry.Attachments;
+            shots.OpenFileInteraction = () => Task.FromResult<IReadOnlyList<PickedFile>>(
+                [new("notes.png", File.OpenRead(notes)), new("chart.png", File.OpenRead(chart))]);
+            await shots.AddFromFileCommand.ExecuteAsync(null);
+            refusal = shots.ErrorMessage;
+            await shots.PasteFromClipboardCommand.ExecuteAsync(null);
+            shots.Attachments[1].Role = AttachmentRole.Exit;
+            await form.SaveCommand.ExecuteAsync(null);
+            return form.IsSaved;
+        };
+        await ((IAsyncRelayCommand)vm.Trades.Single().EditCommand).ExecuteAsync(null);
+        await TradeEntryTests.Settle(vm);
+
+        Assert.Equal(Strings.Format(Strings.ErrorScreenshotLoad, "notes.png", "'notes.png' could not be decoded as an image."), refusal);
+        var dialog = vm.GetScreenshotsViewModel(tradeId);
+        Assert.Equal([AttachmentRole.Entry, AttachmentRole.Exit], dialog.Attachments.Select(a => a.Role));
+        Assert.Equal("chart.png", dialog.Attachments[0].OriginalName);
+        // The thumbnails AttachmentThumbnail made are JPEG.
+        Assert.Equal([0xFF, 0xD8], new AttachmentRepository(_journal.Factory).GetThumbnail(dialog.Attachments[1].Id)[..2]);
+        Assert.NotNull(dialog.Attachments[1].Thumbnail);
+
+        dialog.Attachments[0].OpenFullSizeCommand.Execute(null);
+        Assert.Equal(new Bitmap(chart).PixelSize, new Bitmap(Path.Combine(Path.GetTempPath(), "FendeNex", $"screenshot-{dialog.Attachments[0].Id}.png")).PixelSize);
+
+        // The form removes the pasted one again.
+        vm.TradeEntryInteraction = async form =>
+        {
+            form.Entry.Attachments.Attachments[1].DeleteCommand.Execute(null);
+            await form.SaveCommand.ExecuteAsync(null);
+            return form.IsSaved;
+        };
+        await ((IAsyncRelayCommand)vm.Trades.Single().EditCommand).ExecuteAsync(null);
+        await TradeEntryTests.Settle(vm);
+        Assert.Equal("chart.png", Assert.Single(vm.GetScreenshotsViewModel(tradeId).Attachments).OriginalName);
+        window.Close();
     }
 }
