@@ -23,7 +23,7 @@ internal sealed class FileStore : IProtectedStore
 
     /// <summary>The user's licensing data folder.</summary>
     public static string DefaultDirectory => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "Selbeno",
         "Proof");
 
