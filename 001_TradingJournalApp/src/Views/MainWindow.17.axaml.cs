@@ -2,8 +2,8 @@
  * Builds, in code, the two list row templates the main window uses: a name with a check box for
  * selectable items, and a six-column import history entry with a rollback button. Each template
  * builds fresh controls for every item and binds them to properties of that item's DataContext.
- * Busy-state bindings instead climb to the enclosing Window and read its DataContext, so every row
- * goes inert while the window's view model is busy.
+ * Write-access bindings instead climb to the enclosing Window and read its DataContext, so every row
+ * goes inert while the journal cannot be written.
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -38,10 +38,10 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Resolves against the nearest ancestor Window rather than the row's own DataContext, so an
-    /// item row can react to window-level state such as IsNotBusy.
+    /// item row can react to window-level state such as CanWriteJournal.
     /// </summary>
     private static Binding CreateWindowIsNotBusyBinding() =>
-        new Binding("DataContext.IsNotBusy")
+        new Binding("DataContext.CanWriteJournal")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -78,7 +78,7 @@ public partial class MainWindow : Window
             ColumnDefinitions = new ColumnDefinitions("*,90")
         };
         // Disabling the grid also disables its children, so the check box is usable only when the
-        // window is not busy and the item is not locked.
+        // journal can be written and the item is not locked.
         grid.Bind(InputElement.IsEnabledProperty, CreateWindowIsNotBusyBinding());
         grid.Children.Add(nameText);
         grid.Children.Add(selectedCheckBox);
@@ -146,7 +146,7 @@ public partial class MainWindow : Window
         Grid.SetColumn(rollbackButton, 5);
         rollbackButton.Bind(Button.CommandProperty, new Binding("RollbackCommand"));
         // Rows whose batch cannot be rolled back hide the button entirely, while rows that can
-        // show it disabled during busy periods.
+        // show it disabled while the journal cannot be written.
         rollbackButton.Bind(Visual.IsVisibleProperty, new Binding("CanRollback"));
         rollbackButton.Bind(InputElement.IsEnabledProperty, CreateWindowIsNotBusyBinding());
 

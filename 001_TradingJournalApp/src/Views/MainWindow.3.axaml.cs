@@ -180,8 +180,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Plots the number of trades per trade day as markers — one colour on
-    /// net-profit days, another on all other days — and returns per day a
-    /// point of its trade count and net P&amp;L. Empty without data, leaving
+    /// net-profit days, another on all other days — and returns per day the
+    /// point drawn: its position and trade count. Empty without data, leaving
     /// the plot's empty-state text visible.
     /// </summary>
     private static IReadOnlyList<PlotSample> DrawTradesPerDay(AvaPlot? control, IReadOnlyList<TradesPerDayPoint> points)
@@ -203,10 +203,9 @@ public partial class MainWindow : Window
             AddDayMarkers(plot, points.Where(point => point.NetPnlMinor > 0).ToList(), ProfitDayColor);
             AddDayMarkers(plot, points.Where(point => point.NetPnlMinor <= 0).ToList(), LossDayColor);
             plot.Axes.AutoScale();
-            // The returned samples use a different pairing from the plot: x is the trade count and
-            // y is the net P&L in money units; they follow the input order, not the two colour
-            // groups.
-            drawn = points.Select(point => PlotSample.Point(point.TradeCount, point.NetPnlMinor / 100.0)).ToArray();
+            // The returned samples are the drawn points in input order, not in the two colour
+            // groups, so auto-scale fits the trade counts.
+            drawn = points.Select(point => PlotSample.Point(point.X, point.TradeCount)).ToArray();
         }
 
         control.Refresh();
