@@ -12,19 +12,12 @@ using Avalonia.Logging;
 using Avalonia.Platform;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using TradingJournal.App;
-using TradingJournal.App.Demo;
 using TradingJournal.App.Licensing;
 using TradingJournal.App.Licensing.Email;
-using TradingJournal.App.Settings;
 using TradingJournal.App.ViewModels;
 using TradingJournal.App.Views;
-using TradingJournal.Core.Licensing;
 using TradingJournal.Core.Licensing.Wire;
 using TradingJournal.Core.Updates;
-using TradingJournal.Data;
-using TradingJournal.Data.Repositories;
-using TradingJournal.Import;
 using TradingJournal.Tests.Data;
 
 namespace TradingJournal.Tests.App;
@@ -99,7 +92,7 @@ public sealed class ViewLoadTests : IDisposable
         Logger.Sink = sink;
         var trade = _journal.Trade(_journal.DefaultAccountId, DateTimeOffset.UtcNow.AddDays(-1));
         _journal.Trade(_journal.DefaultAccountId, DateTimeOffset.UtcNow.AddDays(-2));
-        var view = await Views[name](MainWindowViewModel(_journal.Factory), trade);
+        var view = await Views[name](TestMainWindow.Build(_journal), trade);
 
         var window = view as Window ?? new Window { Content = view };
         window.Show();
@@ -142,36 +135,6 @@ public sealed class ViewLoadTests : IDisposable
         while (!File.Exists(Path.Combine(folder.FullName, "TradingJournal.sln")))
             folder = folder.Parent!;
         return folder.FullName;
-    }
-
-    /// <summary>The main window's view model, joined to the journal as App.BuildMainWindowViewModel joins it.</summary>
-    internal static MainWindowViewModel MainWindowViewModel(SqliteConnectionFactory factory)
-    {
-        var now = DateTimeOffset.UtcNow;
-        var trial = TrialPeriod.Evaluate(now, now, false);
-        var accounts = new AccountRepository(factory);
-        var trades = new TradeRepository(factory);
-        var tags = new TagRepository(factory);
-        var checklists = new ChecklistRepository(factory);
-        var appSettings = new AppSettingsRepository(factory);
-        var batches = new ImportBatchRepository(factory);
-        var disciplineRules = new DisciplineRuleRepository(factory);
-        var violations = new RuleViolationRepository(factory);
-        var discipline = new DisciplineService(trades, disciplineRules, violations, tags, checklists);
-        var accountService = new AccountService(accounts, trades, appSettings, discipline);
-        var tagRules = new TagRuleRepository(factory);
-        var tagResults = new AutoTagResultRepository(factory);
-        var autoTags = new AutoTagService(trades, tagRules, tagResults);
-        var settingsFile = Path.Combine(Path.GetDirectoryName(factory.DatabasePath)!, "settings.json");
-        return new MainWindowViewModel(factory.DatabasePath, 22, new InstrumentRepository(factory).GetActive(), accounts,
-            accountService, new AccountCopyService(factory, accounts, accountService, discipline, autoTags), trades, tags,
-            new StrategyRepository(factory), checklists, new AttachmentService(new AttachmentRepository(factory)),
-            new NullClipboardImageService(), appSettings.GetTradingDayRules(),
-            new ImportOrchestrator(new InstrumentRepository(factory), trades, new ExecutionRepository(factory), batches, accounts),
-            new ImportProfileRepository(factory), batches, discipline, disciplineRules, violations, autoTags, tagRules, tagResults,
-            new InsightRuleRepository(factory), new BulkTradeEditService(factory), new UiStateRepository(factory), trial,
-            new AppScopedSettings(settingsFile), null, new DemoJournalPresence(false, false, () => { }),
-            new JournalWriteGate(trial, LicenseRuntimeStatus.Unavailable, null));
     }
 
     /// <summary>Collects what bindings and properties log as warnings or errors, but a null met on a path.</summary>
