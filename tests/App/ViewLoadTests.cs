@@ -1,8 +1,9 @@
 /*
  * Opens every dialog and view with its view model on the headless platform, the view models built
  * as the program builds them on a fresh journal, and fails on a binding or property error the
- * open logs (a path that meets a null on its way, such as a guide no profile has, is no error). A second test checks that every resource key the views and App.axaml name is defined
- * in both the light and the dark theme, and that the window icon loads.
+ * open logs (a path that meets a null on its way, such as a guide no profile has, is no error).
+ * A second test checks that every resource key the views and App.axaml name is defined in both
+ * the light and the dark theme, and that the window icon loads.
  */
 using System.Text.RegularExpressions;
 using Avalonia;
