@@ -1,0 +1,92 @@
+/*
+ * Opens the main window with its view model on the headless platform, on a fresh journal with two
+ * trades, and walks through its tabs: no binding or property error may be logged, the trades fill
+ * the table, a selected trade fills the details pane and the equity chart is drawn. A second test
+ * hides a column through the column menu and checks that the table and the saved layout follow.
+ */
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Logging;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using TradingJournal.App.Views;
+using TradingJournal.Tests.Data;
+
+namespace TradingJournal.Tests.App;
+
+public sealed class MainWindowTests : IDisposable
+{
+    private readonly TestJournal _journal = new();
+
+    public void Dispose() => _journal.Dispose();
+
+    [AvaloniaFact]
+    public void Opens_with_its_view_model_and_shows_every_tab()
+    {
+        var sink = new ErrorSink();
+        Logger.Sink = sink;
+        var trade = _journal.Trade(_journal.DefaultAccountId, DateTimeOffset.UtcNow.AddDays(-1));
+        _journal.Trade(_journal.DefaultAccountId, DateTimeOffset.UtcNow.AddDays(-2));
+        var viewModel = TestMainWindow.Build(_journal);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        window.TradesTableView.SelectedItem = viewModel.Trades.Single(row => row.TradeId == trade);
+        for (var page = 0; page < window.MainTabs.ItemCount; page++)
+        {
+            window.MainTabs.SelectedIndex = page;
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        // The last page, Settings, holds its own tabs.
+        var settings = window.GetVisualDescendants().OfType<TabControl>().Single(tabs => tabs != window.MainTabs);
+        for (var page = 0; page < settings.ItemCount; page++)
+        {
+            settings.SelectedIndex = page;
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        window.Close();
+        Logger.Sink = null;
+
+        Assert.Empty(sink.Errors);
+        Assert.Equal(2, window.TradesTableView.ItemCount);
+        Assert.NotNull(viewModel.TradeDetails);
+        Assert.NotEmpty(window.EquityPlot.Plot.GetPlottables());
+    }
+
+    [AvaloniaFact]
+    public void Column_menu_hides_a_column_and_remembers_it()
+    {
+        var viewModel = TestMainWindow.Build(_journal);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+
+        window.ColumnMenuNotes.IsChecked = false;
+        window.ColumnMenuNotes.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+
+        Assert.DoesNotContain(window.ColNotes, window.TradesTableView.Columns);
+        Assert.DoesNotContain("Notes", viewModel.LoadVisibleColumnKeys()!);
+        Assert.Contains("Symbol", viewModel.LoadVisibleColumnKeys()!);
+    }
+
+    /// <summary>Collects what bindings and properties log as warnings or errors.</summary>
+    private sealed class ErrorSink : ILogSink
+    {
+        public List<string> Errors { get; } = [];
+
+        public bool IsEnabled(LogEventLevel level, string area) =>
+            level >= LogEventLevel.Warning && area is LogArea.Binding or LogArea.Property;
+
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) =>
+            Log(level, area, source, messageTemplate, []);
+
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
+        {
+            if (IsEnabled(level, area))
+                Errors.Add($"{area} {source}: {messageTemplate} {string.Join(", ", propertyValues)}");
+        }
+    }
+}
