@@ -143,6 +143,57 @@ public override void Initialize()
 	AvaloniaXamlLoader.Load(this);
 }
 
+/// <summary>
+/// The start-up sequence: the language, the journal in its two migration stages, licensing, the
+/// write gate, the main window with its view model and placement, updates and the licence
+/// runtime. The due notices are read from the trial status here and shown once the window opens.
+/// </summary>
+public override void OnFrameworkInitializationCompleted()
+{
+	if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
+	{
+		IReadOnlyList<string> args = desktop.Args ?? [];
+		var settings = _settings = AppScopedSettings.ForCurrentUser();
+		string language = UiLanguage.ResolveAndRemember(settings.Get("ui.language"),
+			CultureInfo.CurrentUICulture, code => settings.Set("ui.language", code));
+		UiLanguage.Apply(UiLanguage.Resolve(language, CultureInfo.CurrentUICulture));
+		UiTheme.ApplyStored(settings.Get("ui.theme"));
+
+		var (factory, schemaVersion, uiState) = OpenDatabase(args, language);
+		var (license, trial) = OpenLicensing(args, factory);
+
+		if (_runtimeStatus.State == LicenseRuntimeState.InstallationIncomplete)
+		{
+			OpenInstallationIncomplete(desktop);
+			base.OnFrameworkInitializationCompleted();
+			return;
+		}
+
+		var gate = BuildWriteGate(trial!);
+		var window = new MainWindow
+		{
+			Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://FendeNex/Assets/app.ico"))),
+		};
+		window.DataContext = BuildMainWindowViewModel(factory, new AvaloniaClipboardImageService(() => window.Clipboard),
+			schemaVersion, uiState, trial!, license, gate);
+		window.LicenseKeyInteraction = ShowLicenseKeyDialog;
+
+		// A revoked licence keeps the journal closed to writes and is announced at start.
+		_licenceNoticeDue = NoticeFor(_runtimeStatus, revocation: !_opensJournal);
+		_readOnlyNoticeDue = trial is { IsExpired: true } && !gate.CanStartWrite;
+		_noticeDaysLeft = trial is { ShouldWarn: true, IsExpired: false } ? trial.DaysLeft : null;
+
+		RestoreWindowPlacement(window, settings);
+		WireUpdates(args, factory, window);
+		window.Opened += OnMainWindowOpened;
+		desktop.MainWindow = window;
+		StartLicensing(window);
+		desktop.Exit += (_, _) => _connectionFactory?.CheckpointAndRelease();
+	}
+
+	base.OnFrameworkInitializationCompleted();
+}
+
 (LicenseState? License, TrialStatus Trial) OpenLicensing(IReadOnlyList<string> args,
 	SqliteConnectionFactory factory)
 {
@@ -215,7 +266,7 @@ static EmailConfirmationCoordinator OpenEmailConfirmation(LicensingConfiguration
 		() =>
 		{
 			var snapshot = store.Read();
-			return snapshot is { State: RuntimeStoreState.Record, Record: { } record }
+			return snapshot is { State: RuntimeStoreState.Ready, Record: { } record }
 				? new EmailBlockReading.Ready(record.TransactionId, record.EmailProcedure)
 				: new EmailBlockReading.NotRead();
 		},
@@ -236,7 +287,7 @@ async Task ShowLicenseKeyDialog(Window owner)
 
 	var model = LicenseKeyDialogViewModel.ForConfiguration(LicensingConfiguration.Production, configuration =>
 	{
-		var activation = _runtime?.Activation;
+		ILicenseActivation? activation = _runtime?.Activation;
 		return activation ?? ActivationCoordinator.ForCurrentUser(configuration);
 	}, _runtime?.EmailProcedure);
 
@@ -826,7 +877,7 @@ static LicenseState? LicenceOnRecord(LicenseRuntimeStatus status)
 {
 	// Only these two states carry a licensee. The receipt must pass the trust check, and both ids
 	// must match it exactly (ordinal comparison), or the result is null.
-	if (status.State is not (LicenseRuntimeState.Incorporated or LicenseRuntimeState.OfflineLease))
+	if (status.State is not (LicenseRuntimeState.Licensed or LicenseRuntimeState.GraceExhausted))
 	{
 		return null;
 	}
@@ -894,7 +945,7 @@ void OnLicenceStatusChanged(Window window, LicenseRuntimeStatus status)
 	// Announced only on the change into the unreadable state.
 	bool unreadable = IsUnreadable(status);
 
-	// For example, the sequence Unreadable, Unreadable, Incorporated, Unreadable announces on the
+	// For example, the sequence Unreadable, Unreadable, Licensed, Unreadable announces on the
 	// first and the fourth.
 	if (unreadable && !_licenceUnreadable)
 	{
@@ -1002,10 +1053,10 @@ bool LetActivationGo(LicenceNotice notice, bool doNotShowAgain) => _runtime is n
 TrialStatus TrialAfterRelease(MainWindowViewModel viewModel) => OpenTrial(null, _connectionFactory!, _runtime?.ServerAnchor);
 
 /// <summary>
-/// Only RecordUnreadable with one of these two support reasons counts. A null status is false.
+/// Only NeedsSupport with one of these two support reasons counts. A null status is false.
 /// </summary>
 static bool IsUnreadable(LicenseRuntimeStatus? status) =>
-	status is { State: LicenseRuntimeState.RecordUnreadable } and ({ Support: SupportReason.RecordIntegrity }
+	status is { State: LicenseRuntimeState.NeedsSupport } and ({ Support: SupportReason.StoreUnreadable }
 		or { Support: SupportReason.UnverifiedRevocationAssertion });
 
 /// <summary>
@@ -1046,10 +1097,10 @@ async Task ShowLicenceNotice(Window window, LicenceNotice notice)
 	var viewModel = window.DataContext as MainWindowViewModel;
 	var previousDecision = viewModel?.WriteGate.Decision;
 
-	// The licence counts as saved only when the gate allows writes for the Engine reason. The
+	// The licence counts as saved only when the gate allows writes for the Licence reason. The
 	// Unreadable notice does not use this.
 	bool licenceSaved = previousDecision is { CanStartWrite: true }
-		&& previousDecision.Reason == AccessReason.Engine;
+		&& previousDecision.Reason == AccessReason.Licence;
 
 	var model = notice switch
 	{
