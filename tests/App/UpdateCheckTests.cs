@@ -1,11 +1,14 @@
 /*
  * The update check end to end against the feed stand-in: the start-up notice (U1), "check now"
- * (U2) and the update dialog's download link and "don't remind" (U3).
+ * (U2) and the update dialog's notes, download link and "don't remind" (U3).
  */
 using System.Text;
+using Avalonia.Headless.XUnit;
 using System.Text.Json;
 using TradingJournal.App.Settings;
 using TradingJournal.App.Updates;
+using TradingJournal.App.ViewModels;
+using TradingJournal.App.Views;
 using TradingJournal.Core.Licensing;
 using TradingJournal.Core.Updates;
 
@@ -105,6 +108,32 @@ public sealed class UpdateCheckTests : IDisposable
         Assert.True(DownloadLink.IsAllowed(release.DownloadUrl, domains));
         Assert.False(DownloadLink.IsAllowed(release.DownloadUrl.Replace("updates.example", "updates.example.net"), domains));
         Assert.False(DownloadLink.IsAllowed(release.DownloadUrl.Replace("https:", "http:"), domains));
+    }
+
+    [AvaloniaFact]
+    public async Task TheUpdateDialogShowsTheNotesAndItsDownloadOpensOnlyATrustedLink()
+    {
+        var newest = (await Service(_feed.FeedUrl, Installed).CheckAsync("en")).Newer[0];
+        var dialog = new UpdateAvailableDialogViewModel(Installed,
+            [newest, newest with { DownloadUrl = newest.DownloadUrl.Replace("https:", "http:") }]);
+        var opened = new List<string>();
+        var launcher = ExternalLink.Launcher;
+        ExternalLink.Launcher = opened.Add;
+        try
+        {
+            foreach (var release in dialog.Releases)
+            {
+                release.DownloadCommand.Execute(null);
+            }
+        }
+        finally
+        {
+            ExternalLink.Launcher = launcher;
+        }
+
+        Assert.Equal(Offered, dialog.Newest);
+        Assert.True(dialog.Releases[0].HasNotes);
+        Assert.Equal([newest.DownloadUrl], opened);
     }
 
     [Fact]
