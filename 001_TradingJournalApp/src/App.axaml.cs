@@ -1097,10 +1097,11 @@ async Task ShowLicenceNotice(Window window, LicenceNotice notice)
 	var viewModel = window.DataContext as MainWindowViewModel;
 	var previousDecision = viewModel?.WriteGate.Decision;
 
-	// The licence counts as saved only when the gate allows writes for the Licence reason. The
-	// Unreadable notice does not use this.
+	// The notices' trial sentence holds only while the gate allows writes for the Trial reason,
+	// the one a revoked or absent activation leaves writable. The Unreadable notice does not use
+	// this.
 	bool licenceSaved = previousDecision is { CanStartWrite: true }
-		&& previousDecision.Reason == AccessReason.Licence;
+		&& previousDecision.Reason == AccessReason.Trial;
 
 	var model = notice switch
 	{
