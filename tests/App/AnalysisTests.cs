@@ -2,8 +2,8 @@
  * The analysis pages through the main window's view model, joined as the program joins it, on a
  * journal of twelve closed ES trades over four days: performance (curves, markers, metrics),
  * slices by tag group and confluence, insight cards and rule switches, and the discipline
- * dashboard; each follows the strategy filter and the account, and an account with no closed
- * trades shows the empty states.
+ * dashboard, and the performance plots' gestures in the main window; each page follows the
+ * strategy filter and the account, and an account with no closed trades shows the empty states.
  *
  * The trades, one contract each ($50 a point) unless noted, opened 30 minutes apart and held ten:
  *   day 1 (2024-03-04): #1 +200 (ORB, Breakout), #2 -100 (ORB, Pullback), #3 +150 (ORB, Breakout)
@@ -13,7 +13,15 @@
  *   day 4 (2024-03-07): #11 +50, #12 -200 (FOMO)
  * Starting balance 10,000 USD; net +450.
  */
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using ScottPlot.Avalonia;
 using TradingJournal.App.ViewModels;
+using TradingJournal.App.Views;
 using TradingJournal.Core.Analytics;
 using TradingJournal.Core.Discipline;
 using TradingJournal.Core.Domain;
@@ -121,6 +129,59 @@ public sealed class AnalysisTests : IDisposable
         Assert.Equal(("300.00 USD", "2.93%", "4 trades", "1 trade"), (m.MaxDrawdown, m.MaxDrawdownPercent, m.LongestDrawdown, m.Recovery));
         // Top three wins 400 + 300 + 200 of 1,200; after each of four losses the next trade opened 20 minutes later.
         Assert.Equal(("75.00%", "20 min", false), (m.TopThreeShare, m.AvgTimeToNextTradeAfterLoss, m.ShowStartingBalanceHint));
+    }
+
+    [AvaloniaFact]
+    public void The_performance_plots_take_the_gestures_and_switch_auto_scale()
+    {
+        var vm = TestMainWindow.Build(_journal);
+        var window = new MainWindow { DataContext = vm, Width = 1400, Height = 900 };
+        window.Show();
+        vm.SelectedPageIndex = 1;
+        Dispatcher.UIThread.RunJobs();
+        var equity = window.FindControl<AvaPlot>("EquityPlot")!;
+        var auto = window.AutoScaleOf(equity)!;
+        Point At(AvaPlot plot, double x, double y) => plot.TranslatePoint(new Point(x, y), window)!.Value;
+        void Click(Point point, RawInputModifiers modifiers = RawInputModifiers.None)
+        {
+            window.MouseDown(point, MouseButton.Left, modifiers);
+            window.MouseUp(point, MouseButton.Left, modifiers);
+        }
+
+        // A press makes the plot the active one; a vertical drag then turns its auto-scale off.
+        var middle = At(equity, equity.Bounds.Width / 2, equity.Bounds.Height / 2);
+        window.MouseDown(middle, MouseButton.Left);
+        window.MouseMove(middle + new Point(0, 30), RawInputModifiers.LeftMouseButton);
+        window.MouseUp(middle + new Point(0, 30), MouseButton.Left);
+        Assert.Equal(new Thickness(2), window.FindControl<Border>("EquityPlotFrame")!.BorderThickness);
+        Assert.False(auto.IsEnabled);
+
+        // The badge below the plot's corner turns it back on, Shift and the wheel off again, and a
+        // double click on the value axis on.
+        // The headless platform draws nothing, so the plot is rendered once at its size, as on screen.
+        equity.Plot.RenderInMemory((int)equity.Bounds.Width, (int)equity.Bounds.Height);
+        var render = equity.Plot.RenderManager.LastRender;
+        var badge = PerformancePlotAutoIndicator.Rect(render.FigureRect, render.DataRect)!.Value;
+        var scale = equity.DisplayScale;
+        Click(At(equity, (badge.Left + badge.Right) / 2 / scale, (badge.Top + badge.Bottom) / 2 / scale));
+        Assert.True(auto.IsEnabled);
+        window.MouseWheel(middle, new Vector(0, 1), RawInputModifiers.Shift);
+        Assert.False(auto.IsEnabled);
+        var axis = At(equity, (render.DataRect.Left - 10) / scale, (render.DataRect.Top + render.DataRect.Bottom) / 2 / scale);
+        Click(axis);
+        Click(axis);
+        Assert.True(auto.IsEnabled);
+
+        // A plain wheel pans the trades axis.
+        var before = equity.Plot.Axes.GetLimits();
+        window.MouseWheel(middle, new Vector(0, 1));
+        Assert.True(equity.Plot.Axes.GetLimits().Left > before.Left);
+
+        // Pressing another plot moves the frame there.
+        var underwater = window.FindControl<AvaPlot>("UnderwaterPlot")!;
+        Click(At(underwater, underwater.Bounds.Width / 2, underwater.Bounds.Height / 2));
+        Assert.Equal(new Thickness(0), window.FindControl<Border>("EquityPlotFrame")!.BorderThickness);
+        Assert.Equal(new Thickness(2), window.FindControl<Border>("UnderwaterPlotFrame")!.BorderThickness);
     }
 
     [Fact]
