@@ -25,7 +25,8 @@ internal static class TestMainWindow
     };
 
     public static MainWindowViewModel Build(TestJournal journal, TrialStatus? trial = null,
-        JournalWriteGate? gate = null, IClipboardImageService? clipboard = null)
+        JournalWriteGate? gate = null, IClipboardImageService? clipboard = null,
+        DemoJournalPresence? demo = null)
     {
         var factory = journal.Factory;
         trial ??= RunningTrial;
@@ -56,6 +57,6 @@ internal static class TestMainWindow
             discipline, disciplineRules, violations, autoTags, tagRules, tagResults, new InsightRuleRepository(factory),
             new BulkTradeEditService(factory), new UiStateRepository(factory), trial,
             new AppScopedSettings(Path.Combine(journal.Directory, AppScopedSettings.FileName)), null,
-            new DemoJournalPresence(false, true, () => { }), gate);
+            demo ?? new DemoJournalPresence(false, true, () => { }), gate);
     }
 }
