@@ -59,9 +59,16 @@ public sealed class SettingsTests : IDisposable
 
         Assert.Null(rules.FormError);
         Assert.Equal(rules.RuleTypes.Select(option => option.Type), rules.Items.Select(item => item.Rule.RuleType));
-        var maxSize = rules.Items.Single(item => item.Rule.RuleType == RuleType.MaxPositionSize);
-        Assert.Equal(("critical", new MaxPositionSizeParams(3)), (maxSize.Severity, maxSize.Rule.Params));
-        Assert.Contains(maxSize.Id, ViolatedRules(big));
+        // The form's defaults, read back from the journal.
+        object[] defaults =
+        [
+            new MaxPositionSizeParams(3), new SizeAboveMedianParams(2, 50), new RevengeTradeParams(15),
+            new MaxTradesPerDayParams(4), new TradingHoursParams(new(9, 30), new(12, 0), "America/New_York"),
+            new EntryWithoutPlanParams(true, true), new TradingJournal.Core.Discipline.SizeUpAfterLossesParams(2),
+        ];
+        Assert.Equal(defaults, new DisciplineRuleRepository(_journal.Factory).GetAll(Account).Select(rule => rule.Params));
+        Assert.All(rules.Items, item => Assert.Equal("critical", item.Severity));
+        Assert.Contains(rules.Items.Single(item => item.Rule.RuleType == RuleType.MaxPositionSize).Id, ViolatedRules(big));
     }
 
     [Fact]
