@@ -22,10 +22,8 @@ using ScottPlot;
 using ScottPlot.Avalonia;
 using ScottPlot.Plottables;
 using ScottPlot.TickGenerators;
-using TradingJournal.Core.Models;
 using TradingJournal.Data;
 using TradingJournal.Import;
-using TradingJournal.Import.Brokers;
 
 namespace TradingJournal.App.Views;
 
@@ -112,10 +110,10 @@ public partial class MainWindow : Window
         // full column width.
         foreach (var header in TradesTableView.GetVisualDescendants().OfType<TableViewColumnHeader>())
         {
-            header.HorizontalContentAlignment = HorizontalAlignment.Stretch;
+            header.HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Stretch;
             foreach (var button in header.GetVisualDescendants().OfType<Button>())
             {
-                button.HorizontalAlignment = HorizontalAlignment.Stretch;
+                button.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch;
             }
         }
     }
