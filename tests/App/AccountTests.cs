@@ -4,6 +4,8 @@
  * answer as the dialog would; no restart leaves the test process.
  */
 using System.Globalization;
+using Avalonia.Headless.XUnit;
+using Avalonia.Styling;
 using TradingJournal.App;
 using TradingJournal.App.Demo;
 using TradingJournal.App.Resources;
@@ -176,14 +178,23 @@ public sealed class AccountTests : IDisposable
         }
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void The_theme_chosen_is_applied_and_remembered()
     {
         var settings = TestMainWindow.Build(_journal).Settings;
+        var application = Avalonia.Application.Current!;
+        var before = application.RequestedThemeVariant;
+        try
+        {
+            settings.SelectedTheme = settings.ThemeOptions.Single(option => option.Code == "dark");
 
-        settings.SelectedTheme = settings.ThemeOptions.Single(option => option.Code == "dark");
-
-        Assert.Equal("dark", TestMainWindow.Build(_journal).Settings.SelectedTheme?.Code);
+            Assert.Equal(ThemeVariant.Dark, application.ActualThemeVariant);
+            Assert.Equal("dark", TestMainWindow.Build(_journal).Settings.SelectedTheme?.Code);
+        }
+        finally
+        {
+            application.RequestedThemeVariant = before;
+        }
     }
 
     [Fact]
