@@ -24,6 +24,7 @@ using ScottPlot.Avalonia;
 using TradingJournal.App.Resources;
 using TradingJournal.App.Licensing;
 using TradingJournal.App.ViewModels;
+using TradingJournal.Data.Repositories;
 using TradingJournal.Core.Analytics;
 using TradingJournal.Core.Domain;
 using TradingJournal.Core.Import;
@@ -684,17 +685,18 @@ public partial class MainWindow : Window
     {
         // Recutting opens years of closed sessions, so the click is confirmed
         // before it runs; the same question gates the recut after archiving.
-        vm.Settings.ConfirmRecutInteraction = (_, _) => ConfirmRecutAsync(
-            Strings.DialogTitleRecutDefaultTradingDay, Strings.ConfirmRecutDefaultTradingDay);
+        vm.Settings.ConfirmRecutInteraction = (accounts, trades) => ConfirmRecutAsync(
+            Strings.DialogTitleRecutDefaultTradingDay,
+            Strings.Format(Strings.ConfirmRecutDefaultTradingDay, accounts, trades));
         vm.AccountsSection.ConfirmDeleteInteraction = async (name, counts) =>
         {
-            // With nothing attached (all three counts zero), the shorter message is used;
+            // With nothing attached (every count zero), the shorter message is used;
             // otherwise the counts are formatted into the body.
-            var nothing = counts.Trades == 0 && counts.Strategies == 0 && counts.Tags == 0;
+            var nothing = counts == new AccountDeletionCounts(0, 0, 0, 0, 0);
             var body = nothing
                 ? string.Format(Strings.ConfirmDeleteAccount, name)
                 : Strings.Format(Strings.ConfirmDeleteAccountWithData, name, counts.Trades,
-                    counts.Strategies, counts.Tags);
+                    counts.Strategies, counts.Tags, counts.DisciplineRules, counts.Screenshots);
             var prompt = new ConfirmDialogViewModel(Strings.DialogTitleDeleteAccount, body,
                 Strings.ActionDeleteAccount);
             var dialog = new ConfirmDialog { DataContext = prompt };
@@ -709,8 +711,8 @@ public partial class MainWindow : Window
             var dialog = new AccountCopyDialog { DataContext = options };
             return await dialog.ShowDialog<AccountCopyOutcome?>(this);
         };
-        vm.AccountsSection.ConfirmRecutInteraction = _ => ConfirmRecutAsync(
-            Strings.DialogTitleRecutTradingDay, Strings.ConfirmRecutTradingDay);
+        vm.AccountsSection.ConfirmRecutInteraction = trades => ConfirmRecutAsync(
+            Strings.DialogTitleRecutTradingDay, Strings.Format(Strings.ConfirmRecutTradingDay, trades));
     }
 
     private async Task<bool> ConfirmRecutAsync(string title, string message)
