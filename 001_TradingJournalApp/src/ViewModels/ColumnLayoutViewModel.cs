@@ -214,7 +214,10 @@ public sealed partial class ColumnLayoutViewModel : ObservableObject
             var row = byKey[_defaultOrder[i]];
             var index = Rows.IndexOf(row);
             if (index != i)
+            {
                 Rows.Move(index, i);
+                RaiseLayoutChanged();
+            }
             // Example: default [A,B,C] with rows [C,A,B]. At i=0, A moves from 1 to 0, giving
             // [A,C,B]. At i=1, B moves from 2 to 1, giving [A,B,C]. At i=2 nothing moves.
             row.IsVisible = true;
