@@ -28,6 +28,7 @@ public sealed class JournalTabTests : IDisposable
     private readonly int _esMonday;
     private readonly int _nqTuesday;
     private readonly int _esWednesday;
+    private readonly int _breakoutId;
 
     public JournalTabTests()
     {
@@ -35,7 +36,7 @@ public sealed class JournalTabTests : IDisposable
         var accountId = _journal.DefaultAccountId;
         _emptyAccountId = new AccountRepository(f).Create("Empty", "USD");
         var strategies = new StrategyRepository(f);
-        var breakout = strategies.Create(accountId, "Breakout");
+        var breakout = _breakoutId = strategies.Create(accountId, "Breakout");
         var reversal = strategies.Create(accountId, "Reversal");
         var checklists = new ChecklistRepository(f);
         var plan = checklists.AddItem(breakout, "Level marked", isRequired: true, sortOrder: 0);
@@ -208,6 +209,22 @@ public sealed class JournalTabTests : IDisposable
         Assert.Empty(window.Trades);
         Assert.True(window.IsEmptyForFilters && !window.IsEmptyJournal);
         Assert.Empty(window.EquityPoints);
+    }
+
+    [Fact]
+    public void A_lit_last_month_with_trades_moves_to_a_newer_trade_and_its_pickers_follow()
+    {
+        var window = TestMainWindow.Build(_journal);
+        var period = window.Filter.Period;
+        period.SelectedKind = period.Kinds.Single(kind => kind.Kind == PeriodKind.TradingMonth);
+        period.AnchorOptions.Single(anchor => anchor.Anchor == PeriodAnchor.LastAvailable).IsSelected = true;
+        Assert.Equal((2024, 3), (period.SelectedYear, period.SelectedMonth.Number));
+
+        var april = Trade("ES", Monday.AddMonths(1), 1, 4990, _breakoutId, null);
+        window.Filter.SelectedSymbol = window.Filter.Symbols.Single(option => option.Symbol == "ES");
+
+        Assert.Equal([april], Shown(window));
+        Assert.Equal((2024, 4), (period.SelectedYear, period.SelectedMonth.Number));
     }
 
     [Fact]

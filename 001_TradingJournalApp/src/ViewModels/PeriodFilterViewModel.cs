@@ -327,8 +327,8 @@ public sealed partial class PeriodFilterViewModel : ObservableObject
         if (_lit is { } anchor && PeriodCalculator.AnchorDay(Kind, anchor, today, latest) is { } moved)
             _cursor = moved;
 
-        // The earliest trade year may widen the year list.
-        RebuildYears();
+        // The earliest trade year may widen the year list; the pickers follow a moved cursor.
+        SyncMonthPickers();
 
         // "Last available" can only be pressed once some trade exists.
         foreach (var option in AnchorOptions)
@@ -339,7 +339,9 @@ public sealed partial class PeriodFilterViewModel : ObservableObject
         // latest day.
         Relight();
 
-        // The cursor may have moved, yet the pickers and captions are not re-announced here.
+        // The cursor may have moved, so its captions are re-announced too.
+        OnPropertyChanged(nameof(CalendarCaption));
+        OnPropertyChanged(nameof(WeekRangeCaption));
         OnPropertyChanged(nameof(Anchor));
         OnPropertyChanged(nameof(CanStepBack));
         OnPropertyChanged(nameof(CanStepForward));
