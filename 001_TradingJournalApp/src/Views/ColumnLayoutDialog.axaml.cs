@@ -4,6 +4,7 @@
  * CloseRequested. It also turns drags on a row's handle into MoveRowTo calls, wrapped in
  * BeginQuietChanges and EndQuietChanges.
  */
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
