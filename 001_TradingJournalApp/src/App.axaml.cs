@@ -370,6 +370,7 @@ void RestoreWindowPlacement(Window window, AppScopedSettings settings)
 	if (WindowPlacement.TryParse(settings.Get("ui.window.placement"),
 		out var remembered))
 	{
+		window.WindowStartupLocation = WindowStartupLocation.Manual;
 		window.Position = new PixelPoint(remembered.X, remembered.Y);
 		window.Width = remembered.Width;
 		window.Height = remembered.Height;

@@ -26,7 +26,7 @@ public static class DbPathResolver
     /// </summary>
     public static string DefaultDirectory
         => Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             VendorFolderName,
             ProductFolderName);
 

@@ -1,7 +1,9 @@
 /*
  * The program's start, run as the user runs it: the built program on a new journal opens its main
- * window, and a journal written by a newer build ends the start with exit code 1. Both need an X
- * display (the tests run under xvfb-run) and xdotool to find the window.
+ * window, without --db it opens the default journal under the user's data folder even when that
+ * folder is not there yet, a remembered window placement is where the window opens, and a journal
+ * written by a newer build ends the start with exit code 1. They need an X display (the tests run
+ * under xvfb-run) and xdotool to find the window.
  */
 using System.Diagnostics;
 using TradingJournal.Data;
@@ -16,11 +18,27 @@ public sealed class StartupTests
         var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "FendeNex.dll"), .. args])
         {
             RedirectStandardError = true,
+            WorkingDirectory = profile,
         };
         start.Environment["XDG_CONFIG_HOME"] = Directory.CreateDirectory(Path.Combine(profile, "config")).FullName;
-        start.Environment["XDG_DATA_HOME"] = Directory.CreateDirectory(Path.Combine(profile, "data")).FullName;
+        start.Environment["XDG_DATA_HOME"] = Path.Combine(profile, "data");
         start.Environment["TRADINGJOURNAL_UPDATE_FEED"] = "http://127.0.0.1:9/";
         return Process.Start(start)!;
+    }
+
+    // The main window's position and size as xdotool reports them, once it has appeared.
+    private static string WaitForTheMainWindow()
+    {
+        using var search = Process.Start(new ProcessStartInfo("xdotool", ["search", "--sync", "--name", "^FendeNex$", "sleep", "2", "getwindowgeometry", "%1"])
+        {
+            RedirectStandardOutput = true,
+        })!;
+        bool found = search.WaitForExit(90_000);
+        if (!found)
+            search.Kill();
+
+        Assert.True(found && search.ExitCode == 0, "no main window appeared");
+        return search.StandardOutput.ReadToEnd();
     }
 
     [Fact]
@@ -31,17 +49,44 @@ public sealed class StartupTests
         using var program = Start(profile, "--db", db, "--create");
         try
         {
-            using var search = Process.Start(new ProcessStartInfo("xdotool", ["search", "--sync", "--name", "^FendeNex$"])
-            {
-                RedirectStandardOutput = true,
-            })!;
-            bool found = search.WaitForExit(90_000);
-            if (!found)
-                search.Kill();
-
-            Assert.True(found && search.ExitCode == 0, "no main window appeared");
+            WaitForTheMainWindow();
             Assert.False(program.HasExited);
             Assert.True(File.Exists(db));
+        }
+        finally
+        {
+            program.Kill();
+        }
+    }
+
+    [Fact]
+    public void WithoutDbTheDefaultJournalIsMadeUnderTheDataFolderThatIsNotThereYet()
+    {
+        var profile = Directory.CreateTempSubdirectory("default-").FullName;
+        using var program = Start(profile);
+        try
+        {
+            WaitForTheMainWindow();
+            Assert.True(File.Exists(Path.Combine(profile, "data", DbPathResolver.VendorFolderName, DbPathResolver.ProductFolderName, DbPathResolver.DatabaseFileName)));
+        }
+        finally
+        {
+            program.Kill();
+        }
+    }
+
+    [Fact]
+    public void TheWindowOpensAtItsRememberedPlacement()
+    {
+        var profile = Directory.CreateTempSubdirectory("placement-").FullName;
+        var settings = Directory.CreateDirectory(Path.Combine(profile, "data", DbPathResolver.VendorFolderName, DbPathResolver.ProductFolderName));
+        File.WriteAllText(Path.Combine(settings.FullName, "settings.json"), """{ "ui.window.placement": "60;40;1100;720;0" }""");
+        using var program = Start(profile, "--db", Path.Combine(profile, "journal.db"), "--create");
+        try
+        {
+            string geometry = WaitForTheMainWindow();
+            Assert.Contains("Position: 60,40", geometry);
+            Assert.Contains("Geometry: 1100x720", geometry);
         }
         finally
         {
