@@ -2,7 +2,9 @@
  * Opens the main window with its view model on the headless platform, on a fresh journal with two
  * trades, and walks through its tabs: no binding or property error may be logged, the trades fill
  * the table, a selected trade fills the details pane and the equity chart is drawn. A second test
- * hides a column through the column menu and checks that the table and the saved layout follow.
+ * hides a column through the column menu and checks that the table and the saved layout follow; a
+ * third reloads the trades while Settings is shown and checks the columns are fitted to the rows
+ * when the Journal tab comes back.
  */
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -70,6 +72,35 @@ public sealed class MainWindowTests : IDisposable
         Assert.DoesNotContain(window.ColNotes, window.TradesTableView.Columns);
         Assert.DoesNotContain("Notes", viewModel.LoadVisibleColumnKeys()!);
         Assert.Contains("Symbol", viewModel.LoadVisibleColumnKeys()!);
+    }
+
+    [AvaloniaFact]
+    public async Task Columns_stay_fitted_to_the_rows_after_a_reload_made_on_another_tab()
+    {
+        _journal.Trade(_journal.DefaultAccountId, DateTimeOffset.UtcNow.AddDays(-1));
+        var viewModel = TestMainWindow.Build(_journal);
+        var window = new MainWindow { DataContext = viewModel };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        var fitted = window.ColDay.Width;
+
+        // On Settings, switching on an auto-tag rule reloads the trades.
+        window.MainTabs.SelectedIndex = window.MainTabs.ItemCount - 1;
+        Dispatcher.UIThread.RunJobs();
+        var reloaded = false;
+        viewModel.Trades.CollectionChanged += (_, _) => reloaded = true;
+        viewModel.AutoTagRules.Items[0].IsEnabled = true;
+        for (var i = 0; i < 200 && !reloaded; i++)
+        {
+            await Task.Delay(25, TestContext.Current.CancellationToken);
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        window.MainTabs.SelectedIndex = 0;
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(reloaded);
+        Assert.Equal(fitted, window.ColDay.Width);
     }
 
     /// <summary>Collects what bindings and properties log as warnings or errors.</summary>

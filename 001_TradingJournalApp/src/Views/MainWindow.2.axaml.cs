@@ -104,6 +104,8 @@ public partial class MainWindow : Window
         // which it would otherwise never receive.
         TradesTableView.AddHandler(PointerPressedEvent, TradesTable_PointerPressed,
             RoutingStrategies.Bubble, handledEventsToo: true);
+        // A fit put off while another tab was shown runs when the Journal tab is shown again.
+        TradesTableView.AttachedToVisualTree += (_, _) => ScheduleAutoFitAllTradesColumns();
 
         SelectableLine.ClearSelectionOnClickAway(this);
 
@@ -334,6 +336,12 @@ public partial class MainWindow : Window
         Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
             _autoFitScheduled = false;
+            // Off screen (another tab shown) only the headers would be measured.
+            if (TopLevel.GetTopLevel(TradesTableView) is null)
+            {
+                return;
+            }
+
             CentreTradesHeaders();
             AutoFitTradesColumnsLeftToTheTable();
         }, Avalonia.Threading.DispatcherPriority.Background);
