@@ -4,10 +4,9 @@
  * first-in-first-out into positions. Validate, ProposeSourceTimeZone and DistinctStatusValues only
  * read the file and build previews or hints, while Commit repeats the same parsing and writes the
  * result. Each public method builds options from the profile, reads every row with CsvReader, and
- * resolves column indexes from the profile's column map. Commit refuses a file already imported
- * into the account, runs the currency check before any write, drops positions whose broker
- * external ids are already stored, and then inserts the batch, trades and executions through one
- * shared connection and transaction.
+ * resolves column indexes from the profile's column map. Commit runs the currency check before any
+ * write, drops positions whose broker external ids are already stored, and then inserts the batch,
+ * trades and executions through one shared connection and transaction.
  */
 using System.IO;
 using System.Security.Cryptography;
@@ -288,11 +287,6 @@ public sealed class ImportOrchestrator
         };
         var csvResult = CsvReader.ReadAll(filePath, csvFileOptions);
         var fileHash = ComputeFileHash(filePath);
-        // A file whose batch is on record for the account (and not rolled back) is refused before
-        // anything is written.
-        if (_batches.FileHashExists(accountId, fileHash))
-            throw new InvalidOperationException(
-                $"The file '{Path.GetFileName(filePath)}' has already been imported into this account.");
         var columnMap = ColumnMapper.ParseColumnMap(profile.ColumnMap, csvResult.Headers);
 
         // A blocked currency check throws before any row is parsed or written, so a mismatched

@@ -1,8 +1,8 @@
 /*
  * Imports small CSV files, written by each test, through ImportOrchestrator into a freshly
  * migrated journal: one trade per row with a direct profile, fills matched into trades with a FIFO
- * profile, skipped rows counted, the same file refused a second time and accepted again after a
- * rollback, and the source time zone proposed from the fill times.
+ * profile, skipped rows counted, the same file warned of a second time (its stored fills skipped)
+ * and no longer after a rollback, and the source time zone proposed from the fill times.
  */
 using TradingJournal.Core.Domain;
 using TradingJournal.Core.Trading;
@@ -31,7 +31,7 @@ public sealed class ImportTests : IDisposable
     }
 
     [Fact]
-    public void DirectImportWritesOneBatchRefusesTheSameFileAndRollsBack()
+    public void DirectImportWritesOneBatchWarnsOfTheSameFileAndRollsBack()
     {
         var path = Csv(
             "Symbol,Side,Entry,EntryPrice,Exit,ExitPrice,Qty",
@@ -62,12 +62,11 @@ public sealed class ImportTests : IDisposable
         Assert.Equal(new DateTimeOffset(2024, 3, 4, 16, 0, 0, TimeSpan.Zero), nq.OpenedAt);
         Assert.True(orchestrator.Validate(path, profile, accountId).IsDuplicateFile);
 
-        Assert.Throws<InvalidOperationException>(() => orchestrator.Commit(path, profile, accountId, TradingDayRules.Cme));
-
         batches.Rollback(result.BatchId);
 
         Assert.Empty(trades.GetAll(accountId));
         Assert.Equal("rolled_back", Assert.Single(batches.GetAll(accountId)).Status);
+        Assert.False(orchestrator.Validate(path, profile, accountId).IsDuplicateFile);
         Assert.Equal(2, orchestrator.Commit(path, profile, accountId, TradingDayRules.Cme).RowsImported);
     }
 
@@ -107,6 +106,11 @@ public sealed class ImportTests : IDisposable
             [("sell", ExecutionRole.Entry), ("buy", ExecutionRole.Exit)],
             executions.GetByTradeId(mnq.Id).Select(e => (e.Side, e.Role!.Value)));
         Assert.Equal(5, executions.GetExistingExternalIds(accountId).Count);
+
+        // The same file again: its positions are already stored, so each is skipped.
+        var again = Orchestrator().Commit(path, profile, accountId, TradingDayRules.Cme);
+        Assert.Equal(0, again.RowsImported);
+        Assert.Equal(2, again.Errors.Count(e => e.Reason == ParseErrorReason.AlreadyImported));
     }
 
     [Fact]
