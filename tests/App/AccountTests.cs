@@ -158,8 +158,13 @@ public sealed class AccountTests : IDisposable
         var settings = window.Settings;
         Assert.Equal(["en", "uk", "ru"], settings.LanguageOptions.Select(option => option.Code));
 
+        var changed = new List<string?>();
+        settings.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+
         settings.SelectedLanguage = settings.LanguageOptions.Single(option => option.Code == "uk");
         Assert.True(settings.ApplyLanguageCommand.CanExecute(null));
+        // The restart hint is shown through CanApplyLanguage.
+        Assert.Contains(nameof(settings.CanApplyLanguage), changed);
         // Outside the desktop lifetime the restart declines and the process keeps running.
         settings.ApplyLanguageCommand.Execute(null);
 

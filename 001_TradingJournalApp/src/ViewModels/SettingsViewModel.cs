@@ -38,7 +38,7 @@ public sealed partial class SettingsViewModel : ObservableObject
     /// </summary>
     private bool _loading;
 
-    [ObservableProperty] private LanguageOption? _selectedLanguage;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanApplyLanguage))] private LanguageOption? _selectedLanguage;
     [ObservableProperty] private ThemeOption? _selectedTheme;
 
     public IReadOnlyList<LanguageOption> LanguageOptions { get; }
