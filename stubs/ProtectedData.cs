@@ -12,7 +12,6 @@ namespace System.Security.Cryptography;
 internal enum DataProtectionScope
 {
     CurrentUser = 0,
-    LocalMachine = 1,
 }
 
 internal static class ProtectedData

@@ -12,14 +12,9 @@ namespace Microsoft.Win32;
 /// <summary>The kinds of value the program stores, with the framework's numbers.</summary>
 internal enum RegistryValueKind
 {
-    None = -1,
-    Unknown = 0,
     String = 1,
-    ExpandString = 2,
     Binary = 3,
     DWord = 4,
-    MultiString = 7,
-    QWord = 11,
 }
 
 /// <summary>The per-user hive.</summary>
@@ -63,23 +58,13 @@ internal sealed class RegistryKey : IDisposable
         return new RegistryKey(folder, writable: true);
     }
 
-    public object? GetValue(string? name) => GetValue(name, null);
-
-    public object? GetValue(string? name, object? defaultValue)
+    public object? GetValue(string? name)
     {
         lock (Sync)
         {
-            return Load().TryGetValue(name ?? string.Empty, out var stored) ? stored.ToValue() : defaultValue;
+            return Load().TryGetValue(name ?? string.Empty, out var stored) ? stored.ToValue() : null;
         }
     }
-
-    public void SetValue(string? name, object value) =>
-        SetValue(name, value, value switch
-        {
-            int => RegistryValueKind.DWord,
-            byte[] => RegistryValueKind.Binary,
-            _ => RegistryValueKind.String,
-        });
 
     public void SetValue(string? name, object value, RegistryValueKind valueKind)
     {
@@ -92,8 +77,6 @@ internal sealed class RegistryKey : IDisposable
             Save(values);
         }
     }
-
-    public void DeleteValue(string name) => DeleteValue(name, true);
 
     public void DeleteValue(string name, bool throwOnMissingValue)
     {
@@ -112,25 +95,6 @@ internal sealed class RegistryKey : IDisposable
             }
 
             Save(values);
-        }
-    }
-
-    public void DeleteSubKeyTree(string subkey) => DeleteSubKeyTree(subkey, true);
-
-    public void DeleteSubKeyTree(string subkey, bool throwOnMissingSubKey)
-    {
-        RequireWritable();
-        var folder = PathOf(subkey);
-        lock (Sync)
-        {
-            if (Directory.Exists(folder))
-            {
-                Directory.Delete(folder, recursive: true);
-            }
-            else if (throwOnMissingSubKey)
-            {
-                throw new ArgumentException("No subkey by that name exists.", nameof(subkey));
-            }
         }
     }
 

@@ -3,7 +3,7 @@
  * the signed per-language feed built from feed.json and signed with feed-test-key.pem, the
  * stand-in's own test key that 001_TradingJournalApp/update-trust.json trusts.
  *
- *   dotnet run --project stubs/update-feed -- --port 5080 [--feed feed.json] [--key feed-test-key.pem]
+ *   dotnet run --project stubs/update-feed -- --port 5080
  *
  * Point the App at it with TRADINGJOURNAL_UPDATE_FEED=http://127.0.0.1:5080/proof/1/.
  */
@@ -17,8 +17,6 @@ for (var i = 0; i + 1 < args.Length; i += 2)
     switch (args[i])
     {
         case "--port": port = int.Parse(args[i + 1]); break;
-        case "--feed": feedPath = args[i + 1]; break;
-        case "--key": keyPath = args[i + 1]; break;
         default: Console.Error.WriteLine($"Unknown option {args[i]}"); return 1;
     }
 }

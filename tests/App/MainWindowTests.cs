@@ -26,7 +26,7 @@ public sealed class MainWindowTests : IDisposable
     [AvaloniaFact]
     public void Opens_with_its_view_model_and_shows_every_tab()
     {
-        var sink = new ErrorSink();
+        var sink = new ViewLoadTests.ErrorSink();
         Logger.Sink = sink;
         var trade = _journal.Trade(_journal.DefaultAccountId, DateTimeOffset.UtcNow.AddDays(-1));
         _journal.Trade(_journal.DefaultAccountId, DateTimeOffset.UtcNow.AddDays(-2));
@@ -101,23 +101,5 @@ public sealed class MainWindowTests : IDisposable
 
         Assert.True(reloaded);
         Assert.Equal(fitted, window.ColDay.Width);
-    }
-
-    /// <summary>Collects what bindings and properties log as warnings or errors.</summary>
-    private sealed class ErrorSink : ILogSink
-    {
-        public List<string> Errors { get; } = [];
-
-        public bool IsEnabled(LogEventLevel level, string area) =>
-            level >= LogEventLevel.Warning && area is LogArea.Binding or LogArea.Property;
-
-        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) =>
-            Log(level, area, source, messageTemplate, []);
-
-        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
-        {
-            if (IsEnabled(level, area))
-                Errors.Add($"{area} {source}: {messageTemplate} {string.Join(", ", propertyValues)}");
-        }
     }
 }

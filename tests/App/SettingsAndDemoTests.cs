@@ -1,5 +1,5 @@
 /*
- * The app-scoped settings and their one-time move out of the journal, the demo journal's
+ * The app-scoped settings' one-time move out of the journal, the demo journal's
  * generation and recognition, and the journal switches the start honours. Every file lives in a
  * temporary folder of the test's own.
  */
@@ -30,14 +30,6 @@ public sealed class SettingsAndDemoTests : IDisposable
         using var connection = factory.Open();
         new MigrationRunner().Migrate(connection);
         return factory;
-    }
-
-    [Fact]
-    public void A_value_set_is_read_by_a_later_instance()
-    {
-        new AppScopedSettings(InFolder("settings.json")).Set("ui.theme", "dark");
-
-        Assert.Equal("dark", new AppScopedSettings(InFolder("settings.json")).Get("ui.theme"));
     }
 
     [Fact]

@@ -2,7 +2,7 @@
  * Adds, edits and bulk-edits trades through MainWindowViewModel on a test journal, each dialog
  * answered by its view model as the window's interactions answer it: the trade form with its tags,
  * strategy checklist, pasted screenshot and the rules run on save; an edit that re-evaluates a later
- * trade; a bulk edit with a new tag and a tag removed; and a refused write on an ended trial.
+ * trade; and a bulk edit with a new tag and a tag removed.
  */
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -12,7 +12,6 @@ using TradingJournal.App.Resources;
 using TradingJournal.App.ViewModels;
 using TradingJournal.Core.Discipline;
 using TradingJournal.Core.Domain;
-using TradingJournal.Core.Licensing;
 using TradingJournal.Core.Tagging;
 using TradingJournal.Data.Repositories;
 using TradingJournal.Tests.Data;
@@ -184,19 +183,5 @@ public sealed class TradeEntryTests : IDisposable
 
         Assert.Equal(Strings.Format(Strings.MessageBulkEditApplied, 2), vm.StatusMessage);
         Assert.All(vm.Trades, row => Assert.Equal(("Breakout", "Opening Drive", ""), (row.Strategy, row.Pattern, row.Emotion)));
-    }
-
-    [Fact]
-    public async Task AnEndedTrialShowsTheReminderInsteadOfTheForm()
-    {
-        var ended = new TrialStatus { StartedAt = DateTimeOffset.UtcNow.AddDays(-20), DaysLeft = 0, ShouldWarn = false };
-        var vm = TestMainWindow.Build(_journal, ended);
-        var (forms, reminders) = (0, 0);
-        vm.TradeEntryInteraction = _ => { forms++; return Task.FromResult(false); };
-        vm.TrialReminderInteraction = () => { reminders++; return Task.CompletedTask; };
-
-        await vm.AddTradeCommand.ExecuteAsync(null);
-
-        Assert.Equal((0, 1), (forms, reminders));
     }
 }

@@ -139,7 +139,7 @@ public sealed class ViewLoadTests : IDisposable
     }
 
     /// <summary>Collects what bindings and properties log as warnings or errors, but a null met on a path.</summary>
-    private sealed class ErrorSink : ILogSink
+    internal sealed class ErrorSink : ILogSink
     {
         public List<string> Errors { get; } = [];
 

@@ -67,7 +67,7 @@ internal sealed class EmailProcedureHost : IEmailProcedureHost
     public EmailProcedureRecord? Read()
     {
         var snapshot = _store.Read();
-        // Any store state other than Record, or a Record state with no record, reads as null
+        // Any store state other than Ready, or a Ready state with no record, reads as null
         // rather than as an empty record.
         if (snapshot.State != RuntimeStoreState.Ready || snapshot.Record is not { } record) return null;
 

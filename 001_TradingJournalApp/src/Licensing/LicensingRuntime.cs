@@ -386,8 +386,8 @@ internal sealed class LicensingRuntime : IDisposable
 
         // A reconciled conflict keeps the receipt in whichever copy survives it, and only that
         // copy's inactivity — no attempt, the intent strictly ahead of the record — separates a
-        // cancelled activation from a delivered license. Clean copy first; a purged ancestry a
-        // corrupt one still holds lets the corrupt copy confirm, and both must agree.
+        // cancelled activation from a delivered license. File copy first; a purged ancestry the
+        // registry copy still holds lets the registry copy confirm, and both must agree.
         RuntimeCopies? copies = snapshot.State == RuntimeStoreState.Conflict ? snapshot.Copies : null;
         // Any state that has no record and is not Conflict gives no receipt.
         if (copies is null)
@@ -396,7 +396,7 @@ internal sealed class LicensingRuntime : IDisposable
         }
 
         var proven = new List<VerifiedReceipt>();
-        // Order matters: when both copies prove a receipt, the clean copy's is the one returned.
+        // Order matters: when both copies prove a receipt, the file copy's is the one returned.
         foreach (RuntimePlace place in new[] { RuntimePlace.File, RuntimePlace.Registry })
         {
             RuntimeRecord? candidate = RuntimeRecordSet.ReadAs(copies, place)?.Record;
@@ -490,7 +490,7 @@ internal sealed class LicensingRuntime : IDisposable
         // high water as stored, not a possibly stale copy.
         _store.Execute(snapshot =>
         {
-            // Only an active store contributes a record; any other state falls back to the last
+            // Only a Ready store contributes a record; any other state falls back to the last
             // high water seen.
             RuntimeRecord? record = snapshot.State == RuntimeStoreState.Ready ? snapshot.Record : null;
             lock (_sync)

@@ -307,7 +307,7 @@ internal sealed class ActivationCoordinator : ILicenseActivation, IDeviceConfirm
     }
     private async Task<ActivationResult> ContinueAsync(ActivationCall call, CancellationToken token)
     {
-        // A fresh read after Prepare and the handshake; anything but Valid now ends as Incomplete.
+        // A fresh read after Prepare and the handshake; anything but Ready now ends as Incomplete.
         RuntimeSnapshot snapshot = _store.Read();
         if (snapshot.State != RuntimeStoreState.Ready) return new ActivationResult(ActivationOutcome.Incomplete);
 

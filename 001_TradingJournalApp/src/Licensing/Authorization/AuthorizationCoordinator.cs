@@ -248,8 +248,8 @@ internal sealed class AuthorizationCoordinator
                 record.Marker.RotationId, record.Marker.Generation);
 
             RuntimeAuthorization authorization = record.Authorization with { Attempt = fresh };
-            // Only verifications move LastCountedStart; an e-mail recheck opens an attempt without
-            // counting it.
+            // Only Counted attempts move LastCountedStart; a Recovery attempt (an e-mail recheck) opens
+            // without counting it.
             if (kind == AttemptKind.Counted)
             {
                 authorization = authorization with { LastCountedStart = fresh.StartedAt };

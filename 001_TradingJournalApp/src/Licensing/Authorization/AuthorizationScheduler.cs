@@ -417,7 +417,7 @@ internal sealed class AuthorizationScheduler : IDisposable
                 var decision = OrdinaryCallAfterConflict(record, now,
                     AuthorizationSchedule.Decide(record, now, OwnerOf(record)));
                 decision = Reevaluation(record, now, decision);
-                // Wait, Undecided and None all lead to sleep; only these three lead to an action.
+                // Nothing, CallInProgress and WaitAndRecheck all lead to sleep; only these three lead to an action.
                 if (decision is not (ScheduleDecision.FinishInterrupted or ScheduleDecision.Counted or ScheduleDecision.Recovery))
                 {
                     // Nothing is due: sleep until the next due moment.
@@ -604,7 +604,7 @@ internal sealed class AuthorizationScheduler : IDisposable
             }
         }
 
-        // Resulted means this instance's interrupted attempt must be finished first; External
+        // Finalize means this instance's interrupted attempt must be finished first; CallInProgress
         // means someone else's attempt is still open, so the pass waits.
         var finish = AttemptFinalizer.Decide(record, OwnerOf(record));
         if (finish == FinalizerDecision.Finalize)

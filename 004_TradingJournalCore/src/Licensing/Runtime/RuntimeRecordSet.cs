@@ -446,7 +446,7 @@ public static class RuntimeRecordSet
         RuntimeRecord merged, RuntimeAttempt attempt, DateTimeOffset now)
     {
         var authorization = merged.Authorization;
-        // Only measurement attempts are ended this way, and a revoked authorization is left
+        // Only Counted attempts are ended this way, and a revoked authorization is left
         // untouched.
         if (attempt.Kind is not AttemptKind.Counted || authorization.Mode is AuthorizationMode.Revoked)
         {
