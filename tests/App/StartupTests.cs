@@ -26,10 +26,10 @@ public sealed class StartupTests
         return Process.Start(start)!;
     }
 
-    // The main window's position and size as xdotool reports them, once it has appeared.
-    private static string WaitForTheMainWindow()
+    // The program's main window's position and size as xdotool reports them, once it has appeared.
+    private static string WaitForTheMainWindow(Process program)
     {
-        using var search = Process.Start(new ProcessStartInfo("xdotool", ["search", "--sync", "--name", "^FendeNex$", "sleep", "2", "getwindowgeometry", "%1"])
+        using var search = Process.Start(new ProcessStartInfo("xdotool", ["search", "--sync", "--pid", program.Id.ToString(), "--name", "^FendeNex$", "sleep", "2", "getwindowgeometry", "%1"])
         {
             RedirectStandardOutput = true,
         })!;
@@ -49,7 +49,7 @@ public sealed class StartupTests
         using var program = Start(profile, "--db", db, "--create");
         try
         {
-            WaitForTheMainWindow();
+            WaitForTheMainWindow(program);
             Assert.False(program.HasExited);
             Assert.True(File.Exists(db));
         }
@@ -66,7 +66,7 @@ public sealed class StartupTests
         using var program = Start(profile);
         try
         {
-            WaitForTheMainWindow();
+            WaitForTheMainWindow(program);
             Assert.True(File.Exists(Path.Combine(profile, "data", DbPathResolver.VendorFolderName, DbPathResolver.ProductFolderName, DbPathResolver.DatabaseFileName)));
         }
         finally
@@ -84,7 +84,7 @@ public sealed class StartupTests
         using var program = Start(profile, "--db", Path.Combine(profile, "journal.db"), "--create");
         try
         {
-            string geometry = WaitForTheMainWindow();
+            string geometry = WaitForTheMainWindow(program);
             Assert.Contains("Position: 60,40", geometry);
             Assert.Contains("Geometry: 1100x720", geometry);
         }
