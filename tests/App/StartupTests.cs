@@ -27,18 +27,26 @@ public sealed class StartupTests
     }
 
     // The program's main window's position and size as xdotool reports them, once it has appeared.
+    // A search fails at once when a window it walks past vanishes meanwhile, so it is tried again.
     private static string WaitForTheMainWindow(Process program)
     {
-        using var search = Process.Start(new ProcessStartInfo("xdotool", ["search", "--sync", "--pid", program.Id.ToString(), "--name", "^FendeNex$", "sleep", "2", "getwindowgeometry", "%1"])
+        var deadline = DateTime.UtcNow.AddSeconds(90);
+        while (true)
         {
-            RedirectStandardOutput = true,
-        })!;
-        bool found = search.WaitForExit(90_000);
-        if (!found)
-            search.Kill();
+            using var search = Process.Start(new ProcessStartInfo("xdotool", ["search", "--sync", "--pid", program.Id.ToString(), "--name", "^FendeNex$", "sleep", "2", "getwindowgeometry", "%1"])
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            })!;
+            bool ended = search.WaitForExit(90_000);
+            if (ended && search.ExitCode == 0)
+                return search.StandardOutput.ReadToEnd();
+            if (!ended)
+                search.Kill();
 
-        Assert.True(found && search.ExitCode == 0, "no main window appeared");
-        return search.StandardOutput.ReadToEnd();
+            Assert.True(DateTime.UtcNow < deadline && !program.HasExited, "no main window appeared");
+            Thread.Sleep(200);
+        }
     }
 
     [Fact]
