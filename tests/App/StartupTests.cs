@@ -33,7 +33,7 @@ public sealed class StartupTests
         var deadline = DateTime.UtcNow.AddSeconds(90);
         while (true)
         {
-            using var search = Process.Start(new ProcessStartInfo("xdotool", ["search", "--sync", "--pid", program.Id.ToString(), "--name", "^FendeNex$", "sleep", "2", "getwindowgeometry", "%1"])
+            using var search = Process.Start(new ProcessStartInfo("xdotool", ["search", "--sync", "--all", "--pid", program.Id.ToString(), "--name", "^FendeNex$", "sleep", "2", "getwindowgeometry", "%1"])
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
