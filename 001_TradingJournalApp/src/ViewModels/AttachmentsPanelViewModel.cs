@@ -312,7 +312,7 @@ public sealed partial class AttachmentsPanelViewModel : ObservableObject
         {
             // The bytes are passed to Accept as they are, with no ConvertToPngAsync step as on the
             // file path.
-            pngData = await _clipboard.TryGetImageAsPngAsync().ConfigureAwait(false);
+            pngData = await _clipboard.TryGetImageAsPngAsync();
         }
         catch (Exception ex)
         {
@@ -338,7 +338,7 @@ public sealed partial class AttachmentsPanelViewModel : ObservableObject
         IReadOnlyList<PickedFile> picked;
         try
         {
-            picked = await OpenFileInteraction().ConfigureAwait(false);
+            picked = await OpenFileInteraction();
         }
         catch (Exception ex)
         {
@@ -355,7 +355,7 @@ public sealed partial class AttachmentsPanelViewModel : ObservableObject
                 // await using disposes each picked stream as soon as it has been converted, even
                 // when decoding throws, so this loop owns the streams the picker returns.
                 await using (var stream = file.Content)
-                    pngData = await ConvertToPngAsync(stream, file.Name).ConfigureAwait(false);
+                    pngData = await ConvertToPngAsync(stream, file.Name);
                 Accept(pngData, file.Name);
             }
             catch (Exception ex)
