@@ -2,7 +2,8 @@
  * The import wizard's view models on a fresh journal, beyond the import and rollback that
  * ViewModelImportTests covers: a file with the wrong columns and unreadable dates ends in the
  * code's own messages and writes nothing; each built-in profile has its export guide; an IBKR
- * Flex Query goes through the wizard with the columns the mapping step does not show.
+ * Flex Query goes through the wizard with the columns the mapping step does not show, and its
+ * mapping saved as a new profile is stored once however often the mapping step is passed.
  */
 using TradingJournal.App.ViewModels;
 using TradingJournal.Core.Trading;
@@ -104,7 +105,13 @@ public sealed class ImportWizardTests : IDisposable
             "U1234,USD,ESH4,20240304;102000,SELL,-2,5020,-2.5,,ORDER");
 
         Assert.True(wizard.MappingStep.CanProceed);
+        wizard.MappingStep.SaveAsNewProfile = true;
+        wizard.MappingStep.NewProfileName = "My flex query";
         await wizard.NextCommand.ExecuteAsync(null);
+        // Back on the mapping and on again: the profile saved as new is stored once.
+        wizard.BackCommand.Execute(null);
+        await wizard.NextCommand.ExecuteAsync(null);
+        Assert.Single(new ImportProfileRepository(_journal.Factory).GetAll(), profile => profile.Name == "My flex query");
         // The ORDER summary line is not an execution.
         Assert.Equal("1 trade ready to import, 1 skipped due to errors.", wizard.ValidationStep.ResultSummary);
         await wizard.NextCommand.ExecuteAsync(null);

@@ -39,6 +39,11 @@ public sealed partial class ImportWizardViewModel : ObservableObject
     /// the import. When it returns false, the wizard stays on its current step.
     /// </summary>
     private readonly Func<bool> _canWrite;
+    /// <summary>
+    /// ID of the profile saved as new during this wizard session, so a repeated pass through
+    /// Mapping updates it instead of storing it again.
+    /// </summary>
+    private int? _savedNewProfileId;
 
     /// <summary>
     /// Raised by Cancel and by a Next press after a completed import. The wizard only signals here
@@ -458,7 +463,9 @@ public sealed partial class ImportWizardViewModel : ObservableObject
                 Name = MappingStep.NewProfileName.Trim(),
                 IsBuiltin = false,
             };
-            int newId = _profileRepo.Insert(toSave);
+            if (_savedNewProfileId is { } savedId)
+                _profileRepo.Update(toSave with { Id = savedId });
+            int newId = _savedNewProfileId ??= _profileRepo.Insert(toSave);
             // The ID returned by the insert is carried forward, so later steps work with the
             // stored profile.
             updatedProfile = toSave with { Id = newId };
