@@ -367,6 +367,17 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
+    public async Task A_count_beyond_the_integer_range_ends_in_the_parameter_message()
+    {
+        var rules = TestMainWindow.Build(_journal).Rules;
+
+        await AddRule(rules, RuleType.MaxTradesPerDay, "Count", form => form.MaxCount = "99999999999");
+
+        Assert.Equal(Strings.ValidationRuleParam, rules.FormError);
+        Assert.Empty(rules.Items);
+    }
+
+    [Fact]
     public async Task A_duplicate_name_ends_in_the_taken_message()
     {
         var repository = new TagRepository(_journal.Factory);

@@ -337,11 +337,11 @@ public sealed partial class RulesViewModel : ObservableObject
         object ruleParams;
         try
         {
-            // Only the three exception types BuildParams uses for bad input are turned into a form
+            // Only the four exception types BuildParams uses for bad input are turned into a form
             // error; any other exception propagates.
             ruleParams = BuildParams(SelectedRuleType.Type);
         }
-        catch (Exception ex) when (ex is FormatException or ArgumentOutOfRangeException or TimeZoneNotFoundException)
+        catch (Exception ex) when (ex is FormatException or OverflowException or ArgumentOutOfRangeException or TimeZoneNotFoundException)
         {
             FormError = Strings.ValidationRuleParam;
             return;
@@ -470,7 +470,7 @@ public sealed partial class RulesViewModel : ObservableObject
             // editing cannot change a rule's kind.
             ruleParams = BuildParams(EditingItem.Rule.RuleType);
         }
-        catch (Exception ex) when (ex is FormatException or ArgumentOutOfRangeException or TimeZoneNotFoundException)
+        catch (Exception ex) when (ex is FormatException or OverflowException or ArgumentOutOfRangeException or TimeZoneNotFoundException)
         {
             FormError = Strings.ValidationRuleParam;
             return;
@@ -591,14 +591,15 @@ public sealed partial class RulesViewModel : ObservableObject
 
     /// <summary>
     /// Costruisce l'oggetto params della regola dallo stato corrente del form.
-    /// Throws <see cref="FormatException"/> / <see cref="ArgumentOutOfRangeException"/>
-    /// / <see cref="TimeZoneNotFoundException"/> se un valore non parsa.
+    /// Throws <see cref="FormatException"/> / <see cref="OverflowException"/>
+    /// / <see cref="ArgumentOutOfRangeException"/> / <see cref="TimeZoneNotFoundException"/> se un
+    /// valore non parsa.
     /// </summary>
     private object BuildParams(RuleType type)
     {
-        // Every rejected value surfaces as FormatException, ArgumentOutOfRangeException or
-        // TimeZoneNotFoundException, the three types the add and save commands catch and show as
-        // one validation message.
+        // Every rejected value surfaces as FormatException, OverflowException,
+        // ArgumentOutOfRangeException or TimeZoneNotFoundException, the four types the add and
+        // save commands catch and show as one validation message.
         switch (type)
         {
             case RuleType.MaxPositionSize:
