@@ -47,7 +47,7 @@ public sealed class TagPickerViewModel : ObservableObject
 
         Group = group;
 
-        foreach (var tag in activeTags)
+        foreach (var tag in activeTags.Where(tag => tag.TagGroupId == Group.Id))
         {
             AvailableTags.Add(tag);
         }
