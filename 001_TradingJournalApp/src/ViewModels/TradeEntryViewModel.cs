@@ -243,10 +243,10 @@ public sealed partial class TradeEntryViewModel : ObservableObject
         // Stored UTC instants are shown in the account's zone, the same zone TryBuild uses to
         // convert them back.
         ExitTime = trade.ClosedAt is { } z ? FormatLocalTime(z) : string.Empty;
-        EntryPrice = trade.AvgEntryPrice.ToString("0.####", CultureInfo.InvariantCulture);
-        ExitPrice = trade.AvgExitPrice?.ToString("0.####", CultureInfo.InvariantCulture) ?? string.Empty;
-        StopLoss = trade.StopLossPrice?.ToString("0.####", CultureInfo.InvariantCulture) ?? string.Empty;
-        TakeProfit = trade.TakeProfitPrice?.ToString("0.####", CultureInfo.InvariantCulture) ?? string.Empty;
+        EntryPrice = trade.AvgEntryPrice.ToString("R", CultureInfo.InvariantCulture);
+        ExitPrice = trade.AvgExitPrice?.ToString("R", CultureInfo.InvariantCulture) ?? string.Empty;
+        StopLoss = trade.StopLossPrice?.ToString("R", CultureInfo.InvariantCulture) ?? string.Empty;
+        TakeProfit = trade.TakeProfitPrice?.ToString("R", CultureInfo.InvariantCulture) ?? string.Empty;
         // Zero commission is shown empty, and TryBuild reads an empty field back as 0.
         Commission = trade.CommissionMinor == 0 ? string.Empty : MinorUnits.Format(trade.CommissionMinor);
         Notes = trade.Notes ?? string.Empty;
