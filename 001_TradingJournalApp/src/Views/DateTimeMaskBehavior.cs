@@ -69,9 +69,9 @@ public static class DateTimeMaskBehavior
         int start = Math.Min(box.SelectionStart, box.SelectionEnd);
         int end = Math.Max(box.SelectionStart, box.SelectionEnd);
 
-        // All 12 digits present: the extra digit overtypes the next one to
-        // the right instead of being dropped and eaten by TextChanged.
-        if (DateTimeMask.CountDigits(text, text.Length) == DateTimeMask.MaxDigits)
+        // All 12 digits present and nothing selected: the extra digit overtypes
+        // the next one to the right instead of being dropped and eaten by TextChanged.
+        if (start == end && DateTimeMask.CountDigits(text, text.Length) == DateTimeMask.MaxDigits)
         {
             int digit12 = start;
             // Skips separators from the selection start to the next digit. At index 4 of
