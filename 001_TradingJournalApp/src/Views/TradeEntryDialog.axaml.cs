@@ -94,7 +94,7 @@ public partial class TradeEntryDialog : Window
 
         // Only the date part is kept, wrapped with a zero offset, so the calendar shows the same
         // day as start.
-        var calendar = new PeriodCalendar { SelectedDate = new System.DateTimeOffset(start.Date, System.TimeSpan.Zero) };
+        var calendar = new PeriodCalendar { SelectedDate = new System.DateTimeOffset(System.DateTime.SpecifyKind(start.Date, System.DateTimeKind.Unspecified), System.TimeSpan.Zero) };
         var hours = TimePart(start.Hour, 23);
         var minutes = TimePart(start.Minute, 59);
         // Columns hold hours, colon and minutes; the hours control stays in column 0 by default.
