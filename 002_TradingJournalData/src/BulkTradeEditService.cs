@@ -231,7 +231,7 @@ public sealed class BulkTradeEditService
 
             // A checklist answer for a criterion of a different strategy could not be saved
             // afterwards either, but by then the strategy would already have been replaced.
-            int[] itemIds = edit.Strategy.Checklist.Select(answer => answer.ItemId).ToArray();
+            int[] itemIds = edit.Strategy.Checklist?.Select(answer => answer.ItemId).ToArray() ?? [];
             if (itemIds.Length > 0)
             {
                 // An answer whose item belongs to another strategy, or does not exist, drops this
