@@ -127,9 +127,10 @@ public static class ColumnMapper
     public static string DetectAlgorithm(Dictionary<string, int> map)
     {
         ArgumentNullException.ThrowIfNull(map);
-        // Either exit key alone is enough for "direct". Lookups use the map's own comparer, which
-        // ParseColumnMap makes case-sensitive.
-        if (!map.ContainsKey("exit_price") && !map.ContainsKey("exit_datetime"))
+        // Either exit key alone is enough for "direct". Keys are compared ignoring case, as MapRow
+        // does, whatever comparer the map itself uses.
+        if (!map.Keys.Any(k => string.Equals(k, "exit_price", StringComparison.OrdinalIgnoreCase)
+                || string.Equals(k, "exit_datetime", StringComparison.OrdinalIgnoreCase)))
             return "fifo";
         return "direct";
     }
