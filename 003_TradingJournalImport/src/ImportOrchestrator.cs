@@ -539,6 +539,7 @@ public sealed class ImportOrchestrator
             EntryPrice = row.EntryPrice,
             ExitPrice = row.ExitPrice,
             CommissionMinor = row.CommissionMinor,
+            GrossPnlMinor = grossPnlMinor,
             StopLossPrice = row.StopLossPrice,
             TakeProfitPrice = row.TakeProfitPrice,
             Notes = row.Notes,

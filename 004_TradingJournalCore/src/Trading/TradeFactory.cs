@@ -51,7 +51,7 @@ public static class TradeFactory
         if (input.ClosedAt is not { } closedAt || input.ExitPrice is not { } exitPrice)
             return trade;
 
-        var gross = PnlCalculator.CalculateGrossPnlMinor(
+        var gross = input.GrossPnlMinor ?? PnlCalculator.CalculateGrossPnlMinor(
             instrument, input.Direction, input.Quantity, input.EntryPrice, exitPrice);
         var net = PnlCalculator.CalculateNetPnlMinor(gross, input.CommissionMinor, input.SwapMinor);
         var risk = PnlCalculator.CalculateRiskMinor(instrument, input.Quantity, input.EntryPrice, input.StopLossPrice);
@@ -112,6 +112,8 @@ public sealed record TradeInput
     /// </summary>
     public long CommissionMinor { get; init; }
     public long SwapMinor { get; init; }
+    /// <summary>A gross result the source already states, used instead of the computed one.</summary>
+    public long? GrossPnlMinor { get; init; }
     public string? Notes { get; init; }
 }
 
