@@ -54,8 +54,8 @@ public static class RowParser
     public static DateTimeOffset ParseDateTime(string raw, string? format, string ianaTimezone)
     {
         raw = raw.Trim();
-        // Drops a trailing space-separated run of two to five capital letters, such as " EST",
-        // before parsing; the zone used for conversion comes only from ianaTimezone.
+        // Drops a trailing space-separated run of two to five capital letters other than AM or PM,
+        // such as " EST", before parsing; the zone used for conversion comes only from ianaTimezone.
         raw = TrailingTzAbbr.Replace(raw, string.Empty);
 
         DateTime local;
@@ -168,7 +168,7 @@ public static class RowParser
     private static readonly Regex FuturesExpirySuffix = new("[FGHJKMNQUVXZ]\\d{1,2}$", RegexOptions.Compiled);
     private static readonly Regex ContinuousContractMarker = new(@"\d+!$", RegexOptions.Compiled);
     private static readonly Regex TradingViewDatedContract = new("[FGHJKMNQUVXZ]\\d{2,4}$", RegexOptions.Compiled);
-    private static readonly Regex TrailingTzAbbr = new(@"\s+[A-Z]{2,5}$", RegexOptions.Compiled);
+    private static readonly Regex TrailingTzAbbr = new(@"\s+(?!(?:AM|PM)$)[A-Z]{2,5}$", RegexOptions.Compiled);
 }
 
 /// <summary>Carries a structured kind alongside the message.</summary>

@@ -1,8 +1,9 @@
 /*
  * Imports small CSV files, written by each test, through ImportOrchestrator into a freshly
- * migrated journal: one trade per row with a direct profile, fills matched into trades with a FIFO
- * profile, skipped rows counted, the same file warned of a second time (its stored fills skipped)
- * and no longer after a rollback, and the source time zone proposed from the fill times.
+ * migrated journal: one trade per row with a direct profile (keeping the file's gross and 12-hour
+ * times), fills matched into trades with a FIFO profile, skipped rows counted, the same file
+ * warned of a second time (its stored fills skipped) and no longer after a rollback, and the
+ * source time zone proposed from the fill times.
  */
 using TradingJournal.Core.Domain;
 using TradingJournal.Core.Trading;
@@ -68,6 +69,25 @@ public sealed class ImportTests : IDisposable
         Assert.Equal("rolled_back", Assert.Single(batches.GetAll(accountId)).Status);
         Assert.False(orchestrator.Validate(path, profile, accountId).IsDuplicateFile);
         Assert.Equal(2, orchestrator.Commit(path, profile, accountId, TradingDayRules.Cme).RowsImported);
+    }
+
+    [Fact]
+    public void DirectImportKeepsTheFilesGrossAndAfternoonTimes()
+    {
+        var path = Csv(
+            "Symbol,Side,Entry,EntryPrice,Exit,ExitPrice,Qty,Pnl",
+            "ES,Long,03/04/2024 02:00:00 PM,5000,03/04/2024 02:30:00 PM,5004,1,190.50");
+        var profile = new ImportProfile
+        {
+            Algorithm = "direct",
+            SourceTimezone = "UTC",
+            ColumnMap = """{"symbol":"Symbol","direction":"Side","entry_datetime":"Entry","entry_price":"EntryPrice","exit_datetime":"Exit","exit_price":"ExitPrice","quantity":"Qty","pnl":"Pnl"}""",
+        };
+
+        Orchestrator().Commit(path, profile, _journal.DefaultAccountId, TradingDayRules.Cme);
+
+        var trade = Assert.Single(new TradeRepository(_journal.Factory).GetAll(_journal.DefaultAccountId));
+        Assert.Equal((14, 19050L, 19050L), (trade.OpenedAt.Hour, trade.GrossPnlMinor, trade.NetPnlMinor));
     }
 
     [Fact]
