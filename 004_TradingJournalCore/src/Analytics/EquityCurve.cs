@@ -65,7 +65,7 @@ public static class EquityCurve
         // lower id counts as earlier, mirroring the ThenBy in Build.
         return startingBalanceMinor + Closed(all)
             .Where(trade => Order(trade) < firstAt || (Order(trade) == firstAt && trade.Id < first.Id))
-            .Sum(trade => trade.NetPnlMinor!.Value);
+            .Sum(trade => trade.NetPnlMinor ?? 0);
     }
 
     private static IEnumerable<Trade> Closed(IEnumerable<Trade> trades) => trades.Where(trade => trade.Status == TradeStatus.Closed);
