@@ -41,5 +41,8 @@ public class AutoTagEngineTests
         // With a stop, the old size and 15 minutes after the loss, none of the first four fires.
         var calm = candidate with { StopLossPrice = 1, Quantity = 1, OpenedAt = Start.AddMinutes(35) };
         Assert.Empty(AutoTagEngine.Evaluate(calm, prior, rules[..4]));
+        // Nor does the hours rule when its window spans midnight and holds 14:35.
+        TagRule overnight = new() { Id = 7, RuleType = TagRuleType.OutsideTypicalHours, Params = new OutsideTypicalHoursParams(new(22, 0), new(15, 0), "UTC") };
+        Assert.Empty(AutoTagEngine.Evaluate(calm, prior, [overnight]));
     }
 }

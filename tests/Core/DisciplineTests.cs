@@ -53,7 +53,7 @@ public class DisciplineTests
     public void Evaluate_lets_a_trade_at_each_limit_pass()
     {
         // Size equal to the cap, exactly 15 minutes after the loss, first minute of the window,
-        // imported (exempt from the plan rule).
+        // inside a window that spans midnight, imported (exempt from the plan rule).
         var candidate = Open(9, 35, quantity: 2) with { Source = "import" };
         DisciplineRule[] rules =
         [
@@ -64,6 +64,7 @@ public class DisciplineTests
             Rule(5, RuleType.TradingHours, new TradingHoursParams(new(14, 35), new(16, 0), "UTC")),
             Rule(6, RuleType.EntryWithoutPlan, new EntryWithoutPlanParams(true, true)),
             Rule(7, RuleType.SizeUpAfterLosses, new SizeUpAfterLossesParams(3)),
+            Rule(8, RuleType.TradingHours, new TradingHoursParams(new(22, 0), new(15, 0), "UTC")),
         ];
 
         Assert.Empty(DisciplineEngine.Evaluate(candidate, Prior, rules));

@@ -189,11 +189,13 @@ public static class DisciplineEngine
         var localTime = TimeOnly.FromDateTime(localOffset.DateTime);
 
         // Inclusive start, exclusive end — [From, To).
-        if (localTime >= p.From && localTime < p.To)
+        if (p.From <= p.To
+                ? (localTime >= p.From && localTime < p.To)
+                : (localTime >= p.From || localTime < p.To))
             return null;
 
         // Example: From 09:30 and To 16:00 allow 09:30 but flag 16:00. When From is later than To,
-        // no time passes both comparisons.
+        // the window spans midnight.
         return new TradingHoursDetail(
             ActualTime: localTime.ToString("HH:mm"),
             From: p.From.ToString("HH:mm"),

@@ -253,13 +253,15 @@ public static class AutoTagEngine
         TimeOnly localTime = TimeOnly.FromDateTime(local.DateTime);
 
         // Inclusive lower bound, exclusive upper bound, half-open [From, To).
-        if (localTime >= p.From && localTime < p.To)
+        if (p.From <= p.To
+                ? (localTime >= p.From && localTime < p.To)
+                : (localTime >= p.From || localTime < p.To))
         {
             return null;
         }
 
         // Example: with From 09:30 and To 16:00, an open at 09:30 passes but one at 16:00 reaches
-        // here.
+        // here. When From is later than To, the window spans midnight.
         return new OutsideTypicalHoursDetail(
             localTime.ToString("HH:mm"),
             p.From.ToString("HH:mm"),
