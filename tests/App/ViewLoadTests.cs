@@ -109,8 +109,8 @@ public sealed class ViewLoadTests : IDisposable
     {
         var src = Path.Combine(RepositoryRoot(), "001_TradingJournalApp", "src");
         var files = Directory.GetFiles(Path.Combine(src, "Views")).Append(Path.Combine(src, "App.axaml"))
-            // MainWindow.axaml is a repeat left out of the build.
-            .Where(file => Path.GetFileName(file) != "MainWindow.axaml");
+            // MainWindow.Dashboard.axaml is a repeat left out of the build.
+            .Where(file => Path.GetFileName(file) != "MainWindow.Dashboard.axaml");
         var named = new Regex(@"\{(?:Dynamic|Static)Resource (\w+)\}|(?:GetResourceObservable|ResourceExtension|FindResource)\(""(\w+)""\)");
         var local = new Regex(@"x:Key=""(\w+)""|Resources\.Add\(""(\w+)""");
         var missing = new List<string>();

@@ -1,7 +1,7 @@
 /*
  * Holds the main window's state: the view model, the performance plots with their frames,
  * auto-scale modes and drag tracking, and the update dialog. The trade-grid columns, their menu
- * items, widths and pending-pass flags are kept with the constructor in MainWindow.2.axaml.cs.
+ * items, widths and pending-pass flags are kept with the constructor in MainWindow.Wiring.axaml.cs.
  */
 using System;
 using System.Collections.Generic;

@@ -86,8 +86,9 @@ public partial class MainWindow : Window
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
 
-        // The tabs carry the filter toggle and bar (MainWindow.6); the Side, Violations,
-        // Screenshots and AutoTags cells are built in code (MainWindow.7 and .8).
+        // The tabs carry the filter toggle and bar (MainWindow.TabTemplates); the Side, Violations,
+        // Screenshots and AutoTags cells are built in code (MainWindow.TradeCells and
+        // MainWindow.BadgesAndButtons).
         MainTabs.Template = CreateMainTabsTemplate();
         ColSide.CellTemplate = new FuncDataTemplate<TradeListItemViewModel>((_, scope) => BuildDirectionBadge(scope));
         ColViolations.CellTemplate = new FuncDataTemplate<TradeListItemViewModel>((_, _) => BuildViolationBadges());
