@@ -104,7 +104,7 @@ public sealed record DrawdownAnalysis
         long peak = baselineMinor;
         long maxDrawdown = 0;
         double maxDrawdownPercent = 0;
-        int peakIndex = 0;
+        int troughIndex = 0;
         // peakAtMax keeps the peak that was in force at the deepest trough, because later peaks
         // overwrite peak.
         long peakAtMax = peak;
@@ -138,12 +138,12 @@ public sealed record DrawdownAnalysis
                 run = 0;
             }
 
-            // The strict comparison keeps the earliest of equally deep troughs; peakIndex records
-            // that trough's curve index, not the peak's.
+            // The strict comparison keeps the earliest of equally deep troughs; troughIndex records
+            // that trough's curve index.
             if (drawdown > maxDrawdown)
             {
                 maxDrawdown = drawdown;
-                peakIndex = point.Index;
+                troughIndex = point.Index;
                 peakAtMax = peak;
             }
 
@@ -164,7 +164,7 @@ public sealed record DrawdownAnalysis
             LongestDrawdownTrades = longest,
             RecoveryTradesAfterDeepestLoss = maxDrawdown == 0
                 ? null
-                : CountRecoveryTrades(equityCurve, peakIndex, peakAtMax),
+                : CountRecoveryTrades(equityCurve, troughIndex, peakAtMax),
             IsInDrawdown = underwater[^1].DrawdownMinor > 0,
             Underwater = underwater,
         };

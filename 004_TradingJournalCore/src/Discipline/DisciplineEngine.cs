@@ -129,7 +129,7 @@ public static class DisciplineEngine
         Trade candidate, IReadOnlyList<Trade> priorTrades, RevengeTradeParams p)
     {
         // The most recent trade closed before the candidate opened must be a loss.
-        Trade? lastLoss = null;
+        Trade? lastClosed = null;
         // Walks backward by list position and stops at the first trade that closed before the
         // candidate opened. Open trades are skipped.
         for (var i = priorTrades.Count - 1; i >= 0; i--)
@@ -138,28 +138,28 @@ public static class DisciplineEngine
             if (t.ClosedAt is null) continue;
             if (t.ClosedAt.Value < candidate.OpenedAt)
             {
-                lastLoss = t;
+                lastClosed = t;
                 break;
             }
         }
 
         // Only that one trade is judged. If it was a win, breakeven or has no PnL, nothing fires,
         // even when an earlier trade lost.
-        if (lastLoss is null || lastLoss.ClosedAt is null || lastLoss.NetPnlMinor is not { } net || net >= 0)
+        if (lastClosed is null || lastClosed.ClosedAt is null || lastClosed.NetPnlMinor is not { } net || net >= 0)
             return null;
 
         // Example: a loss closed at 10:00 and a candidate opened at 10:10 with threshold 15 gives
         // 10 minutes, which fires. At exactly 15 minutes it passes. The int cast below reports
         // 14.9 as 14.
-        var minutesSince = (candidate.OpenedAt - lastLoss.ClosedAt.Value).TotalMinutes;
+        var minutesSince = (candidate.OpenedAt - lastClosed.ClosedAt.Value).TotalMinutes;
         if (minutesSince >= p.MinutesAfterLoss)
             return null;
 
         return new RevengeTradeDetail(
             MinutesSinceLoss: (int)minutesSince,
             ThresholdMinutes: p.MinutesAfterLoss,
-            LastLossTradeId: lastLoss.Id,
-            LastLossClosedAt: lastLoss.ClosedAt.Value);
+            LastLossTradeId: lastClosed.Id,
+            LastLossClosedAt: lastClosed.ClosedAt.Value);
     }
 
     private static ViolationDetail? CheckMaxTradesPerDay(

@@ -40,14 +40,14 @@ public static class FifoMatcher
         // assume there is a lot to consume.
         ExecutionSide? openSide = null;
         string? symbol = null;
-        string? accountId = null;
+        string? accountExternalId = null;
 
         foreach (var fill in fills)
         {
             // Set once from the first fill and never reset, so every position from one call
             // carries that symbol and account.
             symbol ??= fill.InstrumentSymbol;
-            accountId ??= fill.AccountExternalId;
+            accountExternalId ??= fill.AccountExternalId;
 
             if (openSide is null || fill.Side == openSide)
             {
@@ -95,7 +95,7 @@ public static class FifoMatcher
                 // Position fully closed. Any residual quantity beyond the disposed amount starts a
                 // new opposite-direction position immediately (a single fill can both close one
                 // round trip and open the next, e.g. flipping from long to short in one order).
-                result.Add(BuildPosition(symbol, accountId, openSide.Value, entryLegs, exitLegs));
+                result.Add(BuildPosition(symbol, accountExternalId, openSide.Value, entryLegs, exitLegs));
                 // These are fresh lists rather than cleared ones, because the emitted position
                 // keeps read-only views over the old lists.
                 entryLegs = new List<PositionLeg>();
@@ -121,9 +121,9 @@ public static class FifoMatcher
         // Any still-open lots at EOF: emit an open-ended position for whatever legs are open.
         if (openLots.Count > 0 && openSide is not null)
         {
-            // At least one fill has been read by this point, so symbol and accountId are set. The
-            // empty exit list makes AvgExitPrice and ClosedAt null.
-            result.Add(BuildPosition(symbol!, accountId!, openSide.Value, entryLegs, new List<PositionLeg>()));
+            // At least one fill has been read by this point, so symbol and accountExternalId are
+            // set. The empty exit list makes AvgExitPrice and ClosedAt null.
+            result.Add(BuildPosition(symbol!, accountExternalId!, openSide.Value, entryLegs, new List<PositionLeg>()));
         }
 
         // Empty input yields an empty list.

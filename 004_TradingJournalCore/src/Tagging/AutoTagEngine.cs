@@ -153,46 +153,46 @@ public static class AutoTagEngine
         RevengeReentryParams p)
     {
         // T_prev: the most recent prior trade that closed before T_candidate opened; it must be a loss.
-        Trade? tPrev = null;
+        Trade? lastClosed = null;
         // Picks the last trade in list order whose ClosedAt is strictly before the candidate
         // opened; open trades and trades closing at or after that instant are skipped. Only this
         // one trade is judged.
         for (int i = priorTrades.Count - 1; i >= 0; i--)
         {
-            Trade candidate2 = priorTrades[i];
-            if (!candidate2.ClosedAt.HasValue)
+            Trade prior = priorTrades[i];
+            if (!prior.ClosedAt.HasValue)
             {
                 continue;
             }
 
             // Only consider trades that have fully closed before T_candidate.
-            if (candidate2.ClosedAt.Value >= candidate.OpenedAt)
+            if (prior.ClosedAt.Value >= candidate.OpenedAt)
             {
                 continue;
             }
 
-            tPrev = candidate2;
+            lastClosed = prior;
             break;
         }
 
         // The pattern also rejects a null NetPnlMinor, so only a known loss continues.
-        if (tPrev is null || tPrev.NetPnlMinor is not < 0)
+        if (lastClosed is null || lastClosed.NetPnlMinor is not < 0)
         {
             return null;
         }
 
         // T_prev was closed; T_candidate was opened after T_prev closed.
         // closedAt was confirmed non-null by the loop above.
-        double minutesBack = (candidate.OpenedAt - tPrev.ClosedAt!.Value).TotalMinutes;
+        double minutesSinceLoss = (candidate.OpenedAt - lastClosed.ClosedAt!.Value).TotalMinutes;
         // Example: a loss closed at 10:00 and a candidate opened at 10:07:50 with a limit of 10
         // give 7.8 minutes, a hit reported as 7 because the cast truncates; exactly 10 minutes is
         // no hit.
-        if (minutesBack >= p.MinutesAfterLoss)
+        if (minutesSinceLoss >= p.MinutesAfterLoss)
         {
             return null;
         }
 
-        return new RevengeReentryDetail((int)minutesBack, p.MinutesAfterLoss, tPrev.Id, tPrev.ClosedAt!.Value);
+        return new RevengeReentryDetail((int)minutesSinceLoss, p.MinutesAfterLoss, lastClosed.Id, lastClosed.ClosedAt!.Value);
     }
 
     private static TagRuleResultDetail? CheckSizeUpAfterLosses(
