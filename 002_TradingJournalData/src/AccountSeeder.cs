@@ -42,7 +42,7 @@ public static class AccountSeeder
         ArgumentNullException.ThrowIfNull(transaction);
         // Each entry produces exactly one tag and one rule, so calling Seed twice for the same
         // account writes a second set.
-        foreach (var (ruleType, groupCode, tagName, normalizedTagName, tagDescription, rulePredicateJson) in Rules)
+        foreach (var (ruleType, groupCode, tagName, normalizedTagName, tagDescription, paramsJson) in Rules)
         {
             // last_insert_rowid() returns the id of the tag just inserted on this connection,
             // which the rule insert below needs as its tag_id.
@@ -66,7 +66,7 @@ public static class AccountSeeder
                     (account_id, rule_type, tag_id, name, params, is_enabled, created_at)
                 VALUES (@accountId, @ruleType, @tagId, @name, @params, 0, @createdAt);
                 """,
-                new { accountId, ruleType, tagId, name = tagName, @params = rulePredicateJson, createdAt },
+                new { accountId, ruleType, tagId, name = tagName, @params = paramsJson, createdAt },
                 transaction);
         }
     }

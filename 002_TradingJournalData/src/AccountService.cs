@@ -119,9 +119,9 @@ public sealed class AccountService
         // This must run before the Set calls: afterwards the stored defaults equal the candidate
         // and no account would be found to differ.
         var moving = AccountsThatWouldMove(rules).ToList();
-        _settings.Set("timezone", rules.TimeZoneId);
+        _settings.Set(AppSettingsRepository.TimeZoneKey, rules.TimeZoneId);
         // Stored as HH:mm, so seconds are dropped; a start of 09:30:15 is saved as "09:30".
-        _settings.Set("trading_day_start", rules.SessionStart.ToString("HH:mm", CultureInfo.InvariantCulture));
+        _settings.Set(AppSettingsRepository.TradingDayStartKey, rules.SessionStart.ToString("HH:mm", CultureInfo.InvariantCulture));
 
         var recut = 0;
         foreach (var account in moving)

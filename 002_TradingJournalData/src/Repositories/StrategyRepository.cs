@@ -98,7 +98,7 @@ public sealed class StrategyRepository
         // Both statements run as one command on the same connection, so last_insert_rowid()
         // returns the id of this insert. archived_at is left unset, so the new strategy is active
         // at once.
-        var id = connection.QuerySingle<int>(
+        return connection.QuerySingle<int>(
             """
             INSERT INTO setups (account_id, name, description, created_at)
             VALUES (@accountId, @name, @description, @timestamp);
@@ -112,8 +112,6 @@ public sealed class StrategyRepository
                 description,
                 timestamp = DateTimeOffset.UtcNow,
             });
-
-        return id;
     }
 
     /// <summary>

@@ -67,8 +67,8 @@ public sealed record RuleViolationResult
 }
 
 /// <summary>
-/// Per-rule persisted violation. Mirrors <c>rule_violations</c> from
-/// docs/modules/ROOT/pages/reference/schema.adoc.
+/// Per-rule persisted violation. Mirrors the <c>rule_violations</c> table
+/// (0017_rule_violations.sql).
 ///
 /// <para>Identity: (TradeId, RuleId) per schema. The service upserts on that
 /// pair so re-running evaluation refreshes the entry rather than inserting a

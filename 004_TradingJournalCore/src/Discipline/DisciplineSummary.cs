@@ -6,8 +6,8 @@
 namespace TradingJournal.Core.Discipline;
 
 /// <summary>The screen-ready discipline read-model for one trade set. Percentages are nullable
-/// where the denominator can be zero (L2/L3/L4 sec 3.2 — a percentage with an empty denominator
-/// is null, never 0). Severity totals use 1/0.5/0.1 (L2/L4 sec 3.2).</summary>
+/// where the denominator can be zero (a percentage with an empty denominator is null, never 0).
+/// Severity totals use 1/0.5/0.1.</summary>
 public sealed record DisciplineSummary
 {
     /// <summary>
@@ -27,8 +27,7 @@ public sealed record DisciplineSummary
     public int NoStrategyCount { get; init; }
     public int NoRequiredItemsCount { get; init; }
 
-    // Verdict percentage + band. Null (not 0, not excellent) when GoodUnits + BadUnits == 0
-    // (L2 sec 3.2).
+    // Verdict percentage + band. Null (not 0, not excellent) when GoodUnits + BadUnits == 0.
     public double? VerdictPercent { get; init; }
     public DisciplineLevel? Level { get; init; }
     /// <summary>

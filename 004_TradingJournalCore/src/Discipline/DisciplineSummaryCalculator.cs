@@ -11,7 +11,7 @@ using TradingJournal.Core.Domain;
 namespace TradingJournal.Core.Discipline;
 
 /// <summary>Calculates the screen-ready discipline read-model from already-loaded trades,
-/// violations, and checklist counts (L2/L4 sec 3.2). No I/O, no evaluator object. Severity totals
+/// violations, and checklist counts. No I/O, no evaluator object. Severity totals
 /// are recomputed from the caller's violation rows with fixed 1/0.5/0.1 weights. Every percentage
 /// that would divide by zero is null (never 0); band boundaries round half away from zero
 /// (79.5 → Excellent).</summary>

@@ -11,7 +11,7 @@ using TradingJournal.Core.Domain;
 namespace TradingJournal.Core.Import;
 
 /// <summary>
-/// A round-trip trade as matched by <see cref="PositionMatcher"/> — one opening side (one or more fills), then the
+/// A round-trip trade as matched by <see cref="FifoMatcher"/> — one opening side (one or more fills), then the
 /// opposite closing side (one or more fills). <see cref="IsClosed"/> marks a fully flat trade, otherwise it is open.
 /// </summary>
 public sealed record MatchedPosition

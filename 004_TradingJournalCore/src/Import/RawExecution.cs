@@ -8,7 +8,7 @@ using TradingJournal.Core.Domain;
 namespace TradingJournal.Core.Import;
 
 /// <summary>
-/// One normalized fill — the common shape produced by an <see cref="IBrokerImporter"/> before positions exist.
+/// One normalized fill — the common shape produced by a broker import before positions exist.
 /// </summary>
 public sealed record RawExecution
 {

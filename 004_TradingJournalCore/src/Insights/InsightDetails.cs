@@ -5,7 +5,7 @@ namespace TradingJournal.Core.Insights;
 /// </summary>
 /// <param name="RecentTradeCount">Trades in the recent block (inclusive-last-N).</param>
 /// <param name="RecentWinRate">Wins / count over the recent block.</param>
-/// <param name="PeriodWinRate">Wins / count over the full window (<see cref="InsightInputs.Trades"/>).</param>
+/// <param name="PeriodWinRate">Wins / count over the full window (the period's trades).</param>
 /// <param name="WinRateDeltaPp">(<see cref="RecentWinRate"/> - <see cref="PeriodWinRate"/>) * 100, in percentage points.</param>
 public sealed record RecentTrendDetail(
     int RecentTradeCount,
@@ -14,9 +14,8 @@ public sealed record RecentTrendDetail(
     double WinRateDeltaPp) : InsightCardDetail;
 
 /// <summary>
-/// Detail for the ChecklistGap card (Q1 Gap detector). Tiny-pair deltas are
-/// filtered out upstream in <c>InsightDetectors.DetectQ1ChecklistGap</c>; this
-/// record only carries emitted findings.
+/// Detail for the ChecklistGap card. Tiny-pair deltas are filtered out upstream in
+/// <c>InsightsEngine.CheckChecklistGap</c>; this record only carries emitted findings.
 /// </summary>
 /// <param name="StrategyId">Strategy whose checklist the gap points at.</param>
 /// <param name="Direction">Whether complete outperforms incomplete, or vice versa.</param>
@@ -45,7 +44,7 @@ public sealed record ChecklistGapDetail(
     long StrategyNetPnlMinor) : InsightCardDetail;
 
 /// <summary>
-/// Detail for the ChecklistHabit card (Q2-hardened). Sample / win-rate / P&amp;L
+/// Detail for the ChecklistHabit card. Sample / win-rate / P&amp;L
 /// are sliced across the QUALIFYING trades only — the same population the
 /// headline cites — not the strategy's full history.
 /// </summary>
@@ -83,7 +82,7 @@ public sealed record TimeOfDayDetail(
     double BaselineWinRate) : InsightCardDetail;
 
 /// <summary>
-/// Full parameter set for Q4 (CostliestPattern).
+/// Full parameter set for the CostliestPattern rule.
 /// </summary>
 public sealed record CostliestPatternParams(
     int MinSampleSize,

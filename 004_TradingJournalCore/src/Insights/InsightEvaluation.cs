@@ -7,7 +7,7 @@
 namespace TradingJournal.Core.Insights;
 
 /// <summary>One fired rule: the rule's identity, its deterministic ordering score, and a fully
-/// materialized typed detail (design 15.8.2).</summary>
+/// materialized typed detail.</summary>
 public sealed record InsightCard
 {
     /// <summary>

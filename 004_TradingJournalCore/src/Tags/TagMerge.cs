@@ -9,9 +9,9 @@ using TradingJournal.Core.Domain;
 namespace TradingJournal.Core.Tags;
 
 /// <summary>
-/// Pure helpers for tag merging. Resolution follows the AD-10 alias chain
+/// Pure helpers for tag merging. Resolution follows the alias chain
 /// (source.MergedIntoId → target; target may itself be merged) and never
-/// rewrites any trade's TradeTag — aliasing happens at read time (D3).
+/// rewrites any trade's TradeTag — aliasing happens at read time.
 /// </summary>
 public static class TagMerge
 {

@@ -7,8 +7,7 @@ using TradingJournal.Core.Domain;
 namespace TradingJournal.Core.Tags;
 
 /// <summary>
-/// Name normalization for tags (AD #16/#17). Pure, no EF entities beyond the
-/// Tag read model. All methods are deterministic and side-effect-free.
+/// Name normalization for tags. Pure, nothing beyond the Tag read model. All methods are deterministic and side-effect-free.
 /// </summary>
 public static class TagName
 {
