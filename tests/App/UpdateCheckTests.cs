@@ -1,6 +1,6 @@
 /*
- * The update check end to end against the feed stand-in: the start-up notice (U1), "check now"
- * (U2) and the update dialog's notes, download link and "don't remind" (U3).
+ * The update check end to end against the feed stand-in: the start-up notice, "check now" and
+ * the update dialog's notes, download link and "don't remind".
  */
 using System.Text;
 using Avalonia.Headless.XUnit;
