@@ -56,10 +56,10 @@ public static class DemoJournalLauncher
 
         var settings = new AppSettingsRepository(factory);
         var accounts = new AccountRepository(factory);
-        int main = accounts.Count() == 0 ? accounts.Create("Demo account", "USD") : accounts.GetDefault().Id;
-        accounts.Update(main, "Demo account", "USD", 2_500_000, null, null);
-        int evaluation = accounts.Create("Demo evaluation", "USD", 5_000_000);
-        int strategy = new StrategyRepository(factory).Create(main, "Opening range breakout",
+        int mainAccountId = accounts.Count() == 0 ? accounts.Create("Demo account", "USD") : accounts.GetDefault().Id;
+        accounts.Update(mainAccountId, "Demo account", "USD", 2_500_000, null, null);
+        int evaluationAccountId = accounts.Create("Demo evaluation", "USD", 5_000_000);
+        int strategyId = new StrategyRepository(factory).Create(mainAccountId, "Opening range breakout",
             "Break of the first 15-minute range in the direction of the day's trend.");
         // Two index futures where the schema holds them, else the first two instruments.
         var active = new InstrumentRepository(factory).GetActive();
@@ -70,8 +70,8 @@ public static class DemoJournalLauncher
         {
             var random = new Random(7);
             var rules = settings.GetTradingDayRules();
-            WriteTrades(factory, rules, main, strategy, instruments, 36, random, now);
-            WriteTrades(factory, rules, evaluation, null, instruments, 8, random, now);
+            WriteTrades(factory, rules, mainAccountId, strategyId, instruments, 36, random, now);
+            WriteTrades(factory, rules, evaluationAccountId, null, instruments, 8, random, now);
         }
 
         DemoJournalMarker.Stamp(settings, now, language);

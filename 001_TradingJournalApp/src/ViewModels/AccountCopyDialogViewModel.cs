@@ -178,14 +178,14 @@ public sealed partial class AccountCopyDialogViewModel : ObservableObject
         var totalTrades = inventory.Trades;
 
         // One row per instrument, labelled with its symbol and trade count, with the symbol passed
-        // as alphaKey.
+        // as shortLabel.
         var instrumentRows = new List<CopyItemViewModel>();
         instrumentRows.AddRange(inventory.Instruments.Select(instrument =>
             new CopyItemViewModel(
                 instrument.Id,
                 Strings.Format(Strings.LabelCopyInstrument, instrument.Symbol, instrument.Trades),
-                charted: false,
-                alphaKey: instrument.Symbol)));
+                isSelected: false,
+                shortLabel: instrument.Symbol)));
 
         // The counting callback captures this source, so counts always query the account the grid
         // was built for; with no source it reports zero and the day range is (null, null).
@@ -214,7 +214,7 @@ public sealed partial class AccountCopyDialogViewModel : ObservableObject
             Strings.LabelCopyStrategies, Strings.LabelCopyStrategiesPartial,
             [
                 new CopySectionViewModel(null, [.. inventory.Strategies.Select(s =>
-                    new CopyItemViewModel(s.Id, s.Name, charted: false))]),
+                    new CopyItemViewModel(s.Id, s.Name, isSelected: false))]),
             ]);
 
         // Tags nest under their group — one section per group.
@@ -228,7 +228,7 @@ public sealed partial class AccountCopyDialogViewModel : ObservableObject
                         tag.AutoTagRuleType is { } type
                             ? SeededTypeNames.For(type, tag.Name)
                             : tag.Name,
-                        charted: false))]))
+                        isSelected: false))]))
                 .ToList());
 
         // Flat categories each present their items as one anonymous {None} section — no header
@@ -237,7 +237,7 @@ public sealed partial class AccountCopyDialogViewModel : ObservableObject
             Strings.LabelCopyDisciplineRules, Strings.LabelCopyDisciplineRulesPartial,
             [
                 new CopySectionViewModel(null, [.. inventory.DisciplineRules.Select(r =>
-                    new CopyItemViewModel(r.Id, r.Name, charted: false))]),
+                    new CopyItemViewModel(r.Id, r.Name, isSelected: false))]),
             ]);
 
         // Unlike tags, every auto-tag rule label goes through SeededTypeNames, not just those that
@@ -246,7 +246,7 @@ public sealed partial class AccountCopyDialogViewModel : ObservableObject
             Strings.LabelCopyAutoTagRules, Strings.LabelCopyAutoTagRulesPartial,
             [
                 new CopySectionViewModel(null, [.. inventory.AutoTagRules.Select(r =>
-                    new CopyItemViewModel(r.Id, SeededTypeNames.For(r.RuleType, r.Name), charted: false))]),
+                    new CopyItemViewModel(r.Id, SeededTypeNames.For(r.RuleType, r.Name), isSelected: false))]),
             ]);
     }
 

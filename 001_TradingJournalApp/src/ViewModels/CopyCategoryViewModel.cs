@@ -16,12 +16,12 @@ namespace TradingJournal.App.ViewModels;
 
 public sealed partial class CopyItemViewModel : ObservableObject
 {
-    public CopyItemViewModel(int id, string label, bool charted = false, string? alphaKey = null)
+    public CopyItemViewModel(int id, string label, bool isSelected = false, string? shortLabel = null)
     {
         Id = id;
         Label = label;
-        ShortLabel = alphaKey ?? label;
-        _isSelected = charted;
+        ShortLabel = shortLabel ?? label;
+        _isSelected = isSelected;
     }
 
     public int Id { get; }

@@ -174,13 +174,13 @@ public sealed class InsightsViewModel : ObservableObject
         var enabled = _ruleRepo.GetEnabled();
         var tagRules = _tagRuleRepo.GetAll(_accountId);
         // Takes the tag of the first enabled outside-typical-hours rule, or null when there is none.
-        var closeStrategyTagId = tagRules.FirstOrDefault(r => r.IsEnabled && r.RuleType == TagRuleType.OutsideTypicalHours)?.TagId;
+        var outsideTradingHoursTagId = tagRules.FirstOrDefault(r => r.IsEnabled && r.RuleType == TagRuleType.OutsideTypicalHours)?.TagId;
         // When a tag has several rules, only the first rule's type in GetAll order is kept.
         var tagRuleTypes = tagRules.GroupBy(r => r.TagId).ToDictionary(g => g.Key, g => g.First().RuleType);
 
         // The evaluation is kept because EmptyReason reads its flags to tell apart rules off,
         // missing premise, too little data and nothing notable.
-        _evaluation = InsightsEngine.Evaluate(closed, _tradeIdsWithActiveViolation, closeStrategyTagId, enabled);
+        _evaluation = InsightsEngine.Evaluate(closed, _tradeIdsWithActiveViolation, outsideTradingHoursTagId, enabled);
         foreach (var card in _evaluation.Cards)
             Cards.Add(new InsightCardViewModel(InsightCardFormatter.Format(card.Detail, _tagNamesById, tagRuleTypes, _currency, _strategyNamesById, _accountBalanceMinor)));
 

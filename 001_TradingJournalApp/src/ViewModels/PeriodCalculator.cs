@@ -88,21 +88,21 @@ public static class PeriodCalculator
         };
 
     /// <summary>
-    /// Whether you can step forward (toward NOW, never past it — AGENTS.md §2.4) and whether
+    /// Whether you can step forward (toward NOW, never past it) and whether
     /// backward is limited to the earliest period. "NOW" cuts by calendar day,
-    /// not the trading boundary (AGENTS.md §2.6.1): same normalization as on the anchor day.
+    /// not the trading boundary: same normalization as on the anchor day.
     /// </summary>
-    public static bool CanStepForward(PeriodKind kind, DateOnly arbitrary, DateOnly today)
+    public static bool CanStepForward(PeriodKind kind, DateOnly cursor, DateOnly today)
     {
         // Forward is allowed while the next period starts no later than the start of today's
         // period. For a month anchored in March with today in April, April 1 <= April 1 gives
         // true. From April, May 1 > April 1 gives false.
-        var shifted = Step(kind, arbitrary, 1);
+        var shifted = Step(kind, cursor, 1);
         return NormalizedStart(kind, shifted) <= NormalizedStart(kind, today);
     }
 
     /// <inheritdoc cref="CanStepForward"/>
-    public static bool CanStepBack(PeriodKind kind, DateOnly arbitrary, DateOnly? earliest)
+    public static bool CanStepBack(PeriodKind kind, DateOnly cursor, DateOnly? earliest)
     {
         // Without an earliest day (no data), stepping back is never allowed.
         if (earliest is not { } start)
@@ -110,11 +110,11 @@ public static class PeriodCalculator
             return false;
         }
 
-        var shifted = Step(kind, arbitrary, -1);
+        var shifted = Step(kind, cursor, -1);
         // Only the end of the earlier period matters. It is allowed while that period still
         // reaches the earliest day, so a month ending on the 30th is allowed when data starts on
         // the 30th. Unlisted kinds count as a single day.
-        var shiftedEnd = kind switch
+        var shiftedPeriod = kind switch
         {
             PeriodKind.TradingDay => (Start: shifted, End: shifted),
             PeriodKind.TradingWeek => WeekBounds(shifted),
@@ -124,7 +124,7 @@ public static class PeriodCalculator
 
         // Backward is limited to the start of the period COVERING the earliest trade —
         // the last back period still overlaps the day-range of the available data.
-        return shiftedEnd.End >= start;
+        return shiftedPeriod.End >= start;
     }
 
     /// <summary>

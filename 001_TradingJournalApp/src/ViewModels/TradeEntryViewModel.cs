@@ -148,8 +148,8 @@ public sealed partial class TradeEntryViewModel : ObservableObject
             return;
         var groups = TagPickers.Select(p => p.Group).ToList();
         // Passes the dialog every group and every tag currently offered by any picker.
-        var names = TagPickers.SelectMany(p => p.AvailableTags).ToList();
-        var created = await AddTagInteraction(groups, names);
+        var knownTags = TagPickers.SelectMany(p => p.AvailableTags).ToList();
+        var created = await AddTagInteraction(groups, knownTags);
         // A cancelled dialog changes nothing; a created tag whose group has no picker is not
         // attached, because of the null-conditional call below.
         if (created is null)

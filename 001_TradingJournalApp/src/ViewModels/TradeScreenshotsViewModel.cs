@@ -111,7 +111,7 @@ public sealed class TradeScreenshotsViewModel : ObservableObject
     /// Only successful decodes are stored, so a picture that failed is read again the next time its
     /// slot is selected.
     /// </summary>
-    private readonly Dictionary<int, Bitmap> _read = new();
+    private readonly Dictionary<int, Bitmap> _decodedById = new();
     /// <summary>
     /// Changed with Interlocked because ReadImage runs on a thread-pool thread.
     /// </summary>
@@ -221,7 +221,7 @@ public sealed class TradeScreenshotsViewModel : ObservableObject
         }
 
         // A picture already read once is put up without a second file read (REQ-UI-117).
-        if (_read.TryGetValue(item.Id, out var shown))
+        if (_decodedById.TryGetValue(item.Id, out var shown))
         {
             // A cache hit is shown at once, and ImageLoad is reported as already complete.
             _mainImage = shown;
@@ -257,7 +257,7 @@ public sealed class TradeScreenshotsViewModel : ObservableObject
     {
         if (loaded is not null)
         {
-            _read[item.Id] = loaded;
+            _decodedById[item.Id] = loaded;
         }
 
         if (!ReferenceEquals(Selected, item))

@@ -73,18 +73,18 @@ public static class DateTimeMaskBehavior
         // the next one to the right instead of being dropped and eaten by TextChanged.
         if (start == end && DateTimeMask.CountDigits(text, text.Length) == DateTimeMask.MaxDigits)
         {
-            int digit12 = start;
+            int overwriteAt = start;
             // Skips separators from the selection start to the next digit. At index 4 of
             // "2024-01-15 09:30" the '-' is passed, the digit at 5 is replaced and the caret ends
             // at 6; at the end of the text there is no digit, so the key is ignored.
-            while (digit12 < text.Length && !char.IsAsciiDigit(text[digit12]))
-                digit12++;
+            while (overwriteAt < text.Length && !char.IsAsciiDigit(text[overwriteAt]))
+                overwriteAt++;
 
-            if (digit12 >= text.Length)
+            if (overwriteAt >= text.Length)
                 return;
 
-            string result = text.Remove(digit12, 1).Insert(digit12, digit.ToString());
-            Apply(box, result, digit12 + 1);
+            string result = text.Remove(overwriteAt, 1).Insert(overwriteAt, digit.ToString());
+            Apply(box, result, overwriteAt + 1);
             return;
         }
 

@@ -372,9 +372,9 @@ public sealed class DisciplineGauge : Control
             context.DrawEllipse(shadow, null, metrics.Center, metrics.HubRadius, metrics.HubRadius);
         }
 
-        IBrush dialBrush = NeedleBrush ?? Brushes.Black;
+        IBrush needleBrush = NeedleBrush ?? Brushes.Black;
         // With no highlight brush both colours are equal, so the needle and hub look flat.
-        IBrush apexBrush = NeedleHighlightBrush ?? dialBrush;
+        IBrush highlightBrush = NeedleHighlightBrush ?? needleBrush;
 
         // Shading axis: the direction perpendicular to the needle, through
         // the hub, gets a base/highlight/base band list.
@@ -389,18 +389,18 @@ public sealed class DisciplineGauge : Control
         };
         // Stops run base, highlight at 0.45, base across the needle's width, giving a lit ridge
         // slightly toward the highlight side of the centre line.
-        shading.GradientStops.Add(new GradientStop(AsColor(dialBrush), offset: 0.0));
-        shading.GradientStops.Add(new GradientStop(AsColor(apexBrush), 0.45));
-        shading.GradientStops.Add(new GradientStop(AsColor(dialBrush), offset: 1.0));
+        shading.GradientStops.Add(new GradientStop(AsColor(needleBrush), offset: 0.0));
+        shading.GradientStops.Add(new GradientStop(AsColor(highlightBrush), 0.45));
+        shading.GradientStops.Add(new GradientStop(AsColor(needleBrush), offset: 1.0));
 
         context.DrawGeometry(shading, null, needle);
         // The hub is drawn after the needle so that it covers the pivot, where the two
         // cross-section vertices meet.
-        context.DrawEllipse(dialBrush, null, metrics.Center, metrics.HubRadius, metrics.HubRadius);
+        context.DrawEllipse(needleBrush, null, metrics.Center, metrics.HubRadius, metrics.HubRadius);
         // Dimpled hub: one small, highlight-colour sphere offset toward the
         // top-left, on top of the base-colour hub.
         context.DrawEllipse(
-            apexBrush,
+            highlightBrush,
             null,
             new Point(metrics.Center.X - metrics.HubRadius * 0.22, metrics.Center.Y - metrics.HubRadius * 0.22),
             metrics.HubRadius * 0.42,

@@ -192,11 +192,11 @@ public partial class MainWindow : Window
 
         // Unknown keys are dropped; columns the user never positioned keep
         // their default place in the remaining order.
-        var visibleSet = visibleKeys.Where(_toggleableTradesColumns.ContainsKey).ToList();
-        var orderedKeys = TableViewColumnVisibility.RestoreFullOrder(_defaultTradesColumnOrder, visibleSet);
+        var knownVisibleKeys = visibleKeys.Where(_toggleableTradesColumns.ContainsKey).ToList();
+        var orderedKeys = TableViewColumnVisibility.RestoreFullOrder(_defaultTradesColumnOrder, knownVisibleKeys);
 
         // Converting to a set collapses any duplicate saved keys.
-        ApplyColumnLayout(orderedKeys, visibleSet.ToHashSet());
+        ApplyColumnLayout(orderedKeys, knownVisibleKeys.ToHashSet());
     }
 
     // Applies persisted user widths to the toggleable trade columns; unknown

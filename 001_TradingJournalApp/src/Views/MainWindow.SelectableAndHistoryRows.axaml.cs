@@ -40,7 +40,7 @@ public partial class MainWindow : Window
     /// Resolves against the nearest ancestor Window rather than the row's own DataContext, so an
     /// item row can react to window-level state such as CanWriteJournal.
     /// </summary>
-    private static Binding CreateWindowIsNotBusyBinding() =>
+    private static Binding CreateCanWriteJournalBinding() =>
         new Binding("DataContext.CanWriteJournal")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
         };
         // Disabling the grid also disables its children, so the check box is usable only when the
         // journal can be written and the item is not locked.
-        grid.Bind(InputElement.IsEnabledProperty, CreateWindowIsNotBusyBinding());
+        grid.Bind(InputElement.IsEnabledProperty, CreateCanWriteJournalBinding());
         grid.Children.Add(nameText);
         grid.Children.Add(selectedCheckBox);
 
@@ -148,7 +148,7 @@ public partial class MainWindow : Window
         // Rows whose batch cannot be rolled back hide the button entirely, while rows that can
         // show it disabled while the journal cannot be written.
         rollbackButton.Bind(Visual.IsVisibleProperty, new Binding("CanRollback"));
-        rollbackButton.Bind(InputElement.IsEnabledProperty, CreateWindowIsNotBusyBinding());
+        rollbackButton.Bind(InputElement.IsEnabledProperty, CreateCanWriteJournalBinding());
 
         var grid = new Grid
         {

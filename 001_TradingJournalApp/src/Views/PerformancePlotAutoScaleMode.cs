@@ -37,12 +37,12 @@ internal sealed class PerformancePlotAutoScaleMode
         // (see PerformancePlotAutoIndicator), not part of the plot area.
         List<IRenderAction> renderActions = _plot.Plot.RenderManager.RenderActions;
         var indicator = new PerformancePlotAutoIndicatorRenderer(() => IsEnabled);
-        int panelsRender = renderActions.FindIndex(action => action is RenderPanels);
+        int panelsIndex = renderActions.FindIndex(action => action is RenderPanels);
 
         // The badge goes right after the RenderPanels action in the render order; if that action
         // isn't in the list, the badge is drawn last.
-        if (panelsRender >= 0)
-            renderActions.Insert(panelsRender + 1, indicator);
+        if (panelsIndex >= 0)
+            renderActions.Insert(panelsIndex + 1, indicator);
         else
             renderActions.Add(indicator);
     }
