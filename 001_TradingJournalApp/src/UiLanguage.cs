@@ -38,7 +38,7 @@ public static class UiLanguage
 
     /// <summary>
     /// A culture code (two letters, optionally with a region) — never a display name.
-    /// ADC-032: every decision downstream reads the culture code only, so a display
+    /// Every decision downstream reads the culture code only, so a display
     /// name can never hit a resource the binary does not ship. Storage, resolution
     /// and display stay three separate values.
     /// </summary>

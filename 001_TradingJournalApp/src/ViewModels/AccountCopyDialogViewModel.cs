@@ -67,7 +67,7 @@ public sealed partial class AccountCopyDialogViewModel : ObservableObject
     public ObservableCollection<Account> Targets { get; } = new();
 
     // Raised after a successful copy; the dialog closes itself on this signal so the ViewModel
-    // stays UI-agnostic and is exercised without a Window (W.4.1 DialogView precedent).
+    // stays UI-agnostic and is exercised without a Window.
     public event EventHandler? CloseRequested;
 
     // The result the caller reads after the copy lands; null until then.
@@ -144,7 +144,7 @@ public sealed partial class AccountCopyDialogViewModel : ObservableObject
         SelectedSource is { } source && SelectedTarget is { } target &&
         !string.Equals(source.Currency, target.Currency, StringComparison.Ordinal);
 
-    // The "cannot copy" surface (grammar #8): null when there is no straddle, otherwise a
+    // The "cannot copy" surface: null when there is no straddle, otherwise a
     // sentence that names the straddle. Single owner of the wording.
     public string? CurrencyBlockedHint
     {

@@ -51,7 +51,7 @@ public sealed partial class ColumnLayoutRowViewModel : ObservableObject
 }
 
 /// <summary>
-/// ViewModel del dialog di configurazione layout colonne (issue #50).
+/// ViewModel del dialog di configurazione layout colonne.
 /// </summary>
 public sealed partial class ColumnLayoutViewModel : ObservableObject
 {

@@ -4,7 +4,7 @@ namespace TradingJournal.App.ViewModels;
 
 /// <summary>
 /// Una riga del wizard di mapping: un campo canonico (<see cref="Label"/>) con il menu
-/// a tendina delle intestazioni rilevate nel .csv (issue #12). Il valore scelto viene poi
+/// a tendina delle intestazioni rilevate nel .csv. Il valore scelto viene poi
 /// mappato 1:1 nell'<see cref="CsvColumnMapping"/> del connettore (GenericCsvImportSource).
 /// </summary>
 public sealed partial class ColumnMappingRowViewModel : ObservableObject

@@ -9,7 +9,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace TradingJournal.App.ViewModels;
 
 /// <summary>
-/// ViewModel del dialog di conferma generico (issue #13). Mostrato come overlay
+/// ViewModel del dialog di conferma generico. Mostrato come overlay
 /// in-window sopra <c>MainWindow</c> (vedi <c>ConfirmDialogView</c>) per le
 /// conferme distruttive dell'app (delete trade/strategy/checklist, batch,
 /// archivio/restore).

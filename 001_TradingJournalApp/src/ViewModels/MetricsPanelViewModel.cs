@@ -14,10 +14,10 @@ using TradingJournal.Core.Trading;
 namespace TradingJournal.App.ViewModels;
 
 /// <summary>
-/// Dane kafelków metryk (ADR-0005) — przeliczone z <see cref="TradeMetrics"/> i
+/// Dane kafelków metryk — przeliczone z <see cref="TradeMetrics"/> i
 /// <see cref="DrawdownAnalysis"/> na gotowe teksty (czyste, bez Avalonii).
-/// Konwencja braków wyniku: brak wyniku nie jest zerem (AGENTS.md 5) — tam, gdzie metryka jest
-/// <c>null</c>, pokazujemy „—". Procenty drawdownu ≈ ESTYMACJA (ADR-0014, patrz tooltip).
+/// Konwencja braków wyniku: brak wyniku nie jest zerem — tam, gdzie metryka jest
+/// <c>null</c>, pokazujemy „—". Procenty drawdownu ≈ ESTYMACJA (patrz tooltip).
 /// </summary>
 public sealed class MetricsPanelViewModel
 {

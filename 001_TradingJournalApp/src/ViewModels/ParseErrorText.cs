@@ -12,7 +12,7 @@ using TradingJournal.Import;
 namespace TradingJournal.App.ViewModels;
 
 /// <summary>
-/// ADR-0005: the *view model* of a pre-validation error is a structured
+/// The *view model* of a pre-validation error is a structured
 /// <see cref="ParseError"/> (enumerated kind + value + extra), and THIS is where
 /// the text shown to the user is generated — from the current <see cref="Strings"/>.
 /// The view is dumb — it does not "describe" errors, only displays them.

@@ -10,13 +10,13 @@ using TradingJournal.Core.Domain;
 namespace TradingJournal.App.ViewModels;
 
 /// <summary>
-/// Computation and clamping of the trading period (AGENTS.md §2.4 / ADR-0016). The period's
+/// Computation and clamping of the trading period. The period's
 /// semantics live here and nowhere in the UI: week = Monday–Sunday, month = calendar.
-/// Pure logic — no Avalonia dependencies (AGENTS.md 7.4).
+/// Pure logic — no Avalonia dependencies.
 /// </summary>
 public static class PeriodCalculator
 {
-    /// <summary>Monday of the week containing <paramref name="day"/> (AGENTS.md §2.4 — week Monday–Sunday).</summary>
+    /// <summary>Monday of the week containing <paramref name="day"/> (week Monday–Sunday).</summary>
     public static DateOnly WeekStart(DateOnly day)
     {
         // DayOfWeek numbers Sunday as 0. Sunday gives (0+6)%7 = 6, Monday gives 0, and Wednesday

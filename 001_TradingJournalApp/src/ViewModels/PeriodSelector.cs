@@ -16,8 +16,7 @@ public sealed record MonthOption(int Number, string Label);
 
 /// <summary>
 /// Selectable item of the anchor picker: an anchor option (<see cref="PeriodAnchor"/> +
-/// label) with a selection flag and availability. Deviation from the literal plan wording
-/// ("only the selected one is bound") — a custom list of RadioButtons instead of a
+/// label) with a selection flag and availability. A custom list of RadioButtons instead of a
 /// SelectingItemsControl holding a custom model: RadioButton is the idiomatic single-selection
 /// UI element. Selection is driven by the view model (<see cref="MainWindowViewModel"/>
 /// holds the anchor and tells the options), so the logic is testable without a visual tree.
@@ -56,7 +55,7 @@ public sealed partial class PeriodAnchorViewModel : CommunityToolkit.Mvvm.Compon
 
     /// <summary>
     /// Updates the flag without the reverse <see cref="MainWindowViewModel.SelectAnchor"/>
-    /// call (LL-005: re-entrant selection via the IsChecked binding).
+    /// call (re-entrant selection via the IsChecked binding).
     /// </summary>
     internal void Tell(bool selected)
     {

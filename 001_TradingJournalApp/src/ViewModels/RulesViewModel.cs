@@ -82,7 +82,7 @@ public sealed partial class RulesViewModel : ObservableObject
     [ObservableProperty]
     private bool _isBusy;
 
-    // ── Modalità edit — FASE P7 ─────────────────────────────────────────
+    // ── Modalità edit ─────────────────────────────────────────────────
 
     /// <summary>
     /// <see langword="null"/> = modalità add (default). Settato alla selezione
@@ -385,7 +385,7 @@ public sealed partial class RulesViewModel : ObservableObject
         CloseRequested?.Invoke(this, EventArgs.Empty);
     }
 
-    // ── Edit selection (FASE P7) ────────────────────────────────────────
+    // ── Edit selection ────────────────────────────────────────────────
 
     /// <summary>
     /// Switcha il form in modalità add. Resetto eventuali valori stale + clear
@@ -441,7 +441,7 @@ public sealed partial class RulesViewModel : ObservableObject
         DialogOpenRequested?.Invoke(this, EventArgs.Empty);
     }
 
-    // ── Save command (FASE P7) ──────────────────────────────────────────
+    // ── Save command ──────────────────────────────────────────────────
 
     [RelayCommand]
     private async Task SaveRuleAsync()
@@ -665,14 +665,14 @@ public sealed partial class RulesViewModel : ObservableObject
     }
 
     /// <summary>
-    /// FASE P7: title header form add/edit. Calcolato da <see cref="EditingItem"/>.
+    /// Title header form add/edit. Calcolato da <see cref="EditingItem"/>.
     /// </summary>
     public string FormHeader => IsEditing
         ? Strings.Format(Strings.LabelEditRule, EditingItem!.Name)
         : Strings.SectionAddRule;
 
     /// <summary>
-    /// FASE P7: convenienza per View per mostrare Add vs Save vs Cancel buttons.
+    /// Convenienza per View per mostrare Add vs Save vs Cancel buttons.
     /// </summary>
     public bool IsEditing => EditingItem is not null;
 

@@ -244,7 +244,7 @@ public sealed partial class SlicesViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Stage 8.5 Phase A — repopulates the cross-setup panel's tag picker from the latest
+    /// Repopulates the cross-setup panel's tag picker from the latest
     /// tag set / disabled flags. The user's check-state is preserved across Refresh calls so
     /// editing a tag elsewhere doesn't reset their in-progress confluence hunt.
     /// </summary>
@@ -258,7 +258,7 @@ public sealed partial class SlicesViewModel : ObservableObject
         ConfluenceGroups.Clear();
         foreach (var group in AvailableGroups)
         {
-            // "In slice order", not entity order (#50): the same ranking the Slicing table uses, so
+            // "In slice order", not entity order: the same ranking the Slicing table uses, so
             // the checkbox panel and the table it feeds back agree on which tag leads.
             var options = InSliceOrder(_activeTags.Where(t => t.TagGroupId == group.Id))
                 .Select(tag => new ConfluenceTagOptionViewModel(

@@ -14,10 +14,10 @@ using TradingJournal.Data.Repositories;
 namespace TradingJournal.App.ViewModels;
 
 /// <summary>
-/// list of tagging rules under Trade Tagging &amp; Rules (DC-06, G09 F03).
+/// list of tagging rules under Trade Tagging &amp; Rules.
 /// Seeded rule names are type names and never a translation target, so
 /// <see cref="Name"/> routes them through <see cref="SeededTypeNames"/>
-/// for display (TR-25) while editing and table storage keep the
+/// for display while editing and table storage keep the
 /// recognized <see cref="TagRule.Name"/>.
 /// </summary>
 public sealed partial class TagRuleListItemViewModel : ObservableObject

@@ -16,9 +16,9 @@ using TradingJournal.Core.Trading;
 namespace TradingJournal.App.ViewModels;
 
 /// <summary>
-/// Preformatted row shown in the trading tab list (REQ-UI-103). All money is
-/// integer minor units rendered with the helpers (D-021); R-multiple two
-/// decimals; times in the display market time (REQ-UI-111).
+/// Preformatted row shown in the trading tab list. All money is
+/// integer minor units rendered with the helpers; R-multiple two
+/// decimals; times in the display market time.
 /// </summary>
 public sealed class TradeListItemViewModel
 {
@@ -28,10 +28,10 @@ public sealed class TradeListItemViewModel
     /// </summary>
     private static readonly IReadOnlySet<string> NoViolations = new HashSet<string>();
 
-    /// <summary>Direction display text (REQ-UI-102); never null once built.</summary>
+    /// <summary>Direction display text; never null once built.</summary>
     public string Direction { get; }
 
-    /// <summary>Whether the trade is long; used to tint the Direction text (REQ-UI-102).</summary>
+    /// <summary>Whether the trade is long; used to tint the Direction text.</summary>
     public bool IsLong { get; }
 
     /// <summary>Entry price formatted at the symbol's tick granularity.</summary>
@@ -81,10 +81,10 @@ public sealed class TradeListItemViewModel
 
     public IRelayCommand EditCommand { get; }
 
-    /// <summary>Whether this trade has at least one stored picture (REQ-UI-117).</summary>
+    /// <summary>Whether this trade has at least one stored picture.</summary>
     public bool HasScreenshots { get; }
 
-    /// <summary>Whether this trade carries at least one auto-applied tag (H9a, D-205).</summary>
+    /// <summary>Whether this trade carries at least one auto-applied tag.</summary>
     public bool HasAutoTags { get; }
 
     /// <summary>Whether this trade is still open.</summary>
@@ -112,7 +112,7 @@ public sealed class TradeListItemViewModel
     /// </summary>
     public bool HasAnyViolation => ViolationSeverities.Count > 0;
 
-    /// <summary>Active violation severities fetched from the repository (B2, D-205).</summary>
+    /// <summary>Active violation severities fetched from the repository.</summary>
     public IReadOnlySet<string> ViolationSeverities { get; }
 
     /// <summary>Opening instant used by grouping and history navigation.</summary>
@@ -171,7 +171,7 @@ public sealed class TradeListItemViewModel
             ? TimeZoneInfo.ConvertTime(closedInstant, displayTimeZone)
                 .ToString("HH:mm", CultureInfo.InvariantCulture)
             : Strings.StatusOpen;
-        // REQ-UI-103: prices at the symbol's tick granularity, e.g. "F2".
+        // Prices at the symbol's tick granularity, e.g. "F2".
         var priceFormat = "F" + TickGrid.DecimalPlaces(tickSize)
             .ToString(CultureInfo.InvariantCulture);
 

@@ -20,7 +20,7 @@ using TradingJournal.Data;
 namespace TradingJournal.App.ViewModels;
 
 /// <summary>
-/// One switcher slot above the picture area (REQ-UI-117). The base attachment
+/// One switcher slot above the picture area. The base attachment
 /// stays reachable so the full-size view still opens straight away.
 /// </summary>
 public sealed partial class TradeScreenshotViewModel : ObservableObject
@@ -78,7 +78,7 @@ public sealed partial class TradeScreenshotViewModel : ObservableObject
         if (!value)
         {
             // A checked button cannot clear itself: a second click comes back as
-            // unchecked, and the picture stays where it was (REQ-UI-117).
+            // unchecked, and the picture stays where it was.
             Tell(true);
             return;
         }
@@ -90,7 +90,7 @@ public sealed partial class TradeScreenshotViewModel : ObservableObject
 }
 
 /// <summary>
-/// The pictures-and-notes layer of the trading tab (REQ-UI-117): one picture at
+/// The pictures-and-notes layer of the trading tab: one picture at
 /// a time in the middle of the page, switched from buttons above it, loaded on
 /// demand and dropped with the record. The stored file name plays no part here.
 /// </summary>
@@ -153,7 +153,7 @@ public sealed class TradeScreenshotsViewModel : ObservableObject
             () => Selected is not null);
     }
 
-    /// <summary>Every slot, in editor order (REQ-UI-117).</summary>
+    /// <summary>Every slot, in editor order.</summary>
     public IReadOnlyList<TradeScreenshotViewModel> Items { get; }
 
     /// <summary>Whether the area shows anything at all.</summary>
@@ -184,7 +184,7 @@ public sealed class TradeScreenshotsViewModel : ObservableObject
         }
     }
 
-    /// <summary>How many times a picture was read from its file (REQ-UI-117).</summary>
+    /// <summary>How many times a picture was read from its file.</summary>
     internal int Reads => _reads;
 
     /// <summary>Completion of the read requested last; finished already once shown.</summary>
@@ -220,7 +220,7 @@ public sealed class TradeScreenshotsViewModel : ObservableObject
             return;
         }
 
-        // A picture already read once is put up without a second file read (REQ-UI-117).
+        // A picture already read once is put up without a second file read.
         if (_decodedById.TryGetValue(item.Id, out var shown))
         {
             // A cache hit is shown at once, and ImageLoad is reported as already complete.

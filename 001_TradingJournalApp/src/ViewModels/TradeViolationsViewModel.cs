@@ -11,7 +11,7 @@ using TradingJournal.Data.Repositories;
 
 namespace TradingJournal.App.ViewModels;
 
-/// <summary>Violation evidence for one trade (REQ-REPORTING-102).</summary>
+/// <summary>Violation evidence for one trade.</summary>
 public sealed partial class TradeViolationsViewModel : ObservableObject
 {
     private readonly int _tradeId;
@@ -19,7 +19,7 @@ public sealed partial class TradeViolationsViewModel : ObservableObject
     private readonly Action _reloadTrades;
     private readonly JournalWriteGate _gate;
 
-    /// <summary>Journal write access (ADR-051); false disables dismissal.</summary>
+    /// <summary>Journal write access; false disables dismissal.</summary>
     public bool CanWriteJournal => _gate.CanStartWrite;
 
     [ObservableProperty]

@@ -5,7 +5,7 @@ using TradingJournal.App.Resources;
 namespace TradingJournal.App.ViewModels;
 
 /// <summary>
-/// Drives the trial-expiry notice dialog (REQ-LICENSE-155, ADR-051 §10). The active wording gives
+/// Drives the trial-expiry notice dialog. The active wording gives
 /// the days left and says a key is needed; the expired wording carries the read-only state text
 /// and offers a key.
 /// </summary>
@@ -31,7 +31,7 @@ public sealed partial class TrialNoticeDialogViewModel : ObservableObject
         ShowsKeyOffer = true;
     }
 
-    /// <summary>The fixed read-only state notice (REQ-LICENSE-155).</summary>
+    /// <summary>The fixed read-only state notice.</summary>
     public static TrialNoticeDialogViewModel ReadOnly()
         => new(Strings.DialogTitleTrialEnded, Strings.MessageTrialEndedState + "\n" + Strings.MessageTrialEndedAction);
 
