@@ -29,8 +29,7 @@ public static class AccountCopySummary
         // skipped items still gets just the nothing-copied message.
         if (copied.Count == 0)
         {
-            var empty = Strings.Format(Strings.MessageCopyNothing, outcome.TargetName);
-            return empty;
+            return Strings.Format(Strings.MessageCopyNothing, outcome.TargetName);
         }
 
         var sentence = Strings.Format(

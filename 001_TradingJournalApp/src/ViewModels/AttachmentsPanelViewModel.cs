@@ -443,11 +443,7 @@ public sealed partial class AttachmentsPanelViewModel : ObservableObject
     /// added again.
     /// </summary>
     private bool IsAlreadyOnThisTrade(string hash) =>
-        Attachments.Any(a =>
-        {
-            var existing = a.FileHash;
-            return existing is not null && string.Equals(existing, hash, StringComparison.Ordinal);
-        });
+        Attachments.Any(a => string.Equals(a.FileHash, hash, StringComparison.Ordinal));
 
     /// <summary>Builds the grid thumbnail; falls back to the full PNG on any failure.</summary>
     private static byte[] MakeThumbnail(byte[] pngData)

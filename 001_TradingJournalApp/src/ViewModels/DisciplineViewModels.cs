@@ -119,7 +119,7 @@ public static class DisciplineFormat
     public static string LevelName(DisciplineLevel level)
     {
         // A value outside the five named levels yields an empty string instead of throwing.
-        var name = level switch
+        return level switch
         {
             DisciplineLevel.Critical => Strings.DisciplineLevelCritical,
             DisciplineLevel.Low => Strings.DisciplineLevelLow,
@@ -128,7 +128,6 @@ public static class DisciplineFormat
             DisciplineLevel.Excellent => Strings.DisciplineLevelExcellent,
             _ => string.Empty,
         };
-        return name;
     }
 
     /// <summary>

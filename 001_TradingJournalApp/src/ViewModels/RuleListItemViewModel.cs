@@ -128,8 +128,7 @@ public sealed partial class RuleListItemViewModel : ObservableObject
         var count = _ruleRepo.CountTradesWithViolations(Id);
         if (count > 0)
         {
-            var confirmed = await _confirmDelete(count);
-            if (!confirmed)
+            if (!await _confirmDelete(count))
                 return;
         }
 

@@ -188,9 +188,7 @@ public sealed class DisciplineGauge : Control
 
     public override void Render(DrawingContext context)
     {
-        Rect bounds = Bounds;
-
-        DisciplineGaugeGeometry.GaugeMetrics metrics = DisciplineGaugeGeometry.Measure(bounds.Size);
+        DisciplineGaugeGeometry.GaugeMetrics metrics = DisciplineGaugeGeometry.Measure(Bounds.Size);
         // A zero, negative or non-finite size yields empty metrics, and then nothing at all is
         // drawn.
         if (metrics.IsEmpty)

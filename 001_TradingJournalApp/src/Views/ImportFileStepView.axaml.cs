@@ -168,9 +168,6 @@ public partial class ImportFileStepView : UserControl
         // Help opens only when the view is hosted in a Window. The dialog is modal to that window
         // and is not awaited.
         if (TopLevel.GetTopLevel(this) is Window window)
-        {
-            var dialog = new ExportHelpDialog();
-            dialog.ShowDialog(window);
-        }
+            new ExportHelpDialog().ShowDialog(window);
     }
 }
