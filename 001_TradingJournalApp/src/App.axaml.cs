@@ -413,7 +413,7 @@ void RecordNormalPlacement(Window window)
 
 	// For example, 800×600 is recorded, while 600×400 is ignored and the earlier rectangle is
 	// kept.
-	if (placement.Width >= 640 && placement.Height >= 480)
+	if (placement.Width >= WindowPlacement.MinimumWidth && placement.Height >= WindowPlacement.MinimumHeight)
 	{
 		_normalPlacement = placement;
 	}

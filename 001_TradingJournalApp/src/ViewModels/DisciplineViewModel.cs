@@ -100,7 +100,7 @@ public sealed partial class DisciplineViewModel : ObservableObject
                 _summary.CleanTradeCount,
                 _summary.TradeCount,
                 DisciplineFormat.Percent(clean))
-            : "n/a";
+            : DisciplineFormat.NotAvailable;
 
     /// <summary>
     /// Complete checklists out of applicable ones with their share; "n/a" without a share.
@@ -113,7 +113,7 @@ public sealed partial class DisciplineViewModel : ObservableObject
                 _summary.ChecklistCompleteCount,
                 _summary.ChecklistApplicableCount,
                 DisciplineFormat.Percent(checklist))
-            : "n/a";
+            : DisciplineFormat.NotAvailable;
 
     /// <summary>
     /// Good and bad units are formatted separately by DisciplineFormat.Units and then slotted into

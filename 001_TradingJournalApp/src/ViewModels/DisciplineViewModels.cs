@@ -105,7 +105,7 @@ public static class DisciplineFormat
         return value switch
         {
             { } percent => Percent(percent),
-            null => "—",
+            null => NotAvailableDash,
         };
     }
 

@@ -1701,10 +1701,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 ? autoIds.ToHashSet()
                 : EmptyTagIdSet;
             // Tags are split by group code into four columns, and auto-only tags get an asterisk.
-            var patternNames = JoinTagNames(tagIds, "pattern", tagsById, tagGroupCodeById, autoTagIds);
-            var mistakeNames = JoinTagNames(tagIds, "mistake", tagsById, tagGroupCodeById, autoTagIds);
-            var marketConditionNames = JoinTagNames(tagIds, "market", tagsById, tagGroupCodeById, autoTagIds);
-            var emotionNames = JoinTagNames(tagIds, "emotion", tagsById, tagGroupCodeById, autoTagIds);
+            var patternNames = JoinTagNames(tagIds, TagGroupCodes.Pattern, tagsById, tagGroupCodeById, autoTagIds);
+            var mistakeNames = JoinTagNames(tagIds, TagGroupCodes.Mistake, tagsById, tagGroupCodeById, autoTagIds);
+            var marketConditionNames = JoinTagNames(tagIds, TagGroupCodes.Market, tagsById, tagGroupCodeById, autoTagIds);
+            var emotionNames = JoinTagNames(tagIds, TagGroupCodes.Emotion, tagsById, tagGroupCodeById, autoTagIds);
             var strategyName = trade.StrategyId is { } strategyId && strategiesById.TryGetValue(strategyId, out var strategy)
                 ? strategy.Name
                 : null;

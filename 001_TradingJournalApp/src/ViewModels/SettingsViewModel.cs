@@ -86,7 +86,7 @@ public sealed partial class SettingsViewModel : ObservableObject
         _restartApp = restartApp;
         // The language the running interface uses, compared against the selection to decide
         // whether a restart is offered; it falls back to the stored language, then to "en".
-        _runningLanguage = runningLanguage ?? storedLanguage ?? "en";
+        _runningLanguage = runningLanguage ?? storedLanguage ?? UiLanguage.FallbackCode;
         _persistTheme = persistTheme;
         _applyTheme = applyTheme;
         _measureTradingDay = measureTradingDay;
@@ -96,9 +96,9 @@ public sealed partial class SettingsViewModel : ObservableObject
             .Select(l => new LanguageOption(l.Code, l.Name)).ToList();
         ThemeOptions = new[]
         {
-            new ThemeOption("system", Strings.SettingsThemeSystem),
-            new ThemeOption("light", Strings.SettingsThemeLight),
-            new ThemeOption("dark", Strings.SettingsThemeDark)
+            new ThemeOption(UiTheme.SystemCode, Strings.SettingsThemeSystem),
+            new ThemeOption(UiTheme.LightCode, Strings.SettingsThemeLight),
+            new ThemeOption(UiTheme.DarkCode, Strings.SettingsThemeDark)
         };
 
         _loading = true;

@@ -342,7 +342,7 @@ public partial class MainWindow : Window
         TableViewColumn? column = header?.Column;
         // The last 8 units at the header's right edge form the resize strip, the same bound
         // SortByHeader uses, so a press there never sorts.
-        if (column is not null && e.GetPosition(header).X >= header!.Bounds.Width - 8)
+        if (column is not null && e.GetPosition(header).X >= header!.Bounds.Width - ColumnBorderHitTestWidth)
         {
             // The save is scheduled only when a stored width was actually removed.
             if (_tradesColumnWidths.Remove(KeyOfTradesColumn(column)))
@@ -412,7 +412,7 @@ public partial class MainWindow : Window
             return;
         }
 
-        if (e.GetPosition(header).X >= header.Bounds.Width - 8)
+        if (e.GetPosition(header).X >= header.Bounds.Width - ColumnBorderHitTestWidth)
         {
             return;
         }
@@ -506,7 +506,7 @@ public partial class MainWindow : Window
 
             bool isActive = ReferenceEquals(_performancePlots[index], active);
             frame.BorderBrush = isActive ? PerformancePlotActiveBorderBrush : null;
-            frame.BorderThickness = new Thickness(isActive ? 2 : 0);
+            frame.BorderThickness = new Thickness(isActive ? PerformancePlotActiveBorderThickness : 0);
         }
     }
 
