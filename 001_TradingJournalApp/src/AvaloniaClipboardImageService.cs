@@ -21,7 +21,7 @@ namespace TradingJournal.App;
 /// <para>The clipboard may hold its image under several representations. A bitmap is tried
 /// first; raw PNG bytes under the common platform formats cover the rest.
 /// Every failure returns <see langword="null"/> — the boundary never throws, so a flaky clipboard
-/// cannot take the Notebook page down with it.</para>
+/// cannot take the trade form down with it.</para>
 /// </remarks>
 public sealed class AvaloniaClipboardImageService : IClipboardImageService
 {

@@ -9,8 +9,8 @@ using CommunityToolkit.Mvvm.Input;
 namespace TradingJournal.App.ViewModels;
 
 /// <summary>
-/// ViewModel del dialog di conferma generico. Mostrato come overlay
-/// in-window sopra <c>MainWindow</c> (vedi <c>ConfirmDialogView</c>) per le
+/// ViewModel del dialog di conferma generico. Mostrato come finestra modale
+/// sopra <c>MainWindow</c> (vedi <c>ConfirmDialog</c>) per le
 /// conferme distruttive dell'app (delete trade/strategy/checklist, batch,
 /// archivio/restore).
 ///

@@ -18,7 +18,7 @@ public sealed record MonthOption(int Number, string Label);
 /// Selectable item of the anchor picker: an anchor option (<see cref="PeriodAnchor"/> +
 /// label) with a selection flag and availability. A custom list of RadioButtons instead of a
 /// SelectingItemsControl holding a custom model: RadioButton is the idiomatic single-selection
-/// UI element. Selection is driven by the view model (<see cref="MainWindowViewModel"/>
+/// UI element. Selection is driven by the view model (<see cref="PeriodFilterViewModel"/>
 /// holds the anchor and tells the options), so the logic is testable without a visual tree.
 /// </summary>
 public sealed partial class PeriodAnchorViewModel : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
@@ -54,7 +54,7 @@ public sealed partial class PeriodAnchorViewModel : CommunityToolkit.Mvvm.Compon
     private bool _isEnabled = true;
 
     /// <summary>
-    /// Updates the flag without the reverse <see cref="MainWindowViewModel.SelectAnchor"/>
+    /// Updates the flag without the reverse <c>PeriodFilterViewModel.SelectAnchor</c>
     /// call (re-entrant selection via the IsChecked binding).
     /// </summary>
     internal void Tell(bool selected)

@@ -290,8 +290,7 @@ public sealed partial class RulesViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Interazione di conferma delete-rule, iniettata dalla View (pattern
-    /// <c>GoalsViewModel.ConfirmArchiveInteraction</c>): il dialog è UI/async,
+    /// Interazione di conferma delete-rule, iniettata dalla View: il dialog è UI/async,
     /// non appartiene al VM.
     /// <c>null</c> da test o host senza coda modal → nessuna cancellazione
     /// (safe default: nessuna cancellazione silenziosa irreversibile).

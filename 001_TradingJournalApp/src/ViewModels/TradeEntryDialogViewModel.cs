@@ -10,7 +10,7 @@ using CommunityToolkit.Mvvm.Input;
 namespace TradingJournal.App.ViewModels;
 
 /// <summary>
-/// Owns a modal TradeEntryView's lifetime: the same entry editing surface presented as a dialog.
+/// Owns a modal TradeEntryDialog's lifetime: the same entry editing surface presented as a dialog.
 /// </summary>
 public sealed partial class TradeEntryDialogViewModel : ObservableObject
 {

@@ -11,7 +11,7 @@ namespace TradingJournal.App.Views;
 
 /// <summary>
 /// Import-Assistent als Modal — modal nur relativ zum Owner (Hauptfenster),
-/// blockiert das darunterliegende Backtest-Journal.
+/// blockiert das darunterliegende Journal.
 /// </summary>
 public partial class ImportWizardWindow : Window
 {
