@@ -1,7 +1,7 @@
 /*
  * Stand-in for the update feed server, for local runs and tests only. It serves, on 127.0.0.1,
  * the signed per-language feed built from feed.json and signed with feed-test-key.pem, the
- * stand-in's own test key that 001_TradingJournalApp/update-trust.json trusts.
+ * stand-in's own test key that TradingJournal.App/update-trust.json trusts.
  *
  *   dotnet run --project stubs/update-feed -- --port 5080
  *

@@ -107,7 +107,7 @@ public sealed class ViewLoadTests : IDisposable
     [AvaloniaFact]
     public void Every_named_resource_is_defined_in_both_themes_and_the_icon_loads()
     {
-        var src = Path.Combine(RepositoryRoot(), "001_TradingJournalApp", "src");
+        var src = Path.Combine(RepositoryRoot(), "TradingJournal.App", "src");
         var files = Directory.GetFiles(Path.Combine(src, "Views")).Append(Path.Combine(src, "App.axaml"))
             // MainWindow.Dashboard.axaml is a repeat left out of the build.
             .Where(file => Path.GetFileName(file) != "MainWindow.Dashboard.axaml");
