@@ -189,9 +189,7 @@ public static class DisciplineEngine
         var localTime = TimeOnly.FromDateTime(localOffset.DateTime);
 
         // Inclusive start, exclusive end — [From, To).
-        if (p.From <= p.To
-                ? (localTime >= p.From && localTime < p.To)
-                : (localTime >= p.From || localTime < p.To))
+        if (localTime.IsBetween(p.From, p.To))
             return null;
 
         // Example: From 09:30 and To 16:00 allow 09:30 but flag 16:00. When From is later than To,

@@ -253,9 +253,7 @@ public static class AutoTagEngine
         TimeOnly localTime = TimeOnly.FromDateTime(local.DateTime);
 
         // Inclusive lower bound, exclusive upper bound, half-open [From, To).
-        if (p.From <= p.To
-                ? (localTime >= p.From && localTime < p.To)
-                : (localTime >= p.From || localTime < p.To))
+        if (localTime.IsBetween(p.From, p.To))
         {
             return null;
         }
