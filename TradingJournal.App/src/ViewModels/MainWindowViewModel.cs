@@ -1387,7 +1387,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             new StrategyPickerViewModel(
                 _strategies.GetActive(_account.Id),
                 strategyId => _checklists.GetItemsForStrategy(strategyId)),
-            groups.Select(group => new TagPickerViewModel(group, activeTags.Where(tag => tag.TagGroupId == group.Id))).ToList(),
+            groups.Select(group => new TagPickerViewModel(group, activeTags)).ToList(),
             _tags.GetTagIdsByTradeIds(tradeIds),
             LocalizeSeededTags(_tags.GetAll(_account.Id)),
             groups);

@@ -120,7 +120,7 @@ public sealed partial class TradeEntryViewModel : ObservableObject
         // One picker per group, ordered by SortOrder, each offered only the active tags carrying
         // that group's id; tags of groups not in tagGroups get no picker.
         TagPickers = tagGroups.OrderBy(g => g.SortOrder)
-            .Select(g => new TagPickerViewModel(g, activeTags.Where(t => t.TagGroupId == g.Id)))
+            .Select(g => new TagPickerViewModel(g, activeTags))
             .ToList();
         StrategyPicker = strategyPicker;
         Attachments = attachments;
