@@ -36,6 +36,18 @@ public sealed class SettingsTests : IDisposable
         Assert.True(done());
     }
 
+    /// <summary>
+    /// Flips a rule's switch, whose recalculation runs in the background and ends by reloading the
+    /// journal, and waits for that reload: its last step replaces the violation markers. So no
+    /// work is left running on the journal when the test reads it or removes it.
+    /// </summary>
+    private static async Task ToggleAndWaitForReload(MainWindowViewModel window, Action toggle)
+    {
+        var markers = window.WarningViolationMarkerPoints;
+        toggle();
+        await Until(() => !ReferenceEquals(window.WarningViolationMarkerPoints, markers));
+    }
+
     private IReadOnlyList<int> ViolatedRules(int tradeId) =>
         new RuleViolationRepository(_journal.Factory).GetActiveByTradeId(tradeId).Select(v => v.RuleId).ToList();
 
@@ -92,16 +104,17 @@ public sealed class SettingsTests : IDisposable
     public async Task Disabling_and_enabling_a_rule_recalculates_its_violations()
     {
         var big = _journal.Trade(Account, Monday, quantity: 5);
-        var rules = TestMainWindow.Build(_journal).Rules;
+        var window = TestMainWindow.Build(_journal);
+        var rules = window.Rules;
         await AddRule(rules, RuleType.MaxPositionSize, "Size");
 
-        rules.Items.Single().IsEnabled = false;
-        await Until(() => ViolatedRules(big).Count == 0);
+        await ToggleAndWaitForReload(window, () => rules.Items.Single().IsEnabled = false);
+        Assert.Empty(ViolatedRules(big));
         rules.Reload();
         Assert.False(rules.Items.Single().Rule.IsEnabled);
 
-        rules.Items.Single().IsEnabled = true;
-        await Until(() => ViolatedRules(big).Count == 1);
+        await ToggleAndWaitForReload(window, () => rules.Items.Single().IsEnabled = true);
+        Assert.Single(ViolatedRules(big));
     }
 
     [Fact]
@@ -132,15 +145,15 @@ public sealed class SettingsTests : IDisposable
         var results = new AutoTagResultRepository(_journal.Factory);
         var ruleId = new TagRuleRepository(_journal.Factory).GetAll(Account)
             .Single(rule => rule.RuleType == TagRuleType.NoStopLoss).Id;
-        var autoTags = TestMainWindow.Build(_journal).AutoTagRules;
-        var item = autoTags.Items.Single(candidate => candidate.Id == ruleId);
+        var window = TestMainWindow.Build(_journal);
+        var item = window.AutoTagRules.Items.Single(candidate => candidate.Id == ruleId);
         Assert.False(item.IsEnabled);
 
-        item.IsEnabled = true;
-        await Until(() => results.GetActiveByTradeId(noStop).Count == 1);
+        await ToggleAndWaitForReload(window, () => item.IsEnabled = true);
+        Assert.Single(results.GetActiveByTradeId(noStop));
 
-        item.IsEnabled = false;
-        await Until(() => results.GetActiveByTradeId(noStop).Count == 0);
+        await ToggleAndWaitForReload(window, () => item.IsEnabled = false);
+        Assert.Empty(results.GetActiveByTradeId(noStop));
     }
 
     /// <summary>The tags section with its add interaction answering as the tag creation dialog would for <paramref name="name"/>.</summary>
